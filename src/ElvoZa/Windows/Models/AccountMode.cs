@@ -1,0 +1,7 @@
+namespace BrilaVan.Windows.Models;
+
+public enum AccountMode
+{
+    ManagedOperator,
+    DirectBrilaVan
+}
