@@ -110,7 +110,7 @@ public sealed class LocalState
     });
     private string ManagedProfilePath(ClientSession session)
     {
-        if (session.Mode != ClientMode.Managed && !session.IsTrial) throw new InvalidOperationException("Local profiles require an operator or trial account.");
+        if (session.Mode != AccountMode.ManagedOperator && !session.IsTrial) throw new InvalidOperationException("Local profiles require an operator or trial account.");
         var accountId = session.IsTrial ? Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("brilavan:trial:" + session.TrialId + ":" + session.DeviceId))) : session.AccountKey;
         if (!Regex.IsMatch(accountId, "^[A-F0-9]{64}$"))
             accountId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("brilavan:legacy-managed:" + session.ServiceCode + ":" + session.DeviceId)));

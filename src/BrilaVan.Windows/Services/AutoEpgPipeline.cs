@@ -17,7 +17,7 @@ internal static class AutoEpgPipeline
     }
     public static async Task SaveCached(ClientSession session, IReadOnlyList<EpgEntry> entries, CancellationToken ct = default)
     {
-        if (entries.Count == 0) return; try { Directory.CreateDirectory(CacheDir); var path = SessionCache(session), temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { var trimmed = entries.Where(e => e.End > DateTimeOffset.UtcNow).OrderBy(e => e.Start).Take(150_000).ToList(); await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(trimmed), ct).ConfigureAwait(false); File.Move(temp, path, true); } finally { if (File.Exists(temp)) File.Delete(temp); } }
+        if (entries.Count == 0) return; try { Directory.CreateDirectory(CacheDir); string path = SessionCache(session), temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp"; try { var trimmed = entries.Where(e => e.End > DateTimeOffset.UtcNow).OrderBy(e => e.Start).Take(150_000).ToList(); await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(trimmed), ct).ConfigureAwait(false); File.Move(temp, path, true); } finally { if (File.Exists(temp)) File.Delete(temp); } }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; } catch (Exception) { }
     }
     public static async Task<List<EpgEntry>> Fetch(BrilaVanApi api, ClientSession session, IReadOnlyList<Channel> channels, IReadOnlyList<string> configuredUrls, Action<IReadOnlyList<EpgEntry>, string> onProgress, CancellationToken ct)

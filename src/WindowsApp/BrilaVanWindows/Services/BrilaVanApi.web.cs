@@ -16,7 +16,7 @@ public sealed class BrilaVanApi : IDisposable
     private readonly LocalState _state;
     private readonly HttpClient _http = TorConnection.CreateHttpClient(timeout: TimeSpan.FromSeconds(25));
     private readonly HttpClient _activationHttp =
-        TorConnection.CreateHttpClient(timeout: TimeSpan.FromSeconds(25), requireOnion: true);
+        TorConnection.CreateHttpClient(timeout: TimeSpan.FromSeconds(25), direct: true);
     private readonly HttpClient _mediaHttp = TorConnection.CreateHttpClient(timeout: TimeSpan.FromSeconds(120));
 
     public BrilaVanApi(LocalState state) => _state = state;
