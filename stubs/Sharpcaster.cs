@@ -18,7 +18,7 @@ namespace Sharpcaster
         }
     }
 
-    public sealed class ChromecastClient
+    public class ChromecastClient
     {
         public MediaChannel MediaChannel { get; } = new();
 

@@ -24,7 +24,6 @@ using Windows.Storage.Streams;
 using Windows.System;
 using WinRT.Interop;
 using WinRT;
-using BrilaVan.Windows.Api;
 using BrilaVan.Windows.Models;
 using BrilaVan.Windows.Services;
 using JsonSerializer = System.Text.Json.JsonSerializer;

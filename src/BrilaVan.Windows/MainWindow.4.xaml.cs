@@ -215,6 +215,24 @@ public sealed partial class MainWindow
     private readonly Queue<Uri> _pendingVodCandidates = new();
     private readonly HashSet<string> _triedNativeVodStreams = new(StringComparer.Ordinal);
 
+    private static readonly BrilaVan.Windows.Localization.UiStrings UiText = new();
+
+    /// <summary>The interface text in the chosen language, formatted with the arguments when there are any.</summary>
+    private static string Ui(string english, params object[] args)
+    {
+        var text = UiText.Translate(english);
+        return args.Length == 0 ? text : string.Format(System.Globalization.CultureInfo.CurrentCulture, text, args);
+    }
+
+    /// <summary>The message that the interface shows for an error.</summary>
+    private static string SafeError(Exception exception) => exception switch
+    {
+        BrilaVanSessionRevokedException revoked => Ui(revoked.UserMessage),
+        TaskCanceledException or TimeoutException => Ui("The request timed out. Try again."),
+        HttpRequestException => Ui("The network request failed. Check your connection and try again."),
+        _ => string.IsNullOrWhiteSpace(exception.Message) ? Ui("Something went wrong.") : exception.Message
+    };
+
     public MainWindow()
     {
         TorConnection.Configure(_local);

@@ -15,7 +15,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using BrilaVan.Windows.Models;
 using BrilaVan.Windows.Services;
-using TableRow = BrilaVan.Windows.Models.TableRow;
 
 namespace BrilaVan.Windows;
 public sealed partial class MainWindow

@@ -183,7 +183,7 @@ namespace BrilaVan.Windows
             await RefreshSportsSourcesAsync();
         }
 
-        async Task RefreshSportsSourcesAsync()
+        async Task RefreshSportsSourcesAsync_SKELETON()
         {
             var session = _session; var league = _sportsLeague;
             if (session is null || !ViewingProfileReady() || league.Length == 0) return;

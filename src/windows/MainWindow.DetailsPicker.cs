@@ -23,14 +23,6 @@ using Sharpcaster;
 using Sharpcaster.Channels;
 using Sharpcaster.Models;
 using Sharpcaster.Services;
-using BrilaVan.Windows.Services.Providers;
-using BrilaVan.Windows.Services.Social;
-using BrilaVan.Windows.Services.Aggregation;
-using BrilaVan.Windows.Services.Readiness;
-using BrilaVan.Windows.Services.Playback;
-using BrilaVan.Windows.Services.Npl;
-using BrilaVan.Windows.Services.Epg;
-using BrilaVan.Windows.Services.Protection;
 
 namespace BrilaVan.Windows;
 

@@ -63,6 +63,18 @@ public sealed partial class MainWindow : Window
     }
     void PlayerPickerClosed(object sender, object e) => RevealPlayerControls(null, null);
 
+    bool IsLivePlayerActive() =>
+        PlayerPanel.Visibility == Visibility.Visible
+        && _currentChannel != null && _currentVod == null
+        && ViewingProfileReady();
+
+    bool IsDetailsVisible => VodDetailOverlay.Visibility == Visibility.Visible;
+    bool IsPersonDetailVisible => PersonDetailOverlay.Visibility == Visibility.Visible;
+    bool IsDeepLinkDrawerOpen => DeepLinkDrawer.Visibility == Visibility.Visible;
+
+    /// <summary>The TMDB metadata language of the account's catalogue preferences.</summary>
+    string VodMetadataLanguage => (_session?.VodPreferences ?? new ServiceVodPreferences()).MetadataLanguage;
+
     bool IsNativeVodPlayerActive() =>
         PlayerPanel.Visibility == Visibility.Visible
         && WebPlayer.Visibility != Visibility.Visible

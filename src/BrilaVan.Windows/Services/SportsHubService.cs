@@ -52,3 +52,14 @@ public sealed record SportsHubGame(
 
     public override string ToString() => Caption;
 }
+
+// SKELETON (issue "Sports"): signatures from the callers; the bodies are still to be written.
+public sealed class SportsHubService
+{
+    public SportsHubService(LocalState state) => throw new NotImplementedException();
+    public Task<IReadOnlyList<SportsHubGame>> GetScoresAsync(bool force) => throw new NotImplementedException();
+    public Task<IReadOnlyList<(string, string, string)>> GetStatsAsync(SportsHubGame game) => throw new NotImplementedException();
+    public Task<IEnumerable<SportsHubLeague>> GetLeaguesAsync(BrilaVan.Windows.Models.ClientSession session, CancellationToken token) => throw new NotImplementedException();
+    public Task<IReadOnlyList<SportsHubSource>> GetSourcesAsync(BrilaVan.Windows.Models.ClientSession session, string league, CancellationToken token) => throw new NotImplementedException();
+    public static IEnumerable<SportsHubSource> ForGame(SportsHubGame game, IReadOnlyList<SportsHubSource> sources) => throw new NotImplementedException();
+}

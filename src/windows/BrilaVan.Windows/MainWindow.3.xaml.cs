@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using BrilaVan.Windows.Models;
 using BrilaVan.Windows.Services;
-using BrilaVan.Windows.Views;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.UI;
 using Microsoft.UI.Input;

@@ -1,6 +1,5 @@
 using BrilaVan.Windows.Models;
 using BrilaVan.Windows.Services;
-using BrilaVan.Windows.Services.LocalState;
 using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -69,7 +68,6 @@ using Windows.ApplicationModel.Core;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;
 using WinColor = Windows.UI.Color;
-using WinUIColor = Microsoft.UI.Color;
 using WinDispatcherPriority = Windows.UI.Core.CoreDispatcherPriority;
 using MediaSource = LibVLCSharp.Shared.Media;
 using VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment;
@@ -275,7 +273,6 @@ h1{margin:16px 0 8px;font-size:clamp(29px,5vw,49px);letter-spacing:-1.7px}p{colo
         private readonly HashSet<string> _favorites;
         private CancellationTokenSource _gracenoteGuideCancellation;
         private bool _epgLoadCompleted;
-        private bool _publicEpgRefreshRunning;
         private int _autoEpgPaintRevision;
 
         private ClientSession _session;
@@ -286,7 +283,6 @@ h1{margin:16px 0 8px;font-size:clamp(29px,5vw,49px);letter-spacing:-1.7px}p{colo
         private MediaSource _currentMedia;
         private Uri _pendingEmbeddedStream;
         private PartyInfo _party;
-        private bool _validationInProgress;
         private bool _loading;
 
         private string[] _pendingTorSwapChainOptions;
