@@ -11,6 +11,7 @@ namespace BrilaVan.Windows
         {
             if (_contentLoaded) return;
             _contentLoaded = true;
+            global::Microsoft.UI.Xaml.XamlTypeInfo.XamlControlsXamlMetaDataProvider.Initialize();
             global::Microsoft.UI.Xaml.Application.LoadComponent(this, new global::System.Uri("ms-appx:///App.xaml"));
         }
 
