@@ -118,7 +118,7 @@ namespace BrilaVan.Windows
   async void OpenBotProtocolPanel(object sender,RoutedEventArgs e)
   {
    if(PlayerPanel.Visibility!=Visibility.Visible||_playerSettingsOpen||WindowsUpdateOverlay.Visibility==Visibility.Visible)return;
-   ClientSession?session=_session;Media?media=_currentMedia;VodItem?item=_currentVod;
+   ClientSession?session=_session;LibVLCSharp.Shared.Media?media=_currentMedia;VodItem?item=_currentVod;
    RevealPlayerControls(null,null);
    var content=new StackPanel{Spacing=12,Width=440};
    content.Children.Add(new TextBlock{Text=Ui("BOT PROGRESSIVE STREAMING PROTOCOL"),FontSize=19,FontWeight=Microsoft.UI.Text.FontWeights.Bold,TextWrapping=TextWrapping.Wrap});
