@@ -68,9 +68,12 @@ public sealed class LanCastService : IAsyncDisposable
 
     private async Task<(LanCastDevice, Renderer)?> DescribeAsync(Uri location, IPAddress address, CancellationToken token)
     {
+        // A slow TV must not hold up the others past the caller's timeout.
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(token);
+        limit.CancelAfter(TimeSpan.FromSeconds(4));
         try
         {
-            var root = XDocument.Parse(await _http.GetStringAsync(location, token)).Root!;
+            var root = XDocument.Parse(await _http.GetStringAsync(location, limit.Token)).Root!;
             var service = root.Descendants(DeviceNs + "service").FirstOrDefault(s =>
                 ((string?)s.Element(DeviceNs + "serviceType"))?.StartsWith("urn:schemas-upnp-org:service:AVTransport:") == true);
             var control = (string?)service?.Element(DeviceNs + "controlURL");
@@ -95,6 +98,7 @@ public sealed class LanCastService : IAsyncDisposable
         var localAddr = SelectLocalAddress(device.Address)
             ?? throw new InvalidOperationException("The TV is not on this computer's local network.");
         await StopAsync();
+        // A TV this service has not described yet is asked directly (unicast M-SEARCH).
         if (!_found.ContainsKey(device))
             await SearchAsync(new IPEndPoint(device.Address, SsdpPort), token);
         var renderer = _found.GetValueOrDefault(device)
