@@ -142,6 +142,52 @@ public sealed partial class MainWindow : Window
         VodTimeline.Visibility = Visibility.Collapsed; PlayerTransportBar.Visibility = Visibility.Visible; RevealControlsButton.Visibility = Visibility.Collapsed;
         HomeServiceBanner.Source = null; HomeServiceBanner.Visibility = Visibility.Collapsed; OperatorName.Text = Ui("Not activated"); OperatorLogo.Source = null; OperatorLogo.Visibility = Visibility.Collapsed; NowPlaying.Text = "Playback stopped — authorization required"; UpdatePartyPlaybackControls(); UpdateAllowedNavigation(); ApplyViewerGate();
     }
+
+    // Settings › Sign out: the same stop-and-clear as a revocation, by the user's choice.
+    private async void SignOut(object sender, RoutedEventArgs e)
+    {
+        if (_session is not { } session) return;
+        var confirm = new ContentDialog { XamlRoot = SettingsPane.XamlRoot, Title = Ui("Sign out?"),
+            Content = Ui("This device will need to be activated again."), PrimaryButtonText = Ui("SIGN OUT"),
+            CloseButtonText = Ui("CANCEL"), DefaultButton = ContentDialogButton.Close };
+        if (await ShowBrilaVanDialogAsync(confirm) != ContentDialogResult.Primary || !ReferenceEquals(session, _session)) return;
+        BlockRevoked(Ui("Signed out."));
+    }
+
+    // A support session belongs to the account and profile that approved it: end it and stop its poller.
+    private void StopRemoteSupportForAccountChange()
+    {
+        _remoteSupportTimer.Stop();
+        _remoteSupportCancel.Cancel();
+        _remoteSupportCancel.Dispose();
+        _remoteSupportCancel = new();
+        if (_remoteAssist is { } assist && _remoteSupportState != "OFF")
+            _ = Task.Run(() => _api.RemoteSupportAction(assist.License, "END", assist.Id, assist.Secret));
+        _remoteAssist = null;
+        _remoteSupportState = "OFF";
+    }
+
+    // The service's https banner on Home, through the Tor artwork relay like the operator logo.
+    private void UpdateHomeServiceBanner()
+    {
+        var banner = _session is { } s && Uri.TryCreate(s.BannerUrl, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps
+            ? TorArtworkRelay.Rewrite(uri.AbsoluteUri) : "";
+        if (string.IsNullOrWhiteSpace(banner)) { HomeServiceBanner.Source = null; HomeServiceBanner.Visibility = Visibility.Collapsed; return; }
+        var source = new Uri(banner);
+        if ((HomeServiceBanner.Source as Microsoft.UI.Xaml.Media.Imaging.BitmapImage)?.UriSource != source)
+            HomeServiceBanner.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(source);
+        HomeServiceBanner.Visibility = Visibility.Visible;
+    }
+
+    // Records the catalog policy of the session's VOD preferences; true when it differs from the one applied.
+    private bool ApplyVodPreferences(ClientSession? session)
+    {
+        var key = session?.VodPreferences.CatalogKey;
+        var changed = key != _catalogPolicyKey;
+        _catalogPolicyKey = key;
+        return changed;
+    }
+
     private bool _publicEpgRefreshRunning;
     private void RefreshPublicEpgWhenDue()
     {
@@ -175,7 +221,7 @@ public sealed partial class MainWindow : Window
                 else if (s.IsTrial) issues.Add("Trial VOD: no metadata titles returned by TMDB.");
                 else if (s.Mode == AccountMode.DirectBrilaVan && _vodServers.Count == 0) issues.Add("Direct VOD: no active VOD servers authorized by master.");
                 else if (s.Mode == AccountMode.DirectBrilaVan && string.IsNullOrWhiteSpace(_local.TmdbKey)) issues.Add("Direct VOD: metadata key unavailable in the Windows installation.");
-                else if (s.Mode == AccountMode.Operator && !s.VodAllowed) issues.Add("Operator VOD is not enabled for this subscription.");
+                else if (s.Mode == AccountMode.ManagedOperator && !s.VodAllowed) issues.Add("Operator VOD is not enabled for this subscription.");
                 else issues.Add("VOD request returned no catalog titles.");
             }
         }

@@ -226,7 +226,7 @@ public sealed partial class MainWindow
         {
             if (!await _api.Validate(s) || !ReferenceEquals(s, _session))
                 return "Unable to verify your current BrilaVan subscription.";
-            Dictionary<string, object> parameters = s.Mode == ClientMode.Production
+            Dictionary<string, object> parameters = s.Mode == AccountMode.DirectBrilaVan
                 ? new()
                 {
                     ["p_media_type"] = PartyMediaKind(item), ["p_media_id"] = mediaId,
@@ -264,7 +264,7 @@ public sealed partial class MainWindow
         {
             // Resolve the invitation's movie/series identity before reading the
             // local VOD catalog.
-            Dictionary<string, object> lookup = s.Mode == ClientMode.Production
+            Dictionary<string, object> lookup = s.Mode == AccountMode.DirectBrilaVan
                 ? new() { ["p_invite_code"] = code } : new() { ["inviteCode"] = code };
             var data = await _api.Party(s, "LOOKUP", lookup);
             if (!ReferenceEquals(s, _session)) return "Your account changed during Watch Party lookup.";
@@ -278,11 +278,11 @@ public sealed partial class MainWindow
             if (_currentVod is not null && _currentVod.Id != matching.Id && PlayerPanel.Visibility == Visibility.Visible)
                 return "Stop the other movie before joining this Watch Party.";
             long season = JsonRead.Long(data, "season"), episode = JsonRead.Long(data, "episode");
-            Dictionary<string, object> parameters = s.Mode == ClientMode.Production
+            Dictionary<string, object> parameters = s.Mode == AccountMode.DirectBrilaVan
                 ? new() { ["p_invite_code"] = code, ["p_media_type"] = typeIsSeries ? "tv" : "movie",
                           ["p_media_id"] = lookupMediaId, ["p_season_no"] = season, ["p_episode_no"] = episode }
                 : new() { ["inviteCode"] = code };
-            if (s.Mode != ClientMode.Production)
+            if (s.Mode != AccountMode.DirectBrilaVan)
             {
                 if (itemId > 0) parameters["vodItemId"] = itemId;
                 else { parameters["externalMediaId"] = JsonRead.Long(data, "externalMediaId"); parameters["mediaType"] = kind; }
@@ -325,7 +325,7 @@ public sealed partial class MainWindow
         try
         {
             if (!ReferenceEquals(s, _session) || _party?.RoomId != p.RoomId) return;
-            Dictionary<string, object> parameters = s.Mode == ClientMode.Production
+            Dictionary<string, object> parameters = s.Mode == AccountMode.DirectBrilaVan
                 ? new() { ["p_room_id"] = p.RoomId, ["p_position_ms"] = position,
                           ["p_duration_ms"] = duration, ["p_paused"] = paused }
                 : new() { ["roomId"] = p.RoomId, ["positionMs"] = position, ["paused"] = paused };

@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
         _cloudProgressSent[progressKey] = now;
         try
         {
-            await RequestCloudProfileAsync(() => _api.SetDirectContinueWatching(session, profileId, new()
+            await RequestCloudProfileAsync(() => _api.SetDirectContinueWatching(session, profileId, new Dictionary<string, object?>
             {
                 ["movie"] = AndroidMoviePayload(movie), ["seasonNumber"] = episode > 0 ? Math.Max(0, season) : 1,
                 ["episodeNumber"] = Math.Max(1, episode), ["positionMs"] = position,
@@ -278,7 +278,7 @@ public sealed partial class MainWindow : Window
             if(doc.ActiveProfileId==profile.Id) doc.ActiveProfileId="";
             _local.SaveManagedProfiles(session,doc); _managedProfiles=doc;
         }
-        else if(!await RequestCloudProfileAsync(() =>_api.DeleteDirectProfile(session,profile.Id))) return;
+        else await RequestCloudProfileAsync(() =>_api.DeleteDirectProfile(session,profile.Id));
         if (!ReferenceEquals(session,_session)) return;
         if(ReferenceEquals(profile,ProfileList.SelectedItem)) { _verifiedProfileId=""; LockViewingProfile(); NavigateTo("profiles"); }
         await LoadProfiles(true);

@@ -110,7 +110,7 @@ public sealed partial class MainWindow : Window
         bool matches(VodItem item)=>(isSeries?item.Kind=="series":item.Kind=="movie")&&item.Tmdb==credit.Id;
         var known=_vod.Concat(_directFilterCache.Values.SelectMany(items=>items)).ToList();
         var found=known.FirstOrDefault(matches)??known.FirstOrDefault(item=>item.Name.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
-        if(found==null&&observedSession.Mode==AccessMode.Streaming&&observedSession.VodAllowed&&observedSession.Allows("search"))
+        if(found==null&&observedSession.Mode==AccountMode.ManagedOperator&&observedSession.VodAllowed&&observedSession.Allows("search"))
         {
             PersonStatus.Text="Checking the authorized catalog…";
             try

@@ -15,7 +15,7 @@ namespace BrilaVan.Windows;
 
 public sealed partial class MainWindow
 {
-    private static bool UsesLocalProfiles(ClientSession session) => session.Mode == AccountMode.Operator || session.IsTrial;
+    private static bool UsesLocalProfiles(ClientSession session) => session.Mode == AccountMode.ManagedOperator || session.IsTrial;
     private bool ProfileControlsBusy => _session is not null && (ReferenceEquals(_profileLoadSession, _session) || ReferenceEquals(_profileActionSession, _session));
 
     private void ToggleProfileManagementClick(object sender, RoutedEventArgs e)
@@ -140,17 +140,17 @@ public sealed partial class MainWindow
     private void UpdateAccountLabels()
     {
         if (_session is not { } session) return;
-        PlanText.Text = session.IsTrial ? "DIRECT / TRIAL" : session.Mode == AccountMode.Operator ? "OPERATOR / " + session.Plan.ToUpperInvariant() : "DIRECT / " + session.Plan.ToUpperInvariant();
+        PlanText.Text = session.IsTrial ? "DIRECT / TRIAL" : session.Mode == AccountMode.ManagedOperator ? "OPERATOR / " + session.Plan.ToUpperInvariant() : "DIRECT / " + session.Plan.ToUpperInvariant();
         var details = new List<string>();
         if (!string.IsNullOrWhiteSpace(session.CustomerName)) details.Add(session.CustomerName);
-        details.Add(session.IsTrial ? "BrilaVan 3-day trial" : session.Mode == AccountMode.Operator ? "Service operator account" : "BrilaVan direct customer");
+        details.Add(session.IsTrial ? "BrilaVan 3-day trial" : session.Mode == AccountMode.ManagedOperator ? "Service operator account" : "BrilaVan direct customer");
         if (!string.IsNullOrWhiteSpace(session.Plan)) details.Add("Plan: " + session.Plan);
         if (session.IsTrial && session.ExpiresAtMs > 0)
         {
             var seconds = Math.Max(0, (session.ExpiresAtMs - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) / 1000);
             details.Add($"Trial remaining: {seconds / 86400}d {seconds % 86400 / 3600}h");
         }
-        if (session.Mode == AccountMode.Operator)
+        if (session.Mode == AccountMode.ManagedOperator)
         {
             if (!string.IsNullOrWhiteSpace(session.CustomerPaidUntil)) details.Add("Customer through: " + session.CustomerPaidUntil);
             if (!string.IsNullOrWhiteSpace(session.OperatorPaidUntil)) details.Add("Service through: " + session.OperatorPaidUntil);
@@ -454,4 +454,76 @@ public sealed partial class MainWindow
             if (IsViewingProfile(session, profileId)) ProfileStatus.Text = Ui("Unable to save favorite: {0}", SafeError(error));
         }
     }
+
+    // Fills the picker: local profiles for operator and trial sessions, the master's snapshot for direct accounts.
+    private async Task LoadProfiles(bool force)
+    {
+        var session = _session;
+        if (session is null || ReferenceEquals(_profileLoadSession, session)) return;
+        var local = UsesLocalProfiles(session);
+        if (!force && (local ? _managedProfiles is not null : _cloudProfiles.Count > 0)) return;
+        _profileLoadSession = session;
+        UpdateProfileControls();
+        try
+        {
+            if (local) LoadManagedAccountProfiles(session);
+            else
+            {
+                var cloud = await RequestCloudProfileAsync(() => _api.GetDirectProfiles(session));
+                if (!ReferenceEquals(session, _session)) return;
+                _cloudProfiles = cloud;
+                _profiles.Clear();
+                foreach (var profile in cloud.Take(MaxProfiles)) _profiles.Add(profile.Identity);
+                if (ViewingProfileReady() && !_profiles.Any(profile => profile.Id == _verifiedProfileId)) { _verifiedProfileId = ""; LockViewingProfile(); NavigateTo("profiles"); }
+                if (!ViewingProfileReady()) ProfileStatus.Text = Ui("Select a profile");
+                else RefreshProfileChannelViews();
+            }
+        }
+        catch (BrilaVanSessionRevokedException error)
+        {
+            if (ReferenceEquals(session, _session)) BlockRevoked(error.UserMessage);
+        }
+        catch (Exception error)
+        {
+            if (ReferenceEquals(session, _session)) ProfileStatus.Text = Ui("Profiles could not load: {0}", SafeError(error));
+        }
+        finally
+        {
+            if (ReferenceEquals(_profileLoadSession, session))
+            {
+                _profileLoadSession = null;
+                UpdateProfileControls();
+                if (ReferenceEquals(session, _session)) FocusProfilePicker();
+            }
+        }
+    }
+
+    // Manage mode picks the profile for the Edit/Delete actions; otherwise the profile is unlocked (PIN) and opened.
+    private async void ProfileItemClick(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is not Profile profile) return;
+        if (_profileManagementMode) { ProfileList.SelectedItem = profile; return; }
+        await RunProfileActionAsync(async session =>
+        {
+            if (!await VerifyProfilePinAsync(session, profile)) return;
+            if (ViewingProfileReady() && _verifiedProfileId != profile.Id) LockViewingProfile();
+            if (UsesLocalProfiles(session)) ApplyManagedProfile(session, profile);
+            else if (_cloudProfiles.FirstOrDefault(cloud => cloud.Identity.Id == profile.Id) is { } cloud) ApplyCloudProfile(cloud);
+            if (IsViewingProfile(session, profile.Id)) NavigateTo("home");
+        }, profile.Id);
+    }
+
+    private void SettingsSwitchProfile(object sender, RoutedEventArgs e) => SwitchViewerClick(sender, e);
+
+    // The PIN dialog's check: the local PBKDF2 lock, or the master's for a cloud profile (off the UI thread's context).
+    private bool RestoreLocalProfileLock(ClientSession session, string profileId, string pin)
+    {
+        if (!UsesLocalProfiles(session))
+            return Task.Run(() => _api.VerifyDirectProfilePin(session, profileId, pin)).GetAwaiter().GetResult();
+        var record = _managedProfiles?.Profiles.FirstOrDefault(profile => profile.Id == profileId);
+        return record is not null && VerifyLocalPin(record, pin);
+    }
+
+    // Tor routing waits for an unlocked viewing profile (TorConnection.Enabled needs it); NavigateTo refreshes the Tor controls.
+    private void ViewingProfileUnlockedForTor() => TorConnection.SetProfileReady(true);
 }
