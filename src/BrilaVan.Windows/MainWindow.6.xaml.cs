@@ -161,7 +161,7 @@ public sealed partial class MainWindow : Window
         _remoteSupportCancel.Cancel();
         _remoteSupportCancel.Dispose();
         _remoteSupportCancel = new();
-        if (_remoteAssist is { } assist && _remoteSupportState != "OFF")
+        if (_remoteAssist is { } assist)
             _ = Task.Run(() => _api.RemoteSupportAction(assist.License, "END", assist.Id, assist.Secret));
         _remoteAssist = null;
         _remoteSupportState = "OFF";
