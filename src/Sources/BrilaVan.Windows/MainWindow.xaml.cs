@@ -260,29 +260,7 @@ public sealed partial class MainWindow : Window
         await LoadProfiles(true);
     }
     private async void DeleteProfileClick(object sender, RoutedEventArgs e)
-    { if (ProfileList.SelectedItem is not Profile profile) return; await RunProfileActionAsync(async session=>
-    { if(UsesLocalProfiles(session))
-        {
-            if(!await VerifyProfilePinAsync(session,profile) || !ReferenceEquals(session,_session)) return;
-        }
-        var deleting=ReferenceEquals(profile,ProfileList.SelectedItem);
-        var confirmation=new ContentDialog { XamlRoot=ProfilePane.XamlRoot,Title=Ui("Delete this profile?"),
-            Content=new TextBlock { Text=Ui("All of this profile's shelves will be removed from this PC.")+(deleting?" "+Ui("Another local profile will need to be unlocked."):""),TextWrapping=TextWrapping.Wrap },
-            PrimaryButtonText=Ui("DELETE"),CloseButtonText=Ui("CANCEL"),DefaultButton=ContentDialogButton.Close };
-        if(await ShowBrilaVanDialogAsync(confirmation)!=ContentDialogResult.Primary || !ReferenceEquals(session,_session)) return;
-        if (UsesLocalProfiles(session))
-        {
-            var doc=CopyManagedProfiles(_managedProfiles ?? throw new InvalidOperationException(Ui("Profiles are still loading.")));
-            if(doc.Profiles.Count<=1) throw new ApiException(Ui("At least one local profile is required."));
-            doc.Profiles.RemoveAll(item=>item.Id==profile.Id);
-            if(doc.ActiveProfileId==profile.Id) doc.ActiveProfileId="";
-            _local.SaveManagedProfiles(session,doc); _managedProfiles=doc;
-        }
-        else await RequestCloudProfileAsync(() =>_api.DeleteDirectProfile(session,profile.Id));
-        if (!ReferenceEquals(session,_session)) return;
-        if(ReferenceEquals(profile,ProfileList.SelectedItem)) { _verifiedProfileId=""; LockViewingProfile(); NavigateTo("profiles"); }
-        await LoadProfiles(true);
-    },profile.Id); }
+    { if (ProfileList.SelectedItem is Profile profile) await RunProfileActionAsync(session => DeleteProfileAsync(session, profile), profile.Id); }
 
     private static ManagedProfilesDocument CopyManagedProfiles(ManagedProfilesDocument source)=>new()
     { ActiveProfileId=source.ActiveProfileId,Profiles=source.Profiles.ToList() };
