@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window
         catch (Exception ex) { PlayerStatus.Text = "Cast skip failed: " + SafeError(ex); }
     }
 
-    private async void SettingsAllowLocationButton_Click(object sender, RoutedEventArgs e)
+    private async void SettingsCheckDeviceLocation(object sender, RoutedEventArgs e)
     {
         SettingsActionStatus.Text = "Checking Windows Location permission...";
         try

@@ -196,11 +196,11 @@ public sealed partial class MainWindow
         return null;
     }
 
-    private async void ChooseDownloadFolder_Click(object sender, RoutedEventArgs e)
+    private async void ChooseDownloadFolder(object sender, RoutedEventArgs e)
     {
         try
         {
-            var picker = new FolderPicker { FileTypeFilter = { "*" } };
+            var picker = new FolderPicker { SuggestedStartLocation = PickerLocationId.Downloads, FileTypeFilter = { "*" } };
             InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
             var folder = await picker.PickSingleFolderAsync();
             if (folder == null)

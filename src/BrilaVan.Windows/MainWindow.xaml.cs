@@ -46,19 +46,6 @@ public sealed partial class MainWindow : Window {
         catch { return "Check the selected drive before downloading."; }
     }
 
-    private async void ChooseDownloadFolder(object sender, RoutedEventArgs e) {
-        var picker = new FolderPicker();
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        picker.SuggestedStartLocation = PickerLocationId.Downloads;
-        picker.FileTypeFilter.Add("*");
-        var folder = await picker.PickSingleFolderAsync();
-        if (folder == null) return;
-        _config = _config with { DownloadFolder = folder.Path };
-        _downloadLibrary.Folder = folder.Path;
-        ConfigStore.Save(_config);
-        RefreshDownloads();
-    }
-
     private void OpenDownloadsSettings(object sender, RoutedEventArgs e) {
         NavigateTo("settings");
         ShowSettingsGroup("downloads");

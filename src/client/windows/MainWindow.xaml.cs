@@ -85,6 +85,160 @@ public sealed partial class MainWindow : Window
         catch (BrilaVanSessionRevokedException ex) { if (ReferenceEquals(session, _session)) BlockRevoked(ex.UserMessage); }
         catch (Exception ex) { if (IsViewingProfile(session, profileId)) SettingsActionStatus.Text = "Could not clear " + label + ": " + SafeError(ex); }
     }
+    private void InitializeApkSettings()
+    {
+        SettingsSmartAdClose.IsOn = _playbackSettings.SmartVodAdClose;
+        SettingsTrailerSound.IsOn = _playbackSettings.TrailerSound;
+        SettingsTrailerPreviews.IsOn = _playbackSettings.TrailerPreviews;
+        _apkSettingsReady = true;
+        ShowSettingsGroup(_settingsGroup);
+    }
+    private void RefreshApkSettingsLabels()
+    {
+        SettingsDeviceIdentity.Text = Ui("{0} • Device ID: {1}", BrilaVanVersion.Display, _local.GetDeviceId());
+        SettingsDeviceLocality.Text = WindowsDeviceEnvironment.Display;
+        SettingsActiveProfile.Text = _profiles.FirstOrDefault(p => p.Id == _verifiedProfileId)?.Name ?? Ui("No viewing profile selected");
+        ShowSettingsGroup(_settingsGroup);
+    }
+    private void ShowSettingsGroup(string group)
+    {
+        _settingsGroup = group;
+        foreach (var (name, panel, button) in new[] {
+            ("playback", SettingsPlaybackGroup, SettingsGroupPlaybackButton), ("library", SettingsLibraryGroup, SettingsGroupLibraryButton),
+            ("downloads", SettingsDownloadsGroup, SettingsGroupDownloadsButton), ("notices", SettingsNoticesGroup, SettingsGroupNoticesButton),
+            ("system", SettingsSystemGroup, SettingsGroupSystemButton) })
+        {
+            panel.Visibility = name == group ? Visibility.Visible : Visibility.Collapsed;
+            button.Background = new SolidColorBrush(name == group ? ColorHelper.FromArgb(255, 112, 19, 226) : ColorHelper.FromArgb(170, 20, 18, 34));
+        }
+        if (group == "downloads") RefreshDownloads();
+    }
+    private void ChangeSettingsGroup(object sender, RoutedEventArgs e) => ShowSettingsGroup(
+        sender == SettingsGroupLibraryButton ? "library" : sender == SettingsGroupDownloadsButton ? "downloads" :
+        sender == SettingsGroupNoticesButton ? "notices" : sender == SettingsGroupSystemButton ? "system" : "playback");
+    private bool SaveApkPlaybackSetting(Action<LocalState.PlaybackSettings> change)
+    {
+        if (!_apkSettingsReady) return false;
+        change(_playbackSettings);
+        try { _local.SavePlaybackSettings(_playbackSettings); SettingsActionStatus.Text = Ui("Playback settings saved on this PC."); }
+        catch (Exception ex) { SettingsActionStatus.Text = Ui("Playback settings could not be saved: ") + SafeError(ex); }
+        return true;
+    }
+    private async void SettingsAdCloseToggled(object sender, RoutedEventArgs e)
+    {
+        if (!SaveApkPlaybackSetting(s => s.SmartVodAdClose = SettingsSmartAdClose.IsOn)) return;
+        try { await ApplyVodMyBotProviderBehaviourAsync(); }
+        catch (Exception ex) { SettingsActionStatus.Text = Ui("Smart ad close will apply to the next provider page: ") + SafeError(ex); }
+    }
+    private void SettingsSoundToggled(object sender, RoutedEventArgs e)
+    {
+        if (!SaveApkPlaybackSetting(s => s.TrailerSound = SettingsTrailerSound.IsOn)) return;
+        foreach (var view in new[] { HomeTrailerView, CatalogTrailerView })
+            if (view.CoreWebView2 is { } core) core.IsMuted = !_playbackSettings.TrailerSound;
+    }
+    private void SettingsPreviewToggled(object sender, RoutedEventArgs e) => SaveApkPlaybackSetting(s => s.TrailerPreviews = SettingsTrailerPreviews.IsOn);
+    private async void SettingsAbout(object sender, RoutedEventArgs e)
+    {
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Root.XamlRoot,
+            Title = Ui("About BrilaVan"),
+            Content = "BrilaVan OTT " + BrilaVanVersion.Display + "\n" + (_session is null ? Ui("Not activated") : PlanText.Text) + "\n" + WindowsDeviceEnvironment.Display,
+            CloseButtonText = Ui("CLOSE"), DefaultButton = ContentDialogButton.Close
+        };
+        await ShowDialogAsync(dialog);
+    }
+    private void SettingsCheckUpdates(object sender, RoutedEventArgs e)
+    {
+        SettingsActionStatus.Text = Ui("Checking for a BrilaVan Windows update...");
+        _ = CheckWindowsUpdatesAsync(manual: true);
+    }
+    private void SettingsOpenNotifications(object sender, RoutedEventArgs e) => NavigateTo("notices");
+    private void ReloadNotifications(object sender, RoutedEventArgs e) => _ = LoadNotices();
+    private void SettingsOpenParty(object sender, RoutedEventArgs e) => NavigateTo("party");
+    private void SettingsOpenSupport(object sender, RoutedEventArgs e) => NavigateTo("support");
+
+    // Windows updates: the feed and the package are checked by WindowsUpdateService; the
+    // verified BrilaVan.Windows.exe staged from the release ZIP replaces this window.
+    private void InitializeWindowsUpdates()
+    {
+        _windowsUpdateTimer.Tick += async (_, _) =>
+        {
+            if (_updateTimerFirstTick) { _updateTimerFirstTick = false; _windowsUpdateTimer.Interval = TimeSpan.FromMinutes(30); }
+            await CheckWindowsUpdatesAsync(manual: false);
+        };
+        _windowsUpdateTimer.Start();
+    }
+    private async Task CheckWindowsUpdatesAsync(bool manual)
+    {
+        if (_windowsUpdateBusy || _windowsUpdateInstalling) return;
+        _windowsUpdateBusy = true;
+        try
+        {
+            var release = await WindowsUpdateService.CheckAsync(_local, _windowsUpdateHttp, CancellationToken.None);
+            if (release is null)
+            {
+                if (manual) SettingsActionStatus.Text = Ui("BrilaVan {0} is up to date.", BrilaVanVersion.Display);
+                return;
+            }
+            if (manual) SettingsActionStatus.Text = Ui("BrilaVan {0} is available.", release.Version);
+            if (_updatePromptVisible && _pendingWindowsRelease?.Version == release.Version) return;
+            _pendingWindowsRelease = release;
+            _updatePromptVisible = true;
+            WindowsUpdateTitle.Text = Ui("BrilaVan {0} is available", release.Version);
+            WindowsUpdateMessage.Text = Ui("You are running {0}. The update is downloaded, verified and started in place of this window.", BrilaVanVersion.Display);
+            WindowsUpdateStatus.Text = "";
+            WindowsUpdateProgress.Value = 0;
+            WindowsUpdateProgress.Visibility = WindowsUpdateCancelButton.Visibility = Visibility.Collapsed;
+            WindowsUpdateInstallButton.Visibility = WindowsUpdateLaterButton.Visibility = Visibility.Visible;
+            WindowsUpdateOverlay.Visibility = Visibility.Visible;
+            WindowsUpdateInstallButton.Focus(FocusState.Programmatic);
+        }
+        catch (Exception ex) { if (manual) SettingsActionStatus.Text = Ui("Update check failed: ") + SafeError(ex); }
+        finally { _windowsUpdateBusy = false; }
+    }
+    private async void WindowsUpdateInstallClick(object sender, RoutedEventArgs e)
+    {
+        if (_pendingWindowsRelease is not { } release || _windowsUpdateInstalling) return;
+        _windowsUpdateInstalling = true;
+        using var cancellation = _windowsUpdateDownloadCancellation = new CancellationTokenSource();
+        WindowsUpdateInstallButton.Visibility = WindowsUpdateLaterButton.Visibility = Visibility.Collapsed;
+        WindowsUpdateProgress.Visibility = WindowsUpdateCancelButton.Visibility = Visibility.Visible;
+        WindowsUpdateProgress.Value = 0;
+        WindowsUpdateStatus.Text = Ui("Downloading BrilaVan {0}...", release.Version);
+        var progress = new Progress<int>(percent =>
+        {
+            if (!_windowsUpdateInstalling) return;
+            WindowsUpdateProgress.Value = percent;
+            WindowsUpdateStatus.Text = Ui("Downloading BrilaVan {0}... {1}%", release.Version, percent);
+        });
+        try
+        {
+            var payload = await WindowsUpdateService.DownloadAndStageAsync(release, _local, _windowsUpdateHttp, progress, cancellation.Token);
+            WindowsUpdateCancelButton.Visibility = Visibility.Collapsed;
+            WindowsUpdateStatus.Text = Ui("Verified. Starting BrilaVan {0}...", release.Version);
+            Process.Start(new ProcessStartInfo(Path.Combine(payload, "BrilaVan.Windows.exe")) { UseShellExecute = false, WorkingDirectory = payload });
+            Close();
+        }
+        catch (Exception ex)
+        {
+            WindowsUpdateStatus.Text = cancellation.IsCancellationRequested ? Ui("Update download cancelled.") : Ui("Update failed: ") + SafeError(ex);
+            WindowsUpdateProgress.Visibility = WindowsUpdateCancelButton.Visibility = Visibility.Collapsed;
+            WindowsUpdateInstallButton.Visibility = WindowsUpdateLaterButton.Visibility = Visibility.Visible;
+        }
+        finally { _windowsUpdateDownloadCancellation = null; _windowsUpdateInstalling = false; }
+    }
+    private void WindowsUpdateCancelClick(object sender, RoutedEventArgs e)
+    {
+        if (_windowsUpdateDownloadCancellation is { } download) download.Cancel();
+        else WindowsUpdateLaterClick(sender, e);
+    }
+    private void WindowsUpdateLaterClick(object sender, RoutedEventArgs e)
+    {
+        if (_windowsUpdateInstalling) return;
+        _updatePromptVisible = false;
+        WindowsUpdateOverlay.Visibility = Visibility.Collapsed;
+    }
     private void RecordVodMediaProgress(bool nativeVideoConfirmed = false)
     {
         if (!_smartScanActive) return;
