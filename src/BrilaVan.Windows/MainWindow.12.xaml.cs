@@ -8,10 +8,9 @@ namespace BrilaVan.Windows;
 
 public sealed partial class MainWindow
 {
-    private async void OpenSportsReplay(object sender, ItemClickEventArgs e)
+    private async void OpenSportsReplay(SportsReplayEntry entry)
     {
-        if (e.ClickedItem is not SportsReplayEntry entry
-            || !Uri.TryCreate(entry.Url, UriKind.Absolute, out var uri)
+        if (!Uri.TryCreate(entry.Url, UriKind.Absolute, out var uri)
             || uri.Scheme != "https")
         {
             return;
@@ -212,7 +211,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private async Task RefreshSportsSourcesAsync()
+    private async Task UpdateSportsSourceOptionsAsync()
     {
         _sportsSearchCancel?.Cancel();
         CancellationTokenSource cancellation;
@@ -239,11 +238,17 @@ public sealed partial class MainWindow
             }
             _sportsOptions = options;
             SportsBotSourceList.ItemsSource = options;
+            if (term.Length > 0 && options.Count == 0 && !_sportsShowBackups)
+                SportsBotStatus.Text = "No Master sources matched. Check the poster, or include your authorized M3U backups.";
         }
         catch (OperationCanceledException)
         {
         }
     }
+
+    private static List<SportsSourceOption> BuildSportsSourceOptions(string league, SportsHubGame? game,
+        IReadOnlyList<SportsHubSource> sources, Channel[] channels, string term) =>
+        new SportsHubOptionQuery { League = league, Game = game, Sources = sources, Channels = channels, Term = term }.Build();
 
     private async void PlayNextEpisode(object sender, RoutedEventArgs e)
     {

@@ -183,7 +183,7 @@ namespace BrilaVan.Windows
             await RefreshSportsSourcesAsync();
         }
 
-        async Task RefreshSportsSourcesAsync_SKELETON()
+        async Task RefreshSportsSourcesAsync()
         {
             var session = _session; var league = _sportsLeague;
             if (session is null || !ViewingProfileReady() || league.Length == 0) return;
@@ -211,26 +211,6 @@ namespace BrilaVan.Windows
             _sportsShowBackups=!_sportsShowBackups;
             SportsBotStatus.Text=_sportsShowBackups?"M3U backups included. Search all your authorized channels in the field above.":"M3U backups hidden. Showing your Master sports sources.";
             _=UpdateSportsSourceOptionsAsync();
-        }
-
-        async Task UpdateSportsSourceOptionsAsync()
-        {
-            var entries=_sportsSources.Take(650).Select(source=>new SportsSourceOption(source,null)).ToList();
-            var query=(SportsBotSearch.Text??"").Trim();
-            if(_sportsShowBackups && query.Length>=2)
-            {
-                var seen=new HashSet<string>(entries.Select(e=>e.PlaybackUrl),StringComparer.OrdinalIgnoreCase);
-                foreach(var backup in await _store.SearchChannelsAsync(query,60))
-                {
-                    if(KidsBlocked(backup) || !seen.Add(backup.StreamUrl)) continue;
-                    entries.Add(new SportsSourceOption(null,backup));
-                    if(entries.Count>=500) break;
-                }
-            }
-            _sportsOptions=entries;
-            SportsBotSourceList.ItemsSource=_sportsOptions;
-            if(!string.IsNullOrWhiteSpace(SportsBotSearch.Text) && _sportsSources.Count==0 && !_sportsShowBackups)
-                SportsBotStatus.Text="No Master sources matched. Check the poster, or include your authorized M3U backups.";
         }
 
         async void SportsSourceChosen(object sender, ItemClickEventArgs e)

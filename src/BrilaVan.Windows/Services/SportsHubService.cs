@@ -1,3 +1,6 @@
+using System.Text.Json.Nodes;
+using BrilaVan.Windows.Models;
+
 namespace BrilaVan.Windows.Services;
 
 public sealed record SportsHubLeague(string Code, int Count)
@@ -53,13 +56,121 @@ public sealed record SportsHubGame(
     public override string ToString() => Caption;
 }
 
-// SKELETON (issue "Sports"): signatures from the callers; the bodies are still to be written.
+/// <summary>Scores from an unofficial public scoreboard feed, and the Sports Bot sources the account imported in Master.</summary>
 public sealed class SportsHubService
 {
-    public SportsHubService(LocalState state) => throw new NotImplementedException();
-    public Task<IReadOnlyList<SportsHubGame>> GetScoresAsync(bool force) => throw new NotImplementedException();
-    public Task<IReadOnlyList<(string, string, string)>> GetStatsAsync(SportsHubGame game) => throw new NotImplementedException();
-    public Task<IEnumerable<SportsHubLeague>> GetLeaguesAsync(BrilaVan.Windows.Models.ClientSession session, CancellationToken token) => throw new NotImplementedException();
-    public Task<IReadOnlyList<SportsHubSource>> GetSourcesAsync(BrilaVan.Windows.Models.ClientSession session, string league, CancellationToken token) => throw new NotImplementedException();
-    public static IEnumerable<SportsHubSource> ForGame(SportsHubGame game, IReadOnlyList<SportsHubSource> sources) => throw new NotImplementedException();
+    private const string Feed = "https://site.api.espn.com/apis/site/v2/sports/";
+    private static readonly (string Code, string Path)[] Leagues =
+    [
+        ("NFL", "football/nfl"), ("NCAAF", "football/college-football"), ("NBA", "basketball/nba"), ("WNBA", "basketball/wnba"),
+        ("NCAAM", "basketball/mens-college-basketball"), ("NCAAW", "basketball/womens-college-basketball"), ("NHL", "hockey/nhl"),
+        ("MLB", "baseball/mlb"), ("MLS", "soccer/usa.1"), ("EPL", "soccer/eng.1"), ("UCL", "soccer/uefa.champions")
+    ];
+
+    private readonly HttpClient _http = TorConnection.CreateHttpClient(TimeSpan.FromSeconds(10));
+    private readonly BrilaVanApi _api;
+    private IReadOnlyList<SportsHubGame>? _scores;
+    private DateTimeOffset _scoresUpdated;
+
+    public SportsHubService(LocalState state) => _api = new BrilaVanApi(state);
+
+    public async Task<IReadOnlyList<SportsHubGame>> GetScoresAsync(bool force)
+    {
+        if (!force && _scores is not null && DateTimeOffset.UtcNow - _scoresUpdated < TimeSpan.FromMinutes(2)) return _scores;
+        var results = await Task.WhenAll(Leagues.Select(async league =>
+        {
+            try { return ReadScoreboard(league.Code, await GetJsonAsync(league.Path + "/scoreboard")).ToList(); }
+            catch { return new List<SportsHubGame>(); }
+        })).ConfigureAwait(false);
+        if (results.Any(x => x.Count > 0) || _scores is null) _scores = results.SelectMany(x => x).ToList();
+        _scoresUpdated = DateTimeOffset.UtcNow;
+        return _scores;
+    }
+
+    /// <summary>The game's box score: (stat label, away value, home value).</summary>
+    public async Task<IReadOnlyList<(string, string, string)>> GetStatsAsync(SportsHubGame game)
+    {
+        var path = Leagues.FirstOrDefault(x => x.Code == game.League).Path;
+        if (path is null) return [];
+        return ReadBoxScore(await GetJsonAsync(path + "/summary?event=" + Uri.EscapeDataString(game.Id)));
+    }
+
+    public async Task<IEnumerable<SportsHubLeague>> GetLeaguesAsync(ClientSession session, CancellationToken token) =>
+        (await GetImportedSourcesAsync(session, token)).GroupBy(x => x.League).Select(g => new SportsHubLeague(g.Key, g.Count()));
+
+    public async Task<IReadOnlyList<SportsHubSource>> GetSourcesAsync(ClientSession session, string league, CancellationToken token) =>
+        (await GetImportedSourcesAsync(session, token)).Where(x => x.League == league).ToList();
+
+    /// <summary>The league's sources for this game (their text names one of its teams) first, then the league-wide ones (no match text).</summary>
+    public static IEnumerable<SportsHubSource> ForGame(SportsHubGame game, IReadOnlyList<SportsHubSource> sources) => sources
+        .Where(x => x.League.Equals(game.League, StringComparison.OrdinalIgnoreCase))
+        .Select(x => (Source: x, Text: NormalizeForNameMatch(x.MatchText + " " + x.Title)))
+        .Select(x => (x.Source, ForGame: MentionsName(x.Text, game.Home, game.HomeShort) || MentionsName(x.Text, game.Away, game.AwayShort)))
+        .Where(x => x.ForGame || string.IsNullOrWhiteSpace(x.Source.MatchText))
+        .OrderByDescending(x => x.ForGame)
+        .Select(x => x.Source);
+
+    internal static string NormalizeForNameMatch(string input) =>
+        " " + string.Join(" ", input.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : ' ')
+            .Aggregate("", (a, b) => a + b).Split(' ', StringSplitOptions.RemoveEmptyEntries)) + " ";
+
+    internal static bool MentionsName(string text, string name, string abbreviation)
+    {
+        var fullName = NormalizeForNameMatch(name);
+        var lastWord = NormalizeForNameMatch(name.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "");
+        var shortName = NormalizeForNameMatch(abbreviation);
+        return (name.Length >= 4 && text.Contains(fullName, StringComparison.Ordinal)) ||
+            (lastWord.Trim().Length >= 4 && text.Contains(lastWord, StringComparison.Ordinal)) ||
+            (abbreviation.Length >= 3 && text.Contains(shortName, StringComparison.Ordinal));
+    }
+
+    private async Task<JsonNode> GetJsonAsync(string path)
+    {
+        using var response = await _http.GetAsync(Feed + path).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        return JsonNode.Parse(await response.Content.ReadAsStringAsync().ConfigureAwait(false))
+            ?? throw new InvalidOperationException("Empty score feed.");
+    }
+
+    /// <summary>Master → Sports Bot Sources: every source the account imported, through the account's own server.</summary>
+    private async Task<List<SportsHubSource>> GetImportedSourcesAsync(ClientSession session, CancellationToken token)
+    {
+        if (!session.Allows("liveTv")) throw new InvalidOperationException("Sports are not included in this service's plan.");
+        var data = session.Mode == AccountMode.ManagedOperator
+            ? await _api.ManagedCall(session, "sports_sources", ct: token)
+            : await _api.DirectCall(session, "gc_sports_sources", ct: token);
+        return ReadSources(data);
+    }
+
+    internal static List<SportsHubSource> ReadSources(JsonNode data) => JsonRead.Items(data, "sources").Select(x => new SportsHubSource(
+        JsonRead.Long(x, "id"), JsonRead.Str(x, "league"), JsonRead.Str(x, "title"), JsonRead.Str(x, "match_text"),
+        JsonRead.Str(x, "playback_type"), JsonRead.Str(x, "playback_url"), (int)JsonRead.Long(x, "priority"))).ToList();
+
+    internal static IEnumerable<SportsHubGame> ReadScoreboard(string league, JsonNode feed) => JsonRead.Items(feed, "events").Select(e =>
+    {
+        var competitors = JsonRead.Items(e["competitions"]?[0]!, "competitors").ToList();
+        var home = competitors.FirstOrDefault(c => JsonRead.Str(c, "homeAway") == "home");
+        var away = competitors.FirstOrDefault(c => JsonRead.Str(c, "homeAway") == "away");
+        if (home is null || away is null) return null;
+        var status = e["status"]?["type"];
+        return new SportsHubGame(JsonRead.Str(e, "id"), league,
+            JsonRead.Str(home["team"]!, "displayName"), JsonRead.Str(away["team"]!, "displayName"),
+            JsonRead.Str(home["team"]!, "abbreviation"), JsonRead.Str(away["team"]!, "abbreviation"),
+            JsonRead.Str(home, "score"), JsonRead.Str(away, "score"),
+            JsonRead.Str(status!, "state"), JsonRead.Str(status!, "shortDetail"),
+            JsonRead.Str(home["team"]!, "logo"), JsonRead.Str(away["team"]!, "logo"));
+    }).OfType<SportsHubGame>();
+
+    internal static List<(string, string, string)> ReadBoxScore(JsonNode summary)
+    {
+        var teams = JsonRead.Items(summary["boxscore"]!, "teams").ToList();
+        var home = teams.FirstOrDefault(t => JsonRead.Str(t, "homeAway") == "home");
+        var away = teams.FirstOrDefault(t => JsonRead.Str(t, "homeAway") == "away");
+        if (home is null || away is null) return [];
+        var homeStats = JsonRead.Items(home, "statistics").GroupBy(s => JsonRead.Str(s, "label"))
+            .ToDictionary(g => g.Key, g => JsonRead.Str(g.First(), "displayValue"));
+        return JsonRead.Items(away, "statistics")
+            .Where(s => JsonRead.Str(s, "label").Length > 0 && homeStats.ContainsKey(JsonRead.Str(s, "label")))
+            .Select(s => (JsonRead.Str(s, "label"), JsonRead.Str(s, "displayValue"), homeStats[JsonRead.Str(s, "label")])).ToList();
+    }
 }

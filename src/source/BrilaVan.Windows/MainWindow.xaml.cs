@@ -366,10 +366,10 @@ public sealed partial class MainWindow : Window
 
         internal List<SportsSourceOption> Build()
         {
-            List<SportsSourceOption> options = (Game is null ? Sources : SportsHubService.ForGame(Game, Sources)).Where(MatchesSource).Select(x => new SportsSourceOption($"{x.Country} · {x.Title}", x.Url)).ToList();
+            List<SportsSourceOption> options = (Game is null ? Sources : SportsHubService.ForGame(Game, Sources)).Where(MatchesSource).Select(x => new SportsSourceOption($"{x.League} · {x.Title}", x, null)).ToList();
             if (Channels.Length > 0)
             {
-                IEnumerable<SportsSourceOption> matches = Channels.Where(MatchesChannel).Select(c => new SportsSourceOption(c.Name + (string.IsNullOrWhiteSpace(c.Group) ? "" : " · " + c.Group), c.StreamUrl));
+                IEnumerable<SportsSourceOption> matches = Channels.Where(MatchesChannel).Select(c => new SportsSourceOption(c.Name + (string.IsNullOrWhiteSpace(c.Group) ? "" : " · " + c.Group), null, c));
                 options.AddRange(matches);
             }
             return options;
@@ -394,8 +394,8 @@ public sealed partial class MainWindow : Window
 
         internal bool MatchesTitle(string title)
         {
-            string normalized = NormalizeWatchName(title);
-            return TitleHasTeam(normalized, Game.Home, Game.HomeShort) && TitleHasTeam(normalized, Game.Away, Game.AwayShort);
+            string normalized = SportsHubService.NormalizeForNameMatch(title);
+            return SportsHubService.MentionsName(normalized, Game.Home, Game.HomeShort) && SportsHubService.MentionsName(normalized, Game.Away, Game.AwayShort);
         }
 
         internal bool IsLiveEntry(EpgEntry x)
@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window
 
         internal bool IsGuideNowKey(string key)
         {
-            return !string.IsNullOrWhiteSpace(key) && GuideNow.ContainsKey(NormalizeWatchName(key));
+            return !string.IsNullOrWhiteSpace(key) && GuideNow.ContainsKey(SportsHubService.NormalizeForNameMatch(key));
         }
 
         internal bool MatchesChannel(Channel c)

@@ -102,20 +102,6 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         DispatcherQueue.TryEnqueue(() => QueueVodNativeCandidate(uri, generation));
     }
 
-    internal static string NormalizeForNameMatch(string input) =>
-        " " + string.Join(" ", input.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : ' ')
-            .Aggregate("", (a, b) => a + b).Split(' ', StringSplitOptions.RemoveEmptyEntries)) + " ";
-
-    internal static bool MentionsName(string text, string name, string abbreviation)
-    {
-        var fullName = NormalizeForNameMatch(name);
-        var lastWord = NormalizeForNameMatch(name.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "");
-        var shortName = NormalizeForNameMatch(abbreviation);
-        return (name.Length >= 4 && text.Contains(fullName, StringComparison.Ordinal)) ||
-            (lastWord.Trim().Length >= 4 && text.Contains(lastWord, StringComparison.Ordinal)) ||
-            (abbreviation.Length >= 3 && text.Contains(shortName, StringComparison.Ordinal));
-    }
-
     private sealed record CastTarget(string Name, string Type, LanCastDevice? Dlna, ChromecastReceiver? Google)
     {
         public override string ToString() => Name + "  ·  " + Type;

@@ -115,29 +115,20 @@ public sealed partial class MainWindow : Window
         IReadOnlyList<EpgEntry> epg)
     {
         if (!game.InProgress) return null;
-        var now = DateTimeOffset.Now;
-        var guideNow = epg.Where(x => x.StartUtc <= now && x.EndUtc > now)
-            .GroupBy(x => NormalizedSearchText(x.ChannelId)).ToDictionary(g => g.Key, _ => true);
+        var match = new SportsGameMatch { Game = game, Now = DateTimeOffset.Now };
+        match.GuideNow = epg.Where(match.IsLiveEntry)
+            .GroupBy(x => SportsHubService.NormalizeForNameMatch(x.ChannelId)).ToDictionary(g => g.Key, _ => true);
         foreach (var channel in channels)
         {
             if (string.IsNullOrWhiteSpace(channel.StreamUrl)) continue;
             var names = new[] { channel.EpgId, channel.TvgName, channel.Name };
-            if (names.Any(n => !string.IsNullOrWhiteSpace(n) &&
-                guideNow.ContainsKey(NormalizedSearchText(n!))))
+            if (names.Any(n => match.IsGuideNowKey(n!)))
                 return channel;
         }
-        return channels.FirstOrDefault(c => !string.IsNullOrWhiteSpace(c.StreamUrl));
+        return channels.FirstOrDefault(match.MatchesChannel);
     }
 
-    async void SportsMatchupClick(object sender, RoutedEventArgs e)
-    {
-        if (sender is FrameworkElement { DataContext: SportsHubGame game })
-        {
-            SelectSportsGame(game, true);
-            if (game.State == "post") ShowSportsReplays(game);
-            else await WatchSportsGameAsync(game);
-        }
-    }
+    void SportsMatchupClick(object sender, RoutedEventArgs e) => ShowSportsMatchupDetailsAsync();
 
     void SportsShowReplaysClick(object sender, RoutedEventArgs e) => ShowSportsReplays(null);
 
@@ -188,7 +179,7 @@ public sealed partial class MainWindow : Window
         SportsReplayStatus.Text = "Checking official free video feeds…";
         try
         {
-            var videos = await OfficialReplayClient.GetVideosAsync(force);
+            var videos = await OfficialReplayClient.GetVideosAsync(force, CancellationToken.None);
             if (_activeSection != "sports" || generation != _sportsReplayGeneration) return;
             _sportsReplayVideos = videos;
             UpdateSportsReplayRows();
@@ -241,7 +232,7 @@ public sealed partial class MainWindow : Window
         await RefreshSportsReplaysAsync(false);
         UpdateSportsReplayRows();
         var replay = _sportsReplayVideos.FirstOrDefault(v =>
-            v.Kind == "Replay" && v.SupportsOpen && (v.Identifier == entry.Identifier || v.Title == entry.Title));
+            v.Kind == "Replay" && v.Url.StartsWith("https://", StringComparison.Ordinal) && (v.Url == entry.Url || v.Title == entry.Title));
         if (replay is null)
         {
             SportsReplayStatus.Text = "No managed replay/full-game item is published for this event yet. Browse the official provider catalogs only where playback is supported.";
