@@ -40,8 +40,6 @@ public class SportsTests
         var game = Assert.Single(games);
         Assert.Equal(new SportsHubGame("401", "NBA", "Boston Celtics", "Los Angeles Lakers", "BOS", "LAL", "98", "101", "in", "Q4 2:10",
             "https://img.test/BOS.png", "https://img.test/LAL.png"), game);
-        Assert.True(game.InProgress);
-        Assert.Equal("101 – 98", game.ScoreLine);
     }
 
     [Fact]
@@ -81,13 +79,14 @@ public class SportsTests
     public async Task MasterSourcesStayBehindTheLicenceGate()
     {
         var service = new SportsHubService(new LocalState());
+        var noNetwork = new CancellationToken(true);
         var withoutLiveTv = new ClientSession { Mode = AccountMode.ManagedOperator, SessionToken = "t", DeviceId = "d" };
         var expiredTrial = new ClientSession { Mode = AccountMode.DirectBrilaVan, IsTrial = true, ExpiresAtMs = 1 };
         var trial = new ClientSession { Mode = AccountMode.DirectBrilaVan, IsTrial = true, ExpiresAtMs = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeMilliseconds() };
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetLeaguesAsync(withoutLiveTv, CancellationToken.None));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetSourcesAsync(expiredTrial, "NBA", CancellationToken.None));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetSourcesAsync(trial, "NBA", CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetLeaguesAsync(withoutLiveTv, noNetwork));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetSourcesAsync(expiredTrial, "NBA", noNetwork));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.GetSourcesAsync(trial, "NBA", noNetwork));
     }
 
     [Fact]

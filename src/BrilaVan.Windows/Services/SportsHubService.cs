@@ -74,6 +74,7 @@ public sealed class SportsHubService
 
     public SportsHubService(LocalState state) => _api = new BrilaVanApi(state);
 
+    /// <summary>Every league's games of the day; a league whose feed fails is left out, and the last good list is kept when all fail.</summary>
     public async Task<IReadOnlyList<SportsHubGame>> GetScoresAsync(bool force)
     {
         if (!force && _scores is not null && DateTimeOffset.UtcNow - _scoresUpdated < TimeSpan.FromMinutes(2)) return _scores;
@@ -105,9 +106,9 @@ public sealed class SportsHubService
     public static IEnumerable<SportsHubSource> ForGame(SportsHubGame game, IReadOnlyList<SportsHubSource> sources) => sources
         .Where(x => x.League.Equals(game.League, StringComparison.OrdinalIgnoreCase))
         .Select(x => (Source: x, Text: NormalizeForNameMatch(x.MatchText + " " + x.Title)))
-        .Select(x => (x.Source, ForGame: MentionsName(x.Text, game.Home, game.HomeShort) || MentionsName(x.Text, game.Away, game.AwayShort)))
-        .Where(x => x.ForGame || string.IsNullOrWhiteSpace(x.Source.MatchText))
-        .OrderByDescending(x => x.ForGame)
+        .Select(x => (x.Source, Names: MentionsName(x.Text, game.Home, game.HomeShort) || MentionsName(x.Text, game.Away, game.AwayShort)))
+        .Where(x => x.Names || string.IsNullOrWhiteSpace(x.Source.MatchText))
+        .OrderByDescending(x => x.Names)
         .Select(x => x.Source);
 
     internal static string NormalizeForNameMatch(string input) =>
@@ -148,7 +149,7 @@ public sealed class SportsHubService
 
     internal static IEnumerable<SportsHubGame> ReadScoreboard(string league, JsonNode feed) => JsonRead.Items(feed, "events").Select(e =>
     {
-        var competitors = JsonRead.Items(e["competitions"]?[0]!, "competitors").ToList();
+        var competitors = JsonRead.Items(JsonRead.Items(e, "competitions").FirstOrDefault()!, "competitors").ToList();
         var home = competitors.FirstOrDefault(c => JsonRead.Str(c, "homeAway") == "home");
         var away = competitors.FirstOrDefault(c => JsonRead.Str(c, "homeAway") == "away");
         if (home is null || away is null) return null;
