@@ -128,10 +128,7 @@ public sealed partial class MainWindow
     {
         if (e.ClickedItem is VodItem item) ShowVodDetails(item, false, sender as ListViewBase);
     }
-    private void SavedTitleClick(object sender, ItemClickEventArgs e)
-    {
-        if (e.ClickedItem is VodItem item) ShowVodDetails(item, false, sender as ListViewBase);
-    }
+    private void SavedTitleClick(object sender, ItemClickEventArgs e) => SavedShelfItemClick(sender, e);
     private void SavedLiveClick(object sender, ItemClickEventArgs e)
     {
         HomeChannelInvoked(sender, e);

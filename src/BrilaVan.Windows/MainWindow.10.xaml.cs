@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task<CoreWebView2Environment> PlayerWebviewEnvironmentAsync()
+    private async Task<CoreWebView2Environment> CreateBrowserEnvironmentAsync(params string[] arguments)
     {
         await TorConnection.WaitUntilReadyAsync();
         return await CoreWebView2Environment.CreateWithOptionsAsync(
@@ -167,9 +167,9 @@ public sealed partial class MainWindow : Window
                 TorConnection.Enabled ? $"Tor-{TorConnection.EffectivePort}" : "Direct"),
             new CoreWebView2EnvironmentOptions
             {
-                AdditionalBrowserArguments = TorConnection.Enabled
+                AdditionalBrowserArguments = string.Join(" ", arguments.Prepend(TorConnection.Enabled
                     ? $"--proxy-server=socks5://127.0.0.1:{TorConnection.EffectivePort}"
-                    : ""
+                    : ""))
             });
     }
 
@@ -194,7 +194,7 @@ public sealed partial class MainWindow : Window
             return;
         var chosenProvider = _activeChosenVodProvider == null
             ? null
-            : _vodServers.FirstOrDefault(server => string.Equals(server.BaseUrl, _activeChosenVodProvider.BaseUrl, StringComparison.OrdinalIgnoreCase));
+            : _vodServers.FirstOrDefault(server => string.Equals(server.Template, _activeChosenVodProvider.Template, StringComparison.OrdinalIgnoreCase));
         if (_activeChosenVodProvider != null && chosenProvider == null)
         {
             Footer.Text = "Selected player is no longer available. Choose another provider.";

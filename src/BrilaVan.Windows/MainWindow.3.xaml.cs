@@ -47,8 +47,8 @@ public sealed partial class MainWindow : Window
         {
             var result = await _api.GetVod(session);
             if (request != _vodCatalogRequest || !string.Equals(session.VodPreferences.CatalogKey, key, StringComparison.Ordinal)) return false;
-            _vod = result.Items;
-            _vodServers = result.Servers;
+            _vod = result.items;
+            _vodServers = result.servers;
             return true;
         }
         catch when (request != _vodCatalogRequest || !string.Equals(session.VodPreferences.CatalogKey, key, StringComparison.Ordinal))
@@ -80,13 +80,7 @@ public sealed partial class MainWindow : Window
         }
         catch { }
     }
-    private async void WatchNextClick(object sender, RoutedEventArgs e)
-    {
-        if (_nextEpisode is null) return;
-        var episode = _nextEpisode;
-        PersistEpisodeCursor();
-        await StartSeriesEpisode(_currentVod!, episode.Season, episode.Number);
-    }
+    private void WatchNextClick(object sender, RoutedEventArgs e) => PlayNextEpisode(sender, e);
     private void LoadSeriesCursors()
     {
         foreach (var pair in _local.LoadSeriesCursors())

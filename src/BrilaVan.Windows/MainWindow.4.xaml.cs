@@ -366,7 +366,7 @@ public sealed partial class MainWindow
             ClosePrivateBrowserNow(graceful: true);
             _torHealthTimer.Stop();
             StopRemoteSupportForAccountChange();
-            SavePlaybackPosition(clearFinished: true);
+            SavePlaybackPosition(true);
             _playbackTracker.Stop();
             _playerUiTimer.Stop();
             _hidePlayerTimer.Stop();

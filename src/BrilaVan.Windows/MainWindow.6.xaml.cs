@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
             var changed = ApplyVodPreferences(session);
             UpdateAccountLabels();
             UpdateHomeServiceBanner();
-            if (changed) ReloadVod(force: true);
+            if (changed) ReloadVod(preferencesChanged: true);
         }
         catch (BrilaVanSessionRevokedException ex)
         {

@@ -124,108 +124,15 @@ public sealed partial class MainWindow : Window
         _providerAdCloseScriptId = await WebPlayer.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
             $"window.__gcSmartVodAdCloseEnabled = {(_playbackSettings.SmartVodAdClose ? "true" : "false")};\n" + providerScript);
 
-        // While the provider is active, pop-up windows are suppressed.
-        WebPlayer.CoreWebView2.NewWindowRequested += (_, args) =>
-        {
-            if (_vodMyBotActive)
-                args.Handled = true;
-        };
-        WebPlayer.CoreWebView2.NavigationStarting += (_, args) =>
-        {
-            if (!_vodMyBotActive || string.Equals(args.Uri, "about:blank", StringComparison.OrdinalIgnoreCase))
-                return;
-            if (!Uri.TryCreate(args.Uri, UriKind.Absolute, out var destination) || destination.Scheme is not ("https" or "http") ||
-                IsVodAdvertisingDestination(destination))
-            {
-                args.Cancel = true;
-                return;
-            }
-            // Once the provider has landed on a page, keep navigation on that
-            // site, except for direct media URLs.
-            if (_vodProviderLandingComplete && _vodProviderLandingUri is not null &&
-                !IsSameVodSite(destination.Host, _vodProviderLandingUri.Host) &&
-                !LooksLikeVodMedia(destination, ""))
-                args.Cancel = true;
-        };
-        WebPlayer.CoreWebView2.NavigationCompleted += (core, args) =>
-        {
-            // CoreWebView2.Source is the settled page after any redirects.
-            if (_vodMyBotActive && !_vodProviderLandingComplete && args.IsSuccess && Uri.TryCreate(core.Source, UriKind.Absolute, out var source) &&
-                source.Scheme is "https" or "http" && !IsVodAdvertisingDestination(source))
-            {
-                _vodProviderLandingUri = source;
-                _vodProviderLandingComplete = true;
-            }
-        };
-        WebPlayer.CoreWebView2.PermissionRequested += (_, args) =>
-        {
-            if (_vodMyBotActive && args.PermissionKind == CoreWebView2PermissionKind.Notifications)
-                args.State = CoreWebView2PermissionState.Deny;
-        };
-        WebPlayer.CoreWebView2.WebMessageReceived += (_, args) =>
-        {
-            if (!_vodMyBotActive)
-                return;
-            try
-            {
-                var payload = args.TryGetWebMessageAsString();
-                if (payload == "GC_VOD_AUDIO_OR_VIDEO_PROGRESS")
-                {
-                    RecordVodMediaProgress();
-                    return;
-                }
-                if (payload.StartsWith("GC_VOD_MEDIA_STATUS:", StringComparison.Ordinal) &&
-                    JsonNode.Parse(payload["GC_VOD_MEDIA_STATUS:".Length..]) is JsonObject status)
-                {
-                    long positionMs = status["positionMs"]?.GetValue<long>() ?? 0;
-                    long durationMs = status["durationMs"]?.GetValue<long>() ?? 0;
-                    bool status_paused = status["paused"]?.GetValue<bool>() ?? true;
-                    bool advancing = status["advancing"]?.GetValue<bool>() ?? false;
-                    // Paused peers may legitimately scrub backwards, but automatic
-                    // playback reports must be monotonic. This rejects stale timer
-                    // callbacks or ad/video document transitions that momentarily
-                    // locate a player at its beginning while the party is playing.
-                    if (_partyWebPositionKnown && positionMs < _partyWebPositionMs - 2000 && !status_paused && !advancing)
-                        return;
-
-                    _partyWebPositionMs = Math.Max(0, positionMs);
-                    _partyWebDurationMs = Math.Max(0, durationMs);
-                    _partyWebPaused = status_paused;
-                    _partyWebPositionKnown = true;
-                    _partyWebLastStatus = DateTimeOffset.UtcNow;
-                    if (advancing)
-                    {
-                        _partyWebLastAdvancing = _partyWebLastStatus;
-                        // Media time has advanced since the last report; record it.
-                        RecordVodMediaProgress();
-                    }
-                }
-            }
-            catch
-            {
-                // Ignore malformed messages; they are not authoritative playback input.
-            }
-        };
-        WebPlayer.CoreWebView2.WebResourceResponseReceived += (_, args) =>
-        {
-            if (!_vodMyBotActive || _session is null)
-                return;
-            var url = args.Request.Uri;
-            string contentType = "";
-            try { contentType = args.Response.Headers.GetHeader("Content-Type") ?? ""; } catch { }
-            // Only plain HTTPS responses that look like media are captured.
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var media)
-                || media.Scheme != "https" || media.UserInfo.Length != 0
-                || !LooksLikeVodMedia(media, contentType))
-                return;
-            // Each media URL is tried once per session.
-            var generation = _vodMyBotGeneration;
-            if (_triedNativeVodStreams.Contains(url))
-                return;
-            _triedNativeVodStreams.Add(url);
-            _providerCapturedMediaUrl = media.AbsoluteUri;
-            DispatcherQueue.TryEnqueue(() => QueueVodNativeCandidate(media, generation));
-        };
+        // While the provider is active, pop-up windows are suppressed, navigation
+        // stays on the provider's site, and media responses are captured.
+        var core = WebPlayer.CoreWebView2;
+        core.NewWindowRequested += OnVodBotNewWindowRequested;
+        core.NavigationStarting += OnVodBotNavigationStarting;
+        core.NavigationCompleted += OnVodBotNavigationCompleted;
+        core.PermissionRequested += OnVodBotPermissionRequested;
+        core.WebMessageReceived += OnVodBotWebMessageReceived;
+        core.WebResourceResponseReceived += OnVodBotWebResourceResponseReceived;
         _vodMyBotInstalled = true;
     }
 }

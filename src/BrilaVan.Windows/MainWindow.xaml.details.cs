@@ -128,7 +128,7 @@ public sealed partial class MainWindow
             WebPlayer.Visibility = Visibility.Visible;
             if (WebPlayer.CoreWebView2 is not null) WebPlayer.CoreWebView2.IsMuted = false;
             if (WebPlayer.CoreWebView2 is null) throw new InvalidOperationException("Trailer player could not initialize.");
-            NavigateYouTubeEmbed(WebPlayer.CoreWebView2, youtubeId);
+            NavigateYouTubeEmbed(WebPlayer.CoreWebView2, youtubeId, false);
             NowPlaying.Text = (_detailsItem?.Title ?? "BrilaVan OTT") + " · Trailer";
             PlayerStatus.Text = "Trailer · in-app playback";
             HideVodDetails();
@@ -171,6 +171,12 @@ public sealed partial class MainWindow
         if (VodDetailOverlay.Visibility != Visibility.Visible)
         {
             _vodDetailFocusOrigin = focusOrigin is not null ? (focusOrigin, item, _activeSection) : null;
+            if (focusOrigin is ListViewBase shelf && shelf.ContainerFromItem(item) is Control card)
+            {
+                var cards = _activeSection switch { "home" => _vodCards, "series" => _seriesCards, _ => _movieCards };
+                cards.Clear();
+                cards[item] = new VodCard(card);
+            }
         }
         var generation = ++_detailGeneration;
         _episodeLoadGeneration++;

@@ -273,13 +273,10 @@ public sealed partial class MainWindow
 
     private void CatalogItemClick(object sender, ItemClickEventArgs e)
     {
-        if (e.ClickedItem is VodItem seen) ShowVodDetails(seen, sourceShelf: sender as ListViewBase);
+        if (e.ClickedItem is VodItem seen) ShowVodDetails(seen, focusOrigin: sender as ListViewBase);
     }
 
-    private void CatalogShelfItemClick(object sender, ItemClickEventArgs e)
-    {
-        if (e.ClickedItem is VodItem seen) ShowVodDetails(seen, sourceShelf: sender as ListViewBase);
-    }
+    private void CatalogShelfItemClick(object sender, ItemClickEventArgs e) => CatalogItemClick(sender, e);
 
     private static string ChannelId(Channel channel) => (channel.EpgId + "|" + channel.Name + "|" + channel.Group).Trim().ToLowerInvariant();
 

@@ -484,7 +484,7 @@ public sealed partial class MainWindow : Window
     {
         if (_featuredVod is not null)
         {
-            ShowVodDetails(_featuredVod, fromFeatured: false, returnTarget: sender as Button);
+            ShowVodDetails(_featuredVod, false, sender as Button);
         }
         else
         {

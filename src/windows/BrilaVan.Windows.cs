@@ -85,6 +85,8 @@ public sealed partial class MainWindow
         if (sender is Button button && button.Tag is string scope)
         { _searchScope = scope; UpdateSearchLists(_vod, UnifiedSearchBox.Text.Trim()); }
     }
+    /// <summary>The loaded channel list as a searchable store.</summary>
+    private ChannelStore _store => new(_channels);
     private void UpdateSearchLists(IEnumerable<VodItem> titles, string term, bool matchedByServer = false)
     {
         _searchVod.Clear();
@@ -95,7 +97,7 @@ public sealed partial class MainWindow
                 _searchVod.Add(item);
         _searchChannels.Clear();
         if (_searchScope is "all" or "live")
-            foreach (Channel channel in ProfileChannels().Where(x => term.Length == 0 || x.Name.Contains(term, StringComparison.OrdinalIgnoreCase) || x.Group.Contains(term, StringComparison.OrdinalIgnoreCase))) _searchChannels.Add(channel);
+            foreach (Channel channel in ChannelStore.Matching(ProfileChannels(), term)) _searchChannels.Add(channel);
         SearchResultsLabel.Text = Ui(_searchScope == "live" ? "LIVE CHANNELS" : "MOVIES & SERIES");
         SearchFeedbackText.Text = Ui("{0} titles · {1} channels", _searchVod.Count, _searchChannels.Count);
     }

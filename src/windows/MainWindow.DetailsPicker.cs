@@ -32,4 +32,14 @@ public sealed partial class MainWindow
     {
         await PlaySelectedVod();
     }
+
+    /// <summary>Plays the title selected on the details page through the provider chosen there.</summary>
+    private async Task PlaySelectedVod()
+    {
+        if (_detailsItem is not { } item) return;
+        SavePlaybackPosition();
+        _currentVod = item;
+        _activeChosenVodProvider = _detailsSelectedProvider;
+        await PlayCurrentVodAsync();
+    }
 }

@@ -153,8 +153,8 @@ public sealed partial class MainWindow : Window
                 var deepLink = _deepLinkPlayback?[_smartScanPlayerIndex];
                 var provider = deepLink is null ? _smartScanPlayers[_smartScanPlayerIndex] : null;
                 var url = deepLink?.Url.AbsoluteUri ?? (_smartScanEpisode <= 0
-                    ? BrilaVanApi.ResolveVodStream(item with { PlaybackUrl = "" }, provider!)
-                    : BrilaVanApi.ResolveVodEpisodeStream(item with { PlaybackUrl = "" }, provider!, _smartScanSeason, _smartScanEpisode));
+                    ? BrilaVanApi.ResolveVodStream(item with { PlaybackUrl = "" }, new[] { provider! })
+                    : BrilaVanApi.ResolveVodEpisodeStream(item with { PlaybackUrl = "" }, new[] { provider! }, _smartScanSeason, _smartScanEpisode));
                 if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps)
                 {
                     _smartScanLastProgress = DateTimeOffset.MinValue; _smartScanVerifiedPlayback = false; _smartScanNativeVideoConfirmed = false; _smartScanIntentionallyPaused = false; _smartScanLastMediaTime = -1; _smartScanPlayerStarted = DateTimeOffset.UtcNow;
@@ -212,8 +212,8 @@ public sealed partial class MainWindow : Window
         var series = IsSeries(item);
         var episode = series ? DeepEpisodeSelection() : null;
         if (series && episode == null) return;
-        _deepLinkSeason = episode?.season ?? 0;
-        _deepLinkEpisode = episode?.episode ?? 0;
+        _deepLinkSeason = episode?.Season ?? 0;
+        _deepLinkEpisode = episode?.Episode ?? 0;
         _deepLinkProfile = session.ProfileId;
         var lookup = new CancellationTokenSource(TimeSpan.FromSeconds(45));
         try
@@ -248,7 +248,7 @@ public sealed partial class MainWindow : Window
         var selection = IsSeries(item) ? DeepEpisodeSelection() : null;
         // A changed episode selection makes this click stale; refuse it rather
         // than playing the wrong episode.
-        if (IsSeries(item) && (selection?.season != season || selection?.episode != episode)) { CloseDeepLinkDrawer(); return; }
+        if (IsSeries(item) && (selection?.Season != season || selection?.Episode != episode)) { CloseDeepLinkDrawer(); return; }
         SavePlaybackPosition();
         await StartSmartScanForItemAsync(item, season, episode, null, sources.Skip(selectedIndex).ToArray(), _deepLinkProfile);
         // Leave the detail page open when no stream or search was started.

@@ -394,7 +394,7 @@ public sealed partial class MainWindow : Window
 
         internal bool MatchesTitle(string title)
         {
-            string normalized = NormalizeWatchName(title);
+            string normalized = NormalizeForNameMatch(title);
             return TitleHasTeam(normalized, Game.Home, Game.HomeShort) && TitleHasTeam(normalized, Game.Away, Game.AwayShort);
         }
 
@@ -405,7 +405,7 @@ public sealed partial class MainWindow : Window
 
         internal bool IsGuideNowKey(string key)
         {
-            return !string.IsNullOrWhiteSpace(key) && GuideNow.ContainsKey(NormalizeWatchName(key));
+            return !string.IsNullOrWhiteSpace(key) && GuideNow.ContainsKey(NormalizeForNameMatch(key));
         }
 
         internal bool MatchesChannel(Channel c)

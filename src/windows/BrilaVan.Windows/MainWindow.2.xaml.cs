@@ -107,17 +107,17 @@ public sealed partial class MainWindow : Window
         var observedSession=_session;
         var generation=_personPageGeneration;
         var isSeries=credit.MediaType.Equals("tv",StringComparison.OrdinalIgnoreCase);
-        bool matches(VodItem item)=>(isSeries?item.Kind=="series":item.Kind=="movie")&&item.Tmdb==credit.Id;
+        bool matches(VodItem item)=>IsSeries(item)==isSeries&&item.ExternalId==credit.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var known=_vod.Concat(_directFilterCache.Values.SelectMany(items=>items)).ToList();
-        var found=known.FirstOrDefault(matches)??known.FirstOrDefault(item=>item.Name.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
-        if(found==null&&observedSession.Mode==AccessMode.Streaming&&observedSession.VodAllowed&&observedSession.Allows("search"))
+        var found=known.FirstOrDefault(matches)??known.FirstOrDefault(item=>item.Title.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
+        if(found==null&&observedSession.Mode==AccountMode.ManagedOperator&&observedSession.VodAllowed&&observedSession.Allows("search"))
         {
             PersonStatus.Text="Checking the authorized catalog…";
             try
             {
                 var response=await _api.GetVod(observedSession,credit.Title);
                 if(_session!=observedSession||generation!=_personPageGeneration||PersonDetailOverlay.Visibility!=Visibility.Visible)return;
-                found=response.Items.FirstOrDefault(matches)??response.Items.FirstOrDefault(item=>item.Name.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
+                found=response.items.FirstOrDefault(matches)??response.items.FirstOrDefault(item=>item.Title.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
             }
             catch(Exception){}
         }

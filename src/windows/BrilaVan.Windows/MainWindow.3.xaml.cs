@@ -204,7 +204,7 @@ public sealed partial class MainWindow
             BotEpisodePicker.SelectedItem = episodes.FirstOrDefault();
             if (episodes.Count > 0)
             {
-                DetailsEpisodeList.SelectedItem = episodes.FirstOrDefault(ep => _lastSelectedEpisode.TryGetValue(ProgressKey(item), out var progress) && progress.Season == ep.Season && progress.Number == ep.Number) ?? episodes[0];
+                DetailsEpisodeList.SelectedItem = episodes.FirstOrDefault(ep => _lastSelectedEpisode.TryGetValue(ProgressKey(item), out var progress) && progress.Season == ep.Season && progress.Episode == ep.Number) ?? episodes[0];
             }
             UpdateDetailEpisodePreview();
             DetailsEpisodesStatus.Text = episodes.Count == 0 ? "No episodes returned for this season." : $"Season {season}  •  {episodes.Count} episodes  •  {(_session?.IsTrial == true ? "select an episode to view details" : "select an episode to play")}";
@@ -259,6 +259,14 @@ public sealed partial class MainWindow
 
     void CloseVodDetails(object sender, RoutedEventArgs e) => BackFromVodDetails();
 
+    /// <summary>The poster card a details page was opened from, per section; <see cref="Presentation"/> gets the focus back.</summary>
+    private sealed record VodCard(Control Presentation);
+    private readonly Dictionary<VodItem, VodCard> _vodCards = new(), _movieCards = new(), _seriesCards = new();
+    private readonly Dictionary<string, VodCard> _top10PersonCards = new();
+
+    /// <summary>Focus goes to the section's own navigation button.</summary>
+    void RestorePrimaryFocus(string section) => RestoreDetailFocus(_detailGeneration, section, null);
+
     void BackFromVodDetails()
     {
         var origin = _vodDetailFocusOrigin;
@@ -272,7 +280,7 @@ public sealed partial class MainWindow
             {
                 if (section == "home" && _vodCards.TryGetValue(remembered.Item2, out var homeVisual))
                     homeVisual.Presentation.Focus(FocusState.Programmatic);
-                else if (section == "movies" && _movieCards.TryGetValue(remembered.Item2, out var movieVisual))
+                else if (section == "vod" && _movieCards.TryGetValue(remembered.Item2, out var movieVisual))
                     movieVisual.Presentation.Focus(FocusState.Programmatic);
                 else if (section == "series" && _seriesCards.TryGetValue(remembered.Item2, out var seriesVisual))
                     seriesVisual.Presentation.Focus(FocusState.Programmatic);

@@ -102,6 +102,129 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         DispatcherQueue.TryEnqueue(() => QueueVodNativeCandidate(uri, generation));
     }
 
+    /// <summary>Opens an authorised provider page in the web player with MYBOT, which hands its media over to the native player.</summary>
+    private async Task OpenVodProviderWithMyBotAsync(Uri page, string title, string status)
+    {
+        await EnsureVodMyBotAsync();
+        StopVodProviderMyBot();
+        _pendingEmbeddedStream = null;
+        _player?.Stop();
+        _vodMyBotActive = true;
+        await ApplyVodMyBotProviderBehaviourAsync();
+        WebPlayer.CoreWebView2.IsMuted = false;
+        VideoSurface.Visibility = Visibility.Visible;
+        WebPlayer.Visibility = Visibility.Visible;
+        WebPlayer.CoreWebView2.Navigate(page.AbsoluteUri);
+        NowPlaying.Text = title;
+        PlayerStatus.Text = status;
+        EnterPlaybackMode();
+    }
+
+    /// <summary>Ends the provider session: later captures and hand-offs of the old page are ignored.</summary>
+    private void StopVodProviderMyBot()
+    {
+        _vodMyBotGeneration++;
+        _vodMyBotActive = false;
+        _vodProviderLandingUri = null;
+        _vodProviderLandingComplete = false;
+        _cancelNativeVodHandoff?.Invoke();
+        _cancelNativeVodHandoff = null;
+        _nativeVodPending = false;
+        _pendingVodCandidates.Clear();
+        _triedNativeVodStreams.Clear();
+        _deferredNativeVodMedia = null;
+        _providerCapturedMediaUrl = null;
+    }
+
+    /// <summary>Queues a media URL captured from the provider page; one hand-off to the native player runs at a time.</summary>
+    private void QueueVodNativeCandidate(Uri media, int generation)
+    {
+        if (generation != _vodMyBotGeneration || !_vodMyBotActive) return;
+        _pendingVodCandidates.Enqueue(media);
+        if (_nativeVodPending) return;
+        _nativeVodPending = true;
+        HandOffVodToNativePlayer(_pendingVodCandidates.Dequeue(), generation);
+    }
+
+    /// <summary>The native player could not play the candidate: try the next one, or stay on the provider page.</summary>
+    private void FailVodNativeCandidate(int generation)
+    {
+        if (generation != _vodMyBotGeneration) return;
+        _nativeVodPending = false;
+        try { _player?.Stop(); } catch { }
+        if (!_vodMyBotActive) return;
+        if (_pendingVodCandidates.Count == 0)
+        {
+            PlayerStatus.Text = "MYBOT · provider page playback";
+            return;
+        }
+        _nativeVodPending = true;
+        HandOffVodToNativePlayer(_pendingVodCandidates.Dequeue(), generation);
+    }
+
+    /// <summary>Runs the hand-off that waited for the video surface's player.</summary>
+    private void StartDeferredVodHandoff()
+    {
+        if (_deferredNativeVodMedia is not { } media) return;
+        _deferredNativeVodMedia = null;
+        HandOffVodToNativePlayer(media, _deferredNativeVodGeneration);
+    }
+
+    /// <summary>A player started for the other network route (Tor or direct) is released and started again for the current one.</summary>
+    private void EnsureVodPlayerMatchesNetwork()
+    {
+        if (_vlcStartedWithTor is not { } startedWithTor || startedWithTor == TorConnection.Enabled) return;
+        try { _player?.Stop(); } catch { }
+        VideoSurface.MediaPlayer = null;
+        _currentMedia?.Dispose();
+        _currentMedia = null;
+        _player?.Dispose();
+        _player = null;
+        _vlc?.Dispose();
+        _vlc = null;
+        _vlcStartedWithTor = null;
+        if (_lastVlcSwapChainOptions != null) InitializeVlc(_lastVlcSwapChainOptions);
+    }
+
+    private static readonly string[] VodMediaExtensions = { ".m3u8", ".mpd", ".mp4", ".m4v", ".mkv", ".webm", ".mov" };
+    private static readonly string[] VodMediaTypes =
+    {
+        "application/vnd.apple.mpegurl", "application/x-mpegurl", "audio/mpegurl", "audio/x-mpegurl",
+        "application/dash+xml", "video/mp4", "video/webm", "video/x-matroska", "video/quicktime",
+    };
+    private static readonly string[] VodAdvertisingHosts =
+    {
+        "doubleclick.net", "googlesyndication.com", "googleadservices.com", "adservice.google.com", "popads.net",
+        "popcash.net", "propellerads.com", "adsterra.com", "exoclick.com", "juicyads.com", "onclickads.net",
+        "trafficjunky.net", "adcash.com", "hilltopads.net", "clickadu.com", "mgid.com", "taboola.com", "outbrain.com",
+    };
+
+    /// <summary>Whether a URL (and its response type) is a whole video or a stream manifest, not a segment, page or advert.</summary>
+    internal static bool LooksLikeVodMedia(Uri uri, string contentType)
+    {
+        if (IsVodAdvertisingDestination(uri) || uri.AbsolutePath.EndsWith(".m4s", StringComparison.OrdinalIgnoreCase)) return false;
+        var type = contentType.Split(';')[0].Trim();
+        return VodMediaTypes.Contains(type, StringComparer.OrdinalIgnoreCase)
+            || VodMediaExtensions.Any(extension => uri.AbsolutePath.EndsWith(extension, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>Whether the host belongs to an advertising network (or is a subdomain of one).</summary>
+    internal static bool IsVodAdvertisingDestination(Uri uri) =>
+        VodAdvertisingHosts.Any(host => uri.Host.Equals(host, StringComparison.OrdinalIgnoreCase)
+            || uri.Host.EndsWith("." + host, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>Whether two hosts belong to the same site (registrable domain, e.g. www.a.com and cdn.a.com; a.co.uk).</summary>
+    internal static bool IsSameVodSite(string host, string otherHost)
+    {
+        static string Site(string name)
+        {
+            var labels = name.ToLowerInvariant().TrimEnd('.').Split('.');
+            var count = labels.Length >= 3 && labels[^1].Length == 2 && labels[^2].Length <= 3 ? 3 : 2;
+            return string.Join('.', labels.TakeLast(count));
+        }
+        return Site(host) == Site(otherHost);
+    }
+
     internal static string NormalizeForNameMatch(string input) =>
         " " + string.Join(" ", input.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : ' ')
             .Aggregate("", (a, b) => a + b).Split(' ', StringSplitOptions.RemoveEmptyEntries)) + " ";

@@ -117,13 +117,13 @@ public sealed partial class MainWindow : Window
         if (!game.InProgress) return null;
         var now = DateTimeOffset.Now;
         var guideNow = epg.Where(x => x.StartUtc <= now && x.EndUtc > now)
-            .GroupBy(x => NormalizedSearchText(x.ChannelId)).ToDictionary(g => g.Key, _ => true);
+            .GroupBy(x => NormalizeForNameMatch(x.ChannelId)).ToDictionary(g => g.Key, _ => true);
         foreach (var channel in channels)
         {
             if (string.IsNullOrWhiteSpace(channel.StreamUrl)) continue;
             var names = new[] { channel.EpgId, channel.TvgName, channel.Name };
             if (names.Any(n => !string.IsNullOrWhiteSpace(n) &&
-                guideNow.ContainsKey(NormalizedSearchText(n!))))
+                guideNow.ContainsKey(NormalizeForNameMatch(n!))))
                 return channel;
         }
         return channels.FirstOrDefault(c => !string.IsNullOrWhiteSpace(c.StreamUrl));
@@ -277,7 +277,7 @@ public sealed partial class MainWindow : Window
             if (DeepEpisodeSelection() is var selection && selection.HasValue)
                 BeginBotSearch(_detailsItem, false, selection.Value.Season, selection.Value.Episode);
         }
-        else BeginBotSearch(_detailsItem, false);
+        else BeginBotSearch(_detailsItem, false, 0, 0);
     }
 
     (int Season, int Episode)? DeepEpisodeSelection()
@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
             if (DeepEpisodeSelection() is var selection && selection.HasValue)
                 BeginBotSearch(_detailsItem, true, selection.Value.Season, selection.Value.Episode);
         }
-        else BeginBotSearch(_detailsItem, true);
+        else BeginBotSearch(_detailsItem, true, 0, 0);
     }
 
     void StartBotEpisode(object sender, RoutedEventArgs e)
