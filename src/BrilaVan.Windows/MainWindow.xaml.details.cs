@@ -171,9 +171,9 @@ public sealed partial class MainWindow
         if (VodDetailOverlay.Visibility != Visibility.Visible)
         {
             _vodDetailFocusOrigin = focusOrigin is not null ? (focusOrigin, item, _activeSection) : null;
-            if (focusOrigin is ListViewBase shelf && shelf.ContainerFromItem(item) is Control card)
+            var cards = _activeSection switch { "home" => _vodCards, "vod" => _movieCards, "series" => _seriesCards, _ => null };
+            if (cards is not null && focusOrigin is ListViewBase shelf && shelf.ContainerFromItem(item) is Control card)
             {
-                var cards = _activeSection switch { "home" => _vodCards, "series" => _seriesCards, _ => _movieCards };
                 cards.Clear();
                 cards[item] = new VodCard(card);
             }
