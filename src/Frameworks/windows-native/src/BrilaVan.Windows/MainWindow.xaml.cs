@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
             if (DeepEpisodeSelection() is var selection && selection.HasValue)
                 BeginBotSearch(_detailsItem, false, selection.Value.Season, selection.Value.Episode);
         }
-        else BeginBotSearch(_detailsItem, false);
+        else BeginBotSearch(_detailsItem, false, 0, 0);
     }
 
     (int Season, int Episode)? DeepEpisodeSelection()
@@ -299,7 +299,7 @@ public sealed partial class MainWindow : Window
             if (DeepEpisodeSelection() is var selection && selection.HasValue)
                 BeginBotSearch(_detailsItem, true, selection.Value.Season, selection.Value.Episode);
         }
-        else BeginBotSearch(_detailsItem, true);
+        else BeginBotSearch(_detailsItem, true, 0, 0);
     }
 
     void StartBotEpisode(object sender, RoutedEventArgs e)
