@@ -78,7 +78,7 @@ public sealed partial class MainWindow
             LeaveParty(null, null);
         }
         UpdatePartyPlaybackControls();
-        try { await _streamingBot.StopAsync(); }
+        try { await _streamingBot.StopCurrentAsync(); }
         catch (Exception ex) { Footer.Text = $"Stream cleanup: {SafeError(ex)}"; }
     }
 

@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
         StopCatalogTrailerPreview();
         CancelBotDiscovery();
         _botStreamUrl = null;
-        _streamingBot.StopAsync();
+        _streamingBot.StopCurrentAsync();
         BotSearchOverlay.Visibility = Visibility.Collapsed;
         StopVodProviderMyBot();
         _pendingEmbeddedStream = null;

@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         if (_botStreamUrl != null && !string.Equals(_botStreamUrl, url, StringComparison.Ordinal))
         {
             _botStreamUrl = null;
-            _streamingBot.StopAsync();
+            _streamingBot.StopCurrentAsync();
         }
 
         if (_session == null)

@@ -240,6 +240,29 @@ private async void DownloadBotReleaseClicked(object sender,RoutedEventArgs e)
     }
 }
 
+private async Task<bool> TryNextBotReleaseAsync(string reason)
+{
+    // The playing source failed: drop it and open the next result not tried yet.
+    if(_botAdvancingSource)return true;
+    if(_openingBotRelease||_preparingBotPlayback||!BotAllowed()||_botTarget is null)return false;
+    var next=_botReleases.FirstOrDefault(r=>!_botAttemptedHashes.Contains(r.Hash));
+    if(next is null)return false;
+    _botAdvancingSource=true;
+    ReleaseBotStream();
+    BotPlaybackStatus.Text=reason+" Trying the next result...";
+    await OpenBotReleaseAsync(next);
+    return _botStreamUrl!=null;
+}
+
+private async void CloseBotOverlay(object sender,RoutedEventArgs e)
+{
+    CancelBotDiscovery();
+    BotSearchOverlay.Visibility=Visibility.Collapsed;
+    BotSearchProgress.IsIndeterminate=false;BotSearchProgress.Visibility=Visibility.Collapsed;
+    BotBufferRing.IsActive=false;BotBufferRing.Visibility=Visibility.Collapsed;
+    if(_botStreamUrl is null)await _streamingBot.StopCurrentAsync();
+}
+
 private async void PlayBotReleaseClicked(object sender,RoutedEventArgs e)
 {
     if(sender is Button{CommandParameter:BotRelease release})await OpenBotReleaseAsync(release);

@@ -929,14 +929,7 @@ public sealed class BrilaVanApi : IDisposable
 
     internal sealed record DeepLinkSource(string Provider, string Label, Uri Url, long Size)
     {
-        public string SizeLabel => Size switch
-        {
-            >= 1_073_741_824 => $"{Size / 1_073_741_824.0:0.00} GB",
-            >= 1_048_576 => $"{Size / 1_048_576.0:0.0} MB",
-            >= 1024 => $"{Size / 1024.0:0.0} KB",
-            > 0 => $"{Size} B",
-            _ => "Size unknown"
-        };
+        public string SizeLabel => BotStreamService.FormatSize(Size);
     }
 
     internal async Task<DeepLinkSource[]> GetDeepLinkSources(

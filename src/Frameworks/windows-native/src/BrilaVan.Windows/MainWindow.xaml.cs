@@ -321,7 +321,7 @@ public sealed partial class MainWindow : Window
     void ReleaseBotStream()
     {
         if (_botStreamUrl is null) return;
-        _botStreamUrl = null; _streamingBot.StopAsync();
+        _botStreamUrl = null; _streamingBot.StopCurrentAsync();
     }
 
     void ScheduleBotAutoStart(int generation, CancellationToken token)
