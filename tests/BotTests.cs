@@ -113,7 +113,7 @@ public class BotTests
         var address = new Uri(url);
         Assert.Equal(("http", "127.0.0.1"), (address.Scheme, address.Host));
         Assert.EndsWith("/video.mkv", address.AbsolutePath);
-        using var http = new HttpClient();
+        using var http = new HttpClient(new HttpClientHandler { UseProxy = false });
 
         async Task<(HttpStatusCode Status, byte[] Body, string? Range)> Get(string target, HttpMethod method, long? from, long? to)
         {

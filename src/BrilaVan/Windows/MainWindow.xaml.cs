@@ -243,8 +243,8 @@ private async void DownloadBotReleaseClicked(object sender,RoutedEventArgs e)
 private async Task<bool> TryNextBotReleaseAsync(string reason)
 {
     // The playing source failed: drop it and open the next result not tried yet.
-    if(_botAdvancingSource)return true;
-    if(_openingBotRelease||_preparingBotPlayback||!BotAllowed()||_botTarget is null)return false;
+    if(_botAdvancingSource||_openingBotRelease||_preparingBotPlayback)return true;
+    if(!BotAllowed()||_botTarget is null)return false;
     var next=_botReleases.FirstOrDefault(r=>!_botAttemptedHashes.Contains(r.Hash));
     if(next is null)return false;
     _botAdvancingSource=true;
