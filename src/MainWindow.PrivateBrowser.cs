@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using BrilaVan.Windows.Models;
+using BrilaVan.Windows.Services;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
@@ -302,6 +303,77 @@ public sealed partial class MainWindow
         var oldDirectory = _privateBrowserSessionDirectory;
         _privateBrowserSessionDirectory = null;
         DeletePrivateBrowserDirectory(oldDirectory);
+    }
+
+    private void RefreshTorControls(string? message)
+    {
+        if (message != null) _torLastMessage = message;
+        var label = _torBusy ? "VPN CONNECTING" : TorConnection.Ready ? "VPN ON" : TorConnection.Enabled ? "VPN BLOCKED" : "VPN OFF";
+        NavTorLabel.Text = Ui(label);
+        NavTorIcon.Glyph = TorConnection.Enabled ? "\uE72E" : "\uE785";
+        ToolTipService.SetToolTip(NavTor, string.IsNullOrEmpty(_torLastMessage) ? TorConnection.Status : _torLastMessage + "\n" + TorConnection.Status);
+        NavPrivateBrowser.Visibility = CanOpenPrivateBrowser ? Visibility.Visible : Visibility.Collapsed;
+        if (_privateBrowserStarted && !PrivateBrowserAllowed) SchedulePrivateBrowserShutdown(_privateBrowserGeneration);
+    }
+
+    private async void TorToggleClicked(object sender, RoutedEventArgs e)
+    {
+        if (_torBusy || TorConnection.PreferenceEnabled)
+        {
+            // Turning the VPN off (or stopping a connection attempt) goes back to the direct network.
+            _torConnectCts?.Cancel();
+            TorConnection.TurnOff();
+            RefreshTorControls("VPN off · direct network.");
+            return;
+        }
+        await ConnectTorAsync();
+    }
+
+    private async Task ConnectTorAsync()
+    {
+        _torBusy = true;
+        _torConnectCts?.Dispose();
+        var cancel = _torConnectCts = new CancellationTokenSource();
+        RefreshTorControls("Connecting the VPN…");
+        try
+        {
+            var (ok, message) = await TorConnection.EnableAsync(TorConnection.ExtraPorts, AppContext.BaseDirectory, cancel.Token);
+            _torHealthMisses = 0;
+            _torBusy = false;
+            RefreshTorControls(message);
+            if (!ok && !cancel.IsCancellationRequested) await ShowTorMessageAsync(message);
+        }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
+        catch (Exception ex) { _torLastMessage = "VPN: " + SafeError(ex); }
+        finally { _torBusy = false; RefreshTorControls(null); }
+    }
+
+    private void StartTorHealthMonitor()
+    {
+        _torHealthTimer.Tick += async (_, _) =>
+        {
+            if (_torBusy || !TorConnection.Enabled) { _torHealthMisses = 0; return; }
+            if (TorConnection.Port != 0)
+            {
+                if (await TorConnection.ReverifyCurrentAsync()) { _torHealthMisses = 0; return; }
+                // One failed check may be a slow circuit; the second blocks traffic until a socket is verified again.
+                if (++_torHealthMisses < 2) return;
+                TorConnection.InvalidateCurrentSocket();
+                RefreshTorControls("The VPN circuit was lost. Traffic is blocked until it is verified again.");
+            }
+            if (_torBusy || !TorConnection.Enabled || DateTime.UtcNow < _torNextRecoveryUtc) return;
+            _torNextRecoveryUtc = DateTime.UtcNow.AddMinutes(3);
+            await ConnectTorAsync();
+        };
+        _torHealthTimer.Start();
+    }
+
+    private void RevokeVpnAccess()
+    {
+        _torConnectCts?.Cancel();
+        TorConnection.SetProfileReady(false);
+        _torHealthMisses = 0;
+        RefreshTorControls(null);
     }
 
     private string ReminderProfileScope()

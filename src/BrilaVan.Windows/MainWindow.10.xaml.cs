@@ -148,12 +148,155 @@ public sealed partial class MainWindow : Window
                 break;
             }
             case "REFRESH_LIVE":
-                await RefreshSourcesForSupportAsync();
+                await RefreshEverything();
                 break;
             case "DIAGNOSTICS":
                 SupportFeedback.Text = "Windows BrilaVan: " + _channels.Count + " channels, " + _epg.Count + " EPG entries.";
                 break;
         }
+    }
+
+    private async Task<bool> ActivateRemoteItemAsync(object? content)
+    {
+        if (content is VodItem title) { ShowVodDetails(title); return true; }
+        if (content is SeriesEpisode episode && _detailsItem is { } series) { await PlayDetailEpisode(series, episode); return true; }
+        var row = content as LiveGuideRow
+            ?? (content is Channel channel ? _liveGuideRows.FirstOrDefault(r => ChannelId(r.Channel) == ChannelId(channel)) : null);
+        if (row is null) return false;
+        if (!ViewingProfileReady() || KidsBlocked(row.Channel)) return true;
+        if (LivePane.Visibility != Visibility.Visible) NavigateTo("live");
+        ChannelList.SelectedItem = row;
+        _guideSelectedChannel = row.Channel; _guideSelectedProgram = null;
+        UpdateGuideNowNext();
+        WatchCurrentChannelClick(this, new RoutedEventArgs());
+        return true;
+    }
+
+    private static string FirstJsonText(System.Text.Json.Nodes.JsonNode data, params string[] keys) =>
+        keys.Select(key => JsonRead.Str(data, key)).FirstOrDefault(value => value.Length > 0) ?? "";
+
+    private async void SupportStartClick(object sender, RoutedEventArgs e)
+    {
+        if (_session is not { } s || !ViewingProfileReady()) { SupportFeedback.Text = "Activate BrilaVan and choose your viewing profile first."; return; }
+        if (!s.Allows("remoteAssist")) { SupportFeedback.Text = "Remote support isn't available for this subscription."; return; }
+        if (_remoteAssist != null || _remoteSupportBusy) return;
+        _remoteSupportBusy = true;
+        RefreshRemoteSupportPanel();
+        try
+        {
+            if (!await _api.Validate(s) || !ReferenceEquals(s, _session)) { SupportFeedback.Text = "Unable to verify your current BrilaVan subscription."; return; }
+            var data = await _api.StartSupport(s);
+            if (!ReferenceEquals(s, _session)) return;
+            var id = FirstJsonText(data, "supportSessionId", "sessionId");
+            var secret = FirstJsonText(data, "customerSecret", "customerToken");
+            if (id.Length == 0 || secret.Length == 0) throw new InvalidOperationException("Support did not return a session.");
+            _remoteAssist = new RemoteAssistSession(s, id, secret, FirstJsonText(data, "code", "supportCode"), s.Mode == AccountMode.DirectBrilaVan);
+            _remoteSupportState = "WAITING";
+            _remoteCommandRevision = 0;
+            _remoteLastFrame = DateTimeOffset.MinValue;
+            SupportFeedback.Text = "Give this code to BrilaVan support. Nothing is shared until you approve.";
+            _remoteSupportTimer.Start();
+        }
+        catch (BrilaVanSessionRevokedException ex) { if (ReferenceEquals(s, _session)) BlockRevoked(ex.UserMessage); }
+        catch (Exception ex) { SupportFeedback.Text = "Support could not start: " + SafeError(ex); }
+        finally { _remoteSupportBusy = false; RefreshRemoteSupportPanel(); }
+    }
+
+    private async void SupportApproveClick(object sender, RoutedEventArgs e) => await AnswerRemoteSupportAsync("APPROVE");
+    private async void SupportDenyClick(object sender, RoutedEventArgs e) => await AnswerRemoteSupportAsync("DENY");
+    private async void SupportEndClick(object sender, RoutedEventArgs e) => await AnswerRemoteSupportAsync("END");
+    private void SupportCloseClick(object sender, RoutedEventArgs e) => NavigateTo("settings");
+
+    private async Task AnswerRemoteSupportAsync(string action)
+    {
+        if (_remoteAssist is not { } assist) return;
+        try
+        {
+            await _api.RemoteSupportAction(assist.License, action, assist.Id, assist.Secret);
+            if (!ReferenceEquals(assist, _remoteAssist)) return;
+            if (action == "APPROVE")
+            {
+                _remoteSupportState = "ACTIVE";
+                SupportFeedback.Text = "Support approved. Support sees the BrilaVan window only.";
+            }
+        }
+        catch (BrilaVanSessionRevokedException ex) { if (ReferenceEquals(assist.License, _session)) BlockRevoked(ex.UserMessage); }
+        catch (Exception ex) { SupportFeedback.Text = "Remote support: " + SafeError(ex); }
+        // Denying or ending always stops sharing here, whatever the server answered.
+        if (action != "APPROVE" && ReferenceEquals(assist, _remoteAssist))
+            StopRemoteSupport(false, action == "DENY" ? "Support request denied." : "Support session ended.");
+        RefreshRemoteSupportPanel();
+    }
+
+    /// <summary>Stops sharing with support: no more frames or commands. The server is told unless the session ended there.</summary>
+    private void StopRemoteSupport(bool tellServer, string message)
+    {
+        if (_remoteAssist is { } assist && tellServer)
+            _ = _api.RemoteSupportAction(assist.License, "END", assist.Id, assist.Secret);
+        _remoteSupportTimer.Stop();
+        _remoteSupportCancel.Cancel();
+        _remoteSupportCancel.Dispose();
+        _remoteSupportCancel = new CancellationTokenSource();
+        _remoteAssist = null;
+        _remoteSupportState = "OFF";
+        _remoteCommandRevision = 0;
+        _remoteCaptureLongEdge = 1280;
+        SupportFeedback.Text = message;
+        RefreshRemoteSupportPanel();
+    }
+
+    private async Task PollRemoteSupportAsync()
+    {
+        if (_remoteAssist is not { } assist || _remoteSupportBusy) return;
+        _remoteSupportBusy = true;
+        var cancel = _remoteSupportCancel.Token;
+        try
+        {
+            var data = await _api.RemoteSupportAction(assist.License, "POLL", assist.Id, assist.Secret, _remoteCommandRevision, ct: cancel);
+            if (!ReferenceEquals(assist, _remoteAssist)) return;
+            var state = FirstJsonText(data, "status", "state").ToUpperInvariant();
+            if (state is "ENDED" or "DENIED" or "EXPIRED" or "CLOSED")
+            {
+                StopRemoteSupport(false, "Support session ended.");
+                return;
+            }
+            if (state.Length > 0) _remoteSupportState = state;
+            foreach (var command in JsonRead.Items(data, "commands"))
+            {
+                var revision = JsonRead.Long(command, "revision");
+                if (revision <= _remoteCommandRevision) continue;
+                _remoteCommandRevision = revision;
+                await HandleRemoteCommandAsync(JsonRead.Str(command, "command"));
+                if (!ReferenceEquals(assist, _remoteAssist)) return;
+            }
+            // Frames go only to an approved session; the relay takes JPEGs up to 480 KB.
+            if (_remoteSupportState == "ACTIVE" && DateTimeOffset.UtcNow - _remoteLastFrame >= TimeSpan.FromSeconds(1)
+                && await CaptureAppScreenshotBase64Async(480_000) is { } frame && ReferenceEquals(assist, _remoteAssist))
+            {
+                await _api.RemoteSupportAction(assist.License, "FRAME", assist.Id, assist.Secret, _remoteCommandRevision, frame, _activeSection, cancel);
+                _remoteLastFrame = DateTimeOffset.UtcNow;
+            }
+        }
+        catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
+        catch (BrilaVanSessionRevokedException ex) { if (ReferenceEquals(assist.License, _session)) BlockRevoked(ex.UserMessage); }
+        catch (Exception ex) { if (ReferenceEquals(assist, _remoteAssist)) SupportFeedback.Text = "Remote support: " + SafeError(ex); }
+        finally { _remoteSupportBusy = false; RefreshRemoteSupportPanel(); }
+    }
+
+    private void RefreshRemoteSupportPanel()
+    {
+        var allowed = _session?.Allows("remoteAssist") == true;
+        var assist = _remoteAssist;
+        var active = assist != null && _remoteSupportState == "ACTIVE";
+        SupportStatus.Text = !allowed ? "Remote support isn't available for this subscription."
+            : assist == null ? "Start a session, then share its code with BrilaVan support."
+            : active ? "Support can see the BrilaVan window and use its controls." : "Waiting for support to connect.";
+        SupportCode.Text = assist?.Code ?? "";
+        SupportSessionState.Text = assist == null ? "OFF" : _remoteSupportState;
+        SupportBusyRing.IsActive = assist != null ? !active : _remoteSupportBusy;
+        SupportStartButton.IsEnabled = allowed && assist == null && !_remoteSupportBusy;
+        SupportApproveButton.IsEnabled = SupportDenyButton.IsEnabled = assist != null && !active;
+        SupportEndButton.IsEnabled = assist != null;
     }
 
     private async Task<CoreWebView2Environment> PlayerWebviewEnvironmentAsync()
@@ -219,7 +362,7 @@ public sealed partial class MainWindow : Window
         else PlayUrl(url, _currentVod.Title);
     }
 
-    private async void ClearPrivateBrowserData_Click(object sender, RoutedEventArgs e)
+    private async Task ClearPrivateBrowserWithRetryAsync()
     {
         if (!PrivateBrowserAllowed)
             return;

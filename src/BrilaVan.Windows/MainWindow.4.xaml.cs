@@ -363,7 +363,7 @@ public sealed partial class MainWindow
         NavigateTo("home");
         Closed += (_, _) =>
         {
-            ClosePrivateBrowserNow(graceful: true);
+            ClosePrivateBrowserNow(hidePane: false);
             _torHealthTimer.Stop();
             StopRemoteSupportForAccountChange();
             SavePlaybackPosition(clearFinished: true);

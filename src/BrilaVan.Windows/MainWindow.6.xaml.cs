@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     private async Task EnterSession(ClientSession s)
     {
         RevokeVpnAccess();
-        ClosePrivateBrowserNow(force: true);
+        ClosePrivateBrowserNow(hidePane: true);
         _gracenoteGuideCancellation?.Cancel();
         _session = s;
         ApplyVodPreferences(s);
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         HomeContinueShelf.Visibility = Visibility.Collapsed;
         _viewerGeneration++; _lastViewerId = _verifiedProfileId = ""; _cloudProfiles.Clear(); _cloudProgressSent.Clear(); _managedProfiles = null; ClearProfileShelves(); SetProfileManagementMode(false); _profiles.Clear(); ProfileStatus.Text = ""; AccountSummary.Text = "";
         if (_fullscreenPlayer) ExitPlaybackMode();
-        UpdateFeatured(null); HideVodDetails(); ClosePrivateBrowserNow(force: true); _local.ClearSession();
+        UpdateFeatured(null); HideVodDetails(); ClosePrivateBrowserNow(hidePane: true); _local.ClearSession();
         ActivationOverlay.Visibility = Visibility.Visible; ShowActivationChoose(); ActivationError.Text = message;
         VodTimeline.Visibility = Visibility.Collapsed; PlayerTransportBar.Visibility = Visibility.Visible; RevealControlsButton.Visibility = Visibility.Collapsed;
         HomeServiceBanner.Source = null; HomeServiceBanner.Visibility = Visibility.Collapsed; OperatorName.Text = Ui("Not activated"); OperatorLogo.Source = null; OperatorLogo.Visibility = Visibility.Collapsed; NowPlaying.Text = "Playback stopped — authorization required"; UpdatePartyPlaybackControls(); UpdateAllowedNavigation(); ApplyViewerGate();

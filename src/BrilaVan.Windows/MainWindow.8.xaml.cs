@@ -17,7 +17,7 @@ using global::Windows.Storage.Streams;
 
 public sealed partial class MainWindow
 {
-    private async Task OpenPrivateBrowserTabAsync(string? destination)
+    private async Task AddPrivateBrowserTabAsync(string? destination)
     {
         if (_privateBrowserEnvironment == null || !_privateBrowserStarted || !PrivateBrowserAllowed)
         {
@@ -78,13 +78,15 @@ public sealed partial class MainWindow
             settings.IsPasswordAutosaveEnabled = false;
             settings.IsGeneralAutofillEnabled = false;
 
-            core.NavigationStarting += (_, args) => OnPrivateBrowserNavigationStarting(generation, tab, web, args);
-            core.SourceChanged += (_, args) => OnPrivateBrowserSourceChanged(generation, tab, web, args);
-            core.DocumentTitleChanged += (_, _) => UpdatePrivateBrowserTabTitle(tab, core);
-            core.NavigationCompleted += (_, args) => OnPrivateBrowserNavigationCompleted(tab, core, args);
-            core.ProcessFailed += (_, args) => OnPrivateBrowserProcessFailed(generation, tab, web, args);
-            core.NewWindowRequested += (_, args) => OnPrivateBrowserNewWindowRequested(generation, tab, web, args);
-            core.DownloadStarting += (_, args) => OnPrivateBrowserDownloadStarting(generation, tab, web, args);
+            var browser = new PrivateBrowserTab { Owner = this, Generation = generation, Web = web, Tab = tab };
+            var page = new PrivateBrowserPage { Core = core, Browser = browser };
+            core.NavigationStarting += browser.OnNavigationStarting;
+            core.SourceChanged += browser.OnSourceChanged;
+            core.DocumentTitleChanged += page.OnDocumentTitleChanged;
+            core.NavigationCompleted += page.OnNavigationCompleted;
+            core.ProcessFailed += browser.OnProcessFailed;
+            core.NewWindowRequested += browser.OnNewWindowRequested;
+            core.DownloadStarting += browser.OnDownloadStarting;
 
             stage = "Opening the browser start page";
             if (destination == null)

@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         await view.EnsureCoreWebView2Async(environment);
     }
 
-    private async Task StartSecondPrivateBrowser()
+    private async Task EnsurePrivateBrowserAsync()
     {
         if (_privateBrowserStarted || !CanOpenPrivateBrowser)
             return;

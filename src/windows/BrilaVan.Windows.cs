@@ -335,4 +335,93 @@ public sealed partial class MainWindow
         catch (Exception ex) { PartyState.Text = "Watch Party sync: " + SafeError(ex); }
         finally { _partyRequestGate.Release(); }
     }
+
+    private async void SyncParty(object sender, RoutedEventArgs e)
+    {
+        if (_party is null) { PartyState.Text = "Create or join a Watch Party first."; return; }
+        if (_party.IsHost) { await PublishPartyHostControl(); return; }
+        // A guest's manual sync follows the host at once, whatever the last seek was.
+        ResetPartyGuestSync();
+        await PollParty();
+    }
+    private async void LeaveParty(object? sender, RoutedEventArgs? e)
+    {
+        if (_party is not { } p) return;
+        _party = null;
+        _partyPoll.Stop();
+        ResetPartyGuestSync();
+        UpdatePartyPlaybackControls();
+        PartyState.Text = "You left the Watch Party.";
+        if (_session is not { } s) return;
+        try
+        {
+            await _api.Party(s, "LEAVE", s.Mode == AccountMode.DirectBrilaVan
+                ? new() { ["p_room_id"] = p.RoomId } : new() { ["roomId"] = p.RoomId });
+        }
+        catch (Exception ex) { PartyState.Text = "You left the Watch Party · " + SafeError(ex); }
+    }
+    private void ViewParty(PartyInfo? party)
+    {
+        if (party is null) return;
+        UpdatePartyPlaybackControls();
+        if (PlayerPanel.Visibility != Visibility.Visible) NavigateTo("party");
+    }
+    // The page script reports its video element; web playback is there while the reports keep coming.
+    private bool HasPartyWebPlayback() => WebPlayer.Visibility == Visibility.Visible && _vodMyBotActive && _partyWebPositionKnown
+        && DateTimeOffset.UtcNow - _partyWebLastStatus < TimeSpan.FromSeconds(10);
+    private long GetPartyWebPositionMs()
+    {
+        long position = _partyWebPaused ? _partyWebPositionMs
+            : _partyWebPositionMs + (long)Math.Max(0, (DateTimeOffset.UtcNow - _partyWebLastStatus).TotalMilliseconds);
+        return _partyWebDurationMs > 0 ? Math.Min(position, _partyWebDurationMs) : position;
+    }
+    private async Task PollParty()
+    {
+        if (_session is not { } s || _party is not { } p || _partyBusy) return;
+        if (p.IsHost)
+        {
+            // The host's heartbeat: guests keep following between the host's own actions.
+            if (DateTimeOffset.UtcNow - _lastPartyControl >= TimeSpan.FromSeconds(8)) await PublishPartyHostControl();
+            return;
+        }
+        _partyBusy = true;
+        try
+        {
+            var data = await _api.Party(s, "STATE", s.Mode == AccountMode.DirectBrilaVan
+                ? new() { ["p_room_id"] = p.RoomId } : new() { ["roomId"] = p.RoomId });
+            if (!ReferenceEquals(s, _session) || _party?.RoomId != p.RoomId) return;
+            if (JsonRead.Str(data, "phase").Equals("ENDED", StringComparison.OrdinalIgnoreCase))
+            {
+                _party = null; _partyPoll.Stop(); ResetPartyGuestSync(); UpdatePartyPlaybackControls();
+                PartyState.Text = "The host ended the Watch Party.";
+                return;
+            }
+            bool web = WebPlayer.Visibility == Visibility.Visible;
+            if (PlayerPanel.Visibility != Visibility.Visible || (web ? !HasPartyWebPlayback() : _player is null)
+                || (_smartScanActive && !_smartScanVerifiedPlayback)) return;
+            long position = JsonRead.Long(data, "positionMs"), revision = JsonRead.Long(data, "revision");
+            bool paused = JsonRead.Bool(data, "paused");
+            long now = Environment.TickCount64;
+            bool newSample = revision != _guestPriorRevision;
+            bool jumped = newSample && _guestPriorRevision >= 0
+                && PartySync.HostJumped(_guestPriorHostPosition, _guestPriorPaused == true, now - _guestPriorSampleTime, position);
+            if (newSample) { _guestPriorHostPosition = position; _guestPriorSampleTime = now; _guestPriorRevision = revision; }
+            long hostNow = PartySync.HostNow(_guestPriorHostPosition, paused, now - _guestPriorSampleTime);
+            long? guest = web ? GetPartyWebPositionMs() : IsCasting ? await GetPartyCastPositionAsync() : _player?.Time;
+            long? target = guest is { } g ? PartySync.GuestSeekTarget(g, hostNow, jumped, now - _guestLastSeekAtTick) : null;
+            bool pauseChanged = _guestPriorPaused != paused;
+            _guestPriorPaused = paused;
+            if (target is null && !pauseChanged) return;
+            if (target is not null) _guestLastSeekAtTick = now;
+            if (web) await SendPartyWebSyncAsync(target, paused);
+            else if (IsCasting) await ApplyPartyCastSyncAsync(target, paused);
+            else if (_player is { } player)
+            {
+                if (target is { } t) player.Time = t;
+                if (pauseChanged && player.CanPause) player.SetPause(paused);
+            }
+        }
+        catch (Exception ex) { PartyState.Text = "Watch Party sync: " + SafeError(ex); }
+        finally { _partyBusy = false; }
+    }
 }

@@ -146,6 +146,8 @@ public sealed partial class MainWindow : Window
         PrivateBrowserTabs.TabItems.Clear();
         PrivateBrowserViewport.Children.Clear();
     }
+    // The private browser goes only through a verified VPN socket, for an unlocked viewing profile.
+    bool CanOpenPrivateBrowser=>ViewingProfileReady()&&TorConnection.Ready;
     bool PrivateBrowserAllowed=>CanOpenPrivateBrowser&&_privateBrowserProxyPort==TorConnection.Port;
     static string GetPrivateBrowserDownloadFolder()
     {
