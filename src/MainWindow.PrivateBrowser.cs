@@ -326,10 +326,10 @@ public sealed partial class MainWindow
             RefreshTorControls("VPN off · direct network.");
             return;
         }
-        await ConnectTorAsync();
+        await ConnectTorAsync(tellUser: true);
     }
 
-    private async Task ConnectTorAsync()
+    private async Task ConnectTorAsync(bool tellUser)
     {
         _torBusy = true;
         _torConnectCts?.Dispose();
@@ -341,7 +341,7 @@ public sealed partial class MainWindow
             _torHealthMisses = 0;
             _torBusy = false;
             RefreshTorControls(message);
-            if (!ok && !cancel.IsCancellationRequested) await ShowTorMessageAsync(message);
+            if (!ok && tellUser && !cancel.IsCancellationRequested) await ShowTorMessageAsync(message);
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { }
         catch (Exception ex) { _torLastMessage = "VPN: " + SafeError(ex); }
@@ -355,7 +355,7 @@ public sealed partial class MainWindow
             if (_torBusy || !TorConnection.Enabled) { _torHealthMisses = 0; return; }
             if (TorConnection.Port != 0)
             {
-                if (await TorConnection.ReverifyCurrentAsync()) { _torHealthMisses = 0; return; }
+                if (await TorConnection.ReverifyCurrentAsync() || _torBusy || !TorConnection.Enabled) { _torHealthMisses = 0; return; }
                 // One failed check may be a slow circuit; the second blocks traffic until a socket is verified again.
                 if (++_torHealthMisses < 2) return;
                 TorConnection.InvalidateCurrentSocket();
@@ -363,7 +363,7 @@ public sealed partial class MainWindow
             }
             if (_torBusy || !TorConnection.Enabled || DateTime.UtcNow < _torNextRecoveryUtc) return;
             _torNextRecoveryUtc = DateTime.UtcNow.AddMinutes(3);
-            await ConnectTorAsync();
+            await ConnectTorAsync(tellUser: false);
         };
         _torHealthTimer.Start();
     }
