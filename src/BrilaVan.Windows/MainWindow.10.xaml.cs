@@ -235,7 +235,6 @@ public sealed partial class MainWindow : Window
             _ = _api.RemoteSupportAction(assist.License, "END", assist.Id, assist.Secret);
         _remoteSupportTimer.Stop();
         _remoteSupportCancel.Cancel();
-        _remoteSupportCancel.Dispose();
         _remoteSupportCancel = new CancellationTokenSource();
         _remoteAssist = null;
         _remoteSupportState = "OFF";
