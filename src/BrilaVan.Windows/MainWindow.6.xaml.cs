@@ -18,7 +18,7 @@ public sealed partial class MainWindow : Window
     private async Task EnterSession(ClientSession s)
     {
         RevokeVpnAccess();
-        ClosePrivateBrowserNow(force: true);
+        ClosePrivateBrowserNow(hidePane: true);
         _gracenoteGuideCancellation?.Cancel();
         _session = s;
         ApplyVodPreferences(s);
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         HomeContinueShelf.Visibility = Visibility.Collapsed;
         _viewerGeneration++; _lastViewerId = _verifiedProfileId = ""; _cloudProfiles.Clear(); _cloudProgressSent.Clear(); _managedProfiles = null; ClearProfileShelves(); SetProfileManagementMode(false); _profiles.Clear(); ProfileStatus.Text = ""; AccountSummary.Text = "";
         if (_fullscreenPlayer) ExitPlaybackMode();
-        UpdateFeatured(null); HideVodDetails(); ClosePrivateBrowserNow(force: true); _local.ClearSession();
+        UpdateFeatured(null); HideVodDetails(); ClosePrivateBrowserNow(hidePane: true); _local.ClearSession();
         ActivationOverlay.Visibility = Visibility.Visible; ShowActivationChoose(); ActivationError.Text = message;
         VodTimeline.Visibility = Visibility.Collapsed; PlayerTransportBar.Visibility = Visibility.Visible; RevealControlsButton.Visibility = Visibility.Collapsed;
         HomeServiceBanner.Source = null; HomeServiceBanner.Visibility = Visibility.Collapsed; OperatorName.Text = Ui("Not activated"); OperatorLogo.Source = null; OperatorLogo.Visibility = Visibility.Collapsed; NowPlaying.Text = "Playback stopped — authorization required"; UpdatePartyPlaybackControls(); UpdateAllowedNavigation(); ApplyViewerGate();
@@ -155,17 +155,7 @@ public sealed partial class MainWindow : Window
     }
 
     // A support session belongs to the account and profile that approved it: end it and stop its poller.
-    private void StopRemoteSupportForAccountChange()
-    {
-        _remoteSupportTimer.Stop();
-        _remoteSupportCancel.Cancel();
-        _remoteSupportCancel.Dispose();
-        _remoteSupportCancel = new();
-        if (_remoteAssist is { } assist)
-            _ = Task.Run(() => _api.RemoteSupportAction(assist.License, "END", assist.Id, assist.Secret));
-        _remoteAssist = null;
-        _remoteSupportState = "OFF";
-    }
+    private void StopRemoteSupportForAccountChange() => StopRemoteSupport(tellServer: true, "Support session ended: account changed.");
 
     // The service's https banner on Home, through the Tor artwork relay like the operator logo.
     private void UpdateHomeServiceBanner()

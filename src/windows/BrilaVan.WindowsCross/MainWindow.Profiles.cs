@@ -525,5 +525,10 @@ public sealed partial class MainWindow
     }
 
     // Tor routing waits for an unlocked viewing profile (TorConnection.Enabled needs it); NavigateTo refreshes the Tor controls.
-    private void ViewingProfileUnlockedForTor() => TorConnection.SetProfileReady(true);
+    // The VPN is for an unlocked profile on a paid account.
+    private void ViewingProfileUnlockedForTor()
+    {
+        TorConnection.SetProfileReady(_session is { IsTrial: false });
+        RefreshTorControls(null);
+    }
 }
