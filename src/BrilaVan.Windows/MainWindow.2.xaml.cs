@@ -440,7 +440,7 @@ public sealed partial class MainWindow
                 && match is not null && _session.VodAllowed)
             {
                 if (PlayerPanel.Visibility == Visibility.Visible)
-                    StopPlayback();
+                    StopPlayback(null, null);
                 CloseLivePlayerGuide();
                 ShowVodDetails(match);
             }

@@ -204,7 +204,7 @@ public sealed partial class MainWindow : Window
         ApplyChannelFilter(); RefreshHomeChannels();
         if (_channels.Count == 0 && s.M3uUrls.Count == 0 && s.Allows("liveTv")) issues.Add("No Live TV playlist URL returned for this account.");
         var liveChannels = _channels;
-        if (liveChannels.Count > 0) StartAutoEpgLoad(s, liveChannels, _playlistEpgUrls, guideCancellation);
+        if (liveChannels.Count > 0) StartAutoEpgLoad(s, liveChannels, _playlistEpgUrls, guideCancellation, false);
         else _epgLoadCompleted = true;
         LiveGuideStatusText.Text = _visibleChannels.Count == 0 ? "No channels match the selected source." : !_epgLoadCompleted ? "Updating program information..." : _epg.Count == 0 ? "Auto EPG could not match any programmes for this playlist." : "";
         if (_epg.Count > 0 && LivePane.Visibility == Visibility.Visible && PlayerPanel.Visibility != Visibility.Visible)
@@ -287,7 +287,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var focused = CanFocusLiveGuide() ? GuideItemAt(FocusManager.GetFocusedElement(Root.XamlRoot) as DependencyObject) : default;
-            var preferred = focused.row?.Channel ?? _guideSelectedChannel;
+            var preferred = focused.Row?.Channel ?? _guideSelectedChannel;
             var guideTimelineWidth = GuideTicksCanvas?.ActualWidth ?? 0;
             var width = guideTimelineWidth > 100 ? guideTimelineWidth : Math.Max(240, ((ChannelList.ActualWidth > 100 ? ChannelList.ActualWidth : LivePane.ActualWidth - 20) * 0.64) - 5);
             _liveGuideRows.Clear();
@@ -303,21 +303,81 @@ public sealed partial class MainWindow : Window
             if (selected == null) _guideSelectedProgram = null;
             ChannelList.SelectedItem = row2;
             if (row2 != null) UpdateGuideHighlight(row2, true);
-            if (focused.row != null) QueueGuideFocus(selected != null && focused.cell != null, focused.cell?.Tag as EpgEntry);
+            if (focused.Row != null) QueueGuideFocus(selected != null && focused.Card != null, focused.Card?.Tag as EpgEntry);
             LiveGuideStatusText.Text = _visibleChannels.Count == 0 ? "No channels match the selected source." : !_epgLoadCompleted ? "Loading operator EPG..." : _epg.Count == 0 ? "Auto EPG could not match any programmes for this playlist." : "";
             UpdateGuideNowNext();
         }
         finally { _guideRowsUpdating = false; }
     }
-    private void GuideFilterChanged(object sender, RoutedEventArgs e) { if (sender is Button b && b.Tag is string s) { _guideScope = s; GuideScopeTitle.Text = s switch { "sports" => "Sports", "news" => "News", "kids" => "Kids", "movies" => "Movies", "favorites" => "Favorites", _ => "All Channels" }; ApplyChannelFilter(); } }
+    private void GuideFilterChanged(object sender, RoutedEventArgs e) { if (sender is Button b && b.Tag is string s) { _guideScope = s; GuideScopeTitle.Text = GuideCategories().FirstOrDefault(c => c.Id == s)?.Title ?? "All Channels"; ApplyChannelFilter(); } }
+
+    // The guide's categories: the fixed ones, then the playlist's groups.
+    private List<PlayerGuideCategory> GuideCategories()
+    {
+        var categories = new List<PlayerGuideCategory> { new("all", "All Channels"), new("favorites", "Favorites"), new("sports", "Sports"), new("news", "News"), new("kids", "Kids"), new("movies", "Movies") };
+        categories.AddRange(_channels.Where(c => !KidsBlocked(c) && !string.IsNullOrWhiteSpace(c.Group)).Select(c => c.Group)
+            .Distinct(StringComparer.OrdinalIgnoreCase).Select(group => new PlayerGuideCategory("group:" + group, group)));
+        return categories;
+    }
+
+    // A channel that the kids profile allows, in the guide category, whose name or group holds the search text.
+    private bool MatchesGuideFilter(Channel c, string scope, string query) =>
+        !KidsBlocked(c) && (scope == "favorites" ? _channelFavorites.Contains(ChannelId(c))
+            : scope.StartsWith("group:", StringComparison.Ordinal) ? c.Group.Equals(scope[6..], StringComparison.OrdinalIgnoreCase)
+            : (scope == "all" ? MatchesGuideCategory(c, _filter == "sports" ? "sports" : scope) : MatchesGuideCategory(c, scope)))
+        && (query.Length == 0 || c.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || c.Group.Contains(query, StringComparison.OrdinalIgnoreCase));
+
+    private void GuideCategoriesClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button scopeButton) return;
+        var list = new StackPanel { Spacing = 4, MinWidth = 220 };
+        var flyout = new Flyout { Content = new ScrollViewer { Content = list, MaxHeight = 480 } };
+        foreach (var category in GuideCategories())
+        {
+            var item = new Button { Content = category.Title, Tag = category.Id, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+            item.Click += GuideFilterChanged;
+            item.Click += (_, _) => flyout.Hide();
+            list.Children.Add(item);
+        }
+        flyout.ShowAt(scopeButton);
+    }
+
+    // The time header over the guide rows: the half-hour labels and the line at the present moment.
+    private void PositionGuideTicks()
+    {
+        var width = GuideTicksCanvas?.ActualWidth ?? 0;
+        if (width <= 0) return;
+        TextBlock?[] slots = { GuideSlot0, GuideSlot1, GuideSlot2, GuideSlot3, GuideSlot4 };
+        for (var i = 0; i < slots.Length; i++)
+            if (slots[i] is { } slot)
+                Canvas.SetLeft(slot, Math.Clamp(width * i * 30 / 120.0, 0, Math.Max(0, width - slot.ActualWidth)));
+        var now = WindowsDeviceEnvironment.Now;
+        var x = width * Math.Clamp((now - GuideWindowStart(now)).TotalMinutes / 120.0, 0d, 1.0);
+        if (GuideNowLine is not null) Canvas.SetLeft(GuideNowLine, x);
+        if (GuideNowBadge is not null) Canvas.SetLeft(GuideNowBadge, Math.Clamp(x - GuideNowBadge.ActualWidth / 2, 0, Math.Max(0, width - GuideNowBadge.ActualWidth)));
+    }
+
+    private void GuideTicksResized(object sender, SizeChangedEventArgs e)
+    {
+        PositionGuideTicks();
+        if (Math.Abs(e.NewSize.Width - _lastMeasuredGuideTickWidth) < 1) return;
+        _lastMeasuredGuideTickWidth = e.NewSize.Width;
+        // The rows take the header's width once it is measured.
+        if (e.NewSize.Width > 100) UpdateLiveGuideRows();
+    }
+
+    private void LiveGuidePaneResized(object sender, SizeChangedEventArgs e)
+    {
+        if (Math.Abs(e.NewSize.Width - _lastGuidePaneWidth) < 1) return;
+        _lastGuidePaneWidth = e.NewSize.Width;
+        // Until the time header is measured the rows take their width from the pane.
+        if ((GuideTicksCanvas?.ActualWidth ?? 0) <= 100) UpdateLiveGuideRows();
+    }
 
     private void ApplyChannelFilter()
     {
         var q = ChannelSearch.Text.Trim();
-        var matches = _channels.Where(c => !KidsBlocked(c) && (_guideScope == "favorites" ? _channelFavorites.Contains(ChannelId(c))
-            : _guideScope.StartsWith("group:", StringComparison.Ordinal) ? c.Group.Equals(_guideScope[6..], StringComparison.OrdinalIgnoreCase)
-            : (_guideScope == "all" ? MatchesGuideCategory(c, _filter == "sports" ? "sports" : _guideScope) : MatchesGuideCategory(c, _guideScope)))
-            && (q.Length == 0 || c.Name.Contains(q, StringComparison.OrdinalIgnoreCase) || c.Group.Contains(q, StringComparison.OrdinalIgnoreCase)));
+        var matches = _channels.Where(c => MatchesGuideFilter(c, _guideScope, q));
         _visibleChannels.Clear(); foreach (var c in matches) _visibleChannels.Add(c);
         UpdateLiveGuideRows();
     }

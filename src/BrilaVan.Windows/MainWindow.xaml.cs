@@ -274,7 +274,7 @@ public sealed partial class MainWindow : Window {
         Button? focusedGuideButton = null;
         if (!_guideRowsUpdating && ReferenceEquals(ChannelList.SelectedItem, row) && CanFocusLiveGuide()) {
             var focused = GuideItemAt(FocusManager.GetFocusedElement(Root.XamlRoot) as DependencyObject);
-            if (ReferenceEquals(focused.Row, row)) focusedGuideButton = focused.Button;
+            if (ReferenceEquals(focused.Row, row)) focusedGuideButton = focused.Card;
         }
         var timeline = row.Timeline;
         timeline.Children.Clear();

@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
             }
             QueuePartyHostControl();
         }
-        RevealPlayerControls();
+        RevealPlayerControls(null, null);
     }
 
     private void StopProviderWebPlayback()
@@ -262,7 +262,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         {
             _seeking = true;
         }
-        RevealPlayerControls();
+        RevealPlayerControls(null, null);
     }
 
     private void SeekPointerReleased(object sender, PointerRoutedEventArgs e)
@@ -302,7 +302,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
         _seekDebounce.Stop();
         CommitSeek();
-        RevealPlayerControls();
+        RevealPlayerControls(null, null);
     }
 
     private void SkipBackward(object sender, RoutedEventArgs e)
@@ -338,8 +338,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         _player.Time = Math.Clamp(_player.Time + delta, 0L, Math.Max(0L, _player.Length - 1000));
         QueuePartyHostControl();
         UpdatePlayerProgress();
-        RevealPlayerControls();
+        RevealPlayerControls(null, null);
     }
+
+    // The length of the title now playing, for seeks sent to the cast receiver.
+    private Task<long> GetLivePlaybackDurationMsAsync() => Task.FromResult(Math.Max(0L, _player?.Length ?? 0L));
 
     private void ResetPlayerTracks()
     {

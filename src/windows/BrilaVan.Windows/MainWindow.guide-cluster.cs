@@ -173,6 +173,195 @@ public sealed partial class MainWindow
         list.Focus(FocusState.Keyboard);
     }
 
+    // ----- In-player live guide -----
+    private void InitializeLivePlayerEnhancements()
+    {
+        LiveGuideOverlayCategories.ItemsSource = _playerGuideCategories;
+        LiveGuideOverlayChannels.ItemsSource = _playerGuideChannels;
+        LiveGuideOverlayPrograms.ItemsSource = _playerGuidePrograms;
+        _liveReplayPoll.Tick += (_, _) => CheckLiveInstantReplay();
+        _liveReplayDismissTimer.Tick += (_, _) => DismissLiveReplayOffer();
+    }
+
+    // Ends what the live player added to the playback: the replay offer and its searches, and the guide overlay.
+    private void ResetLivePlayerEnhancements()
+    {
+        _liveReplayPoll.Stop();
+        _liveReplayGeneration++;
+        _liveReplayRequest?.Cancel();
+        _liveReplayLastProgram = "";
+        _liveReplayRetryProgram = "";
+        _liveReplayNextRetryAt = DateTimeOffset.MinValue;
+        DismissLiveReplayOffer();
+        CloseLivePlayerGuide();
+    }
+
+    private void OnLiveChannelTuned(Channel channel)
+    {
+        ResetLivePlayerEnhancements();
+        if (!IsLivePlayerActive()) return;
+        StartLiveRecoveryBot(channel);
+        RecordProfileRecentChannel(channel);
+        _liveReplayPoll.Start();
+    }
+
+    private void TunePlayerGuideChannel(Channel channel)
+    {
+        _guideSelectedChannel = channel;
+        _guideSelectedProgram = null;
+        WatchCurrentChannelClick(LiveRemoteFocusTarget, new RoutedEventArgs());
+    }
+
+    private void OpenLivePlayerGuide(bool focusPrograms)
+    {
+        if (!IsLivePlayerActive() || _currentChannel is null) return;
+        DismissLiveReplayOffer();
+        if (!MatchesGuideFilter(_currentChannel, _playerGuideScope, "")) _playerGuideScope = "all";
+        LivePlayerGuideOverlay.Visibility = Visibility.Visible;
+        RefreshLivePlayerGuide();
+        FocusLiveGuideColumn(focusPrograms ? 2 : 1);
+    }
+
+    private void CloseLivePlayerGuide()
+    {
+        if (LivePlayerGuideOverlay.Visibility != Visibility.Visible) return;
+        LivePlayerGuideOverlay.Visibility = Visibility.Collapsed;
+        _playerGuideChanging = true;
+        try
+        {
+            _playerGuidePrograms.Clear();
+            _playerGuideChannels.Clear();
+            _playerGuideCategories.Clear();
+        }
+        finally { _playerGuideChanging = false; }
+        LiveGuideSearchBox.Text = "";
+        if (!IsLivePlayerActive()) return;
+        RevealPlayerControls(null, null);
+        LiveRemoteFocusTarget.Focus(FocusState.Keyboard);
+    }
+
+    private void CloseLivePlayerGuideClick(object sender, RoutedEventArgs e) => CloseLivePlayerGuide();
+
+    // Rebuilds the open guide (categories, channels, programmes) and keeps the selection and the focused column.
+    private void RefreshLivePlayerGuide()
+    {
+        if (LivePlayerGuideOverlay.Visibility != Visibility.Visible) return;
+        if (!IsLivePlayerActive())
+        {
+            CloseLivePlayerGuide();
+            return;
+        }
+        var focused = FocusManager.GetFocusedElement(Root.XamlRoot) as DependencyObject;
+        var focusedList = new[] { LiveGuideOverlayCategories, LiveGuideOverlayChannels, LiveGuideOverlayPrograms }
+            .FirstOrDefault(list => IsDescendantOf(focused, list));
+        var programIndex = LiveGuideOverlayPrograms.SelectedIndex;
+        var categories = GuideCategories();
+        if (!categories.Any(c => c.Id == _playerGuideScope)) _playerGuideScope = "all";
+        _playerGuideChanging = true;
+        try
+        {
+            _playerGuideCategories.Clear();
+            foreach (var category in categories) _playerGuideCategories.Add(category);
+            LiveGuideOverlayCategories.SelectedItem = _playerGuideCategories.FirstOrDefault(c => c.Id == _playerGuideScope);
+        }
+        finally { _playerGuideChanging = false; }
+        ShowPlayerGuideChannels();
+        if (programIndex >= 0 && programIndex < _playerGuidePrograms.Count) LiveGuideOverlayPrograms.SelectedIndex = programIndex;
+        if (focusedList?.SelectedItem is { } item)
+        {
+            focusedList.ScrollIntoView(item);
+            focusedList.Focus(FocusState.Keyboard);
+        }
+    }
+
+    private void ShowPlayerGuideChannels()
+    {
+        var selected = (LiveGuideOverlayChannels.SelectedItem as PlayerGuideChannel)?.Channel ?? _currentChannel;
+        var selectedId = selected is null ? "" : ChannelId(selected);
+        var query = LiveGuideSearchBox.Text.Trim();
+        var now = DateTimeOffset.Now;
+        _playerGuideChanging = true;
+        try
+        {
+            _playerGuideChannels.Clear();
+            var number = 1;
+            foreach (var channel in _channels.Where(c => MatchesGuideFilter(c, _playerGuideScope, query)))
+                _playerGuideChannels.Add(new PlayerGuideChannel(channel, (number++).ToString("000"), channel.Name, channel.Logo,
+                    GetChannelGuideEntries(channel).FirstOrDefault(p => p.Start <= now && p.End > now)?.Title ?? ""));
+            LiveGuideOverlayChannels.SelectedItem = _playerGuideChannels.FirstOrDefault(c => ChannelId(c.Channel) == selectedId)
+                ?? _playerGuideChannels.FirstOrDefault();
+        }
+        finally { _playerGuideChanging = false; }
+        if (LiveGuideOverlayChannels.SelectedItem is { } shown) LiveGuideOverlayChannels.ScrollIntoView(shown);
+        ShowPlayerGuidePrograms();
+    }
+
+    private void ShowPlayerGuidePrograms()
+    {
+        var channel = (LiveGuideOverlayChannels.SelectedItem as PlayerGuideChannel)?.Channel;
+        var now = DateTimeOffset.Now;
+        List<EpgEntry> programs = channel is null ? [] : GetChannelGuideEntries(channel).Where(p => p.End > now).ToList();
+        _playerGuidePrograms.Clear();
+        foreach (var program in programs)
+            _playerGuidePrograms.Add(new PlayerGuideProgram(program, program.Title,
+                $"{program.Start.ToLocalTime():h:mm tt} – {program.End.ToLocalTime():h:mm tt}"));
+        var current = programs.FirstOrDefault(p => p.Start <= now);
+        LiveGuideOverlayHeading.Text = channel?.Name ?? Ui("Live TV");
+        LiveGuideOverlayNow.Text = current is null ? ""
+            : $"{current.Title}   •   {current.Start.ToLocalTime():h:mm tt} – {current.End.ToLocalTime():h:mm tt}";
+        LiveGuideOverlayStatus.Text = _playerGuideChannels.Count == 0 ? "No channels match the selected category."
+            : programs.Count > 0 ? "" : !_epgLoadCompleted ? "Updating program information..." : "No program information for this channel.";
+        LiveGuideOverlayWatchButton.IsEnabled = channel is not null;
+    }
+
+    private void LiveGuideCategorySelected(object sender, SelectionChangedEventArgs e)
+    {
+        if (_playerGuideChanging || LiveGuideOverlayCategories.SelectedItem is not PlayerGuideCategory category
+            || category.Id == _playerGuideScope) return;
+        _playerGuideScope = category.Id;
+        ShowPlayerGuideChannels();
+    }
+
+    private void LiveGuideCategoryInvoked(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is not PlayerGuideCategory category) return;
+        if (category.Id != _playerGuideScope)
+        {
+            _playerGuideScope = category.Id;
+            ShowPlayerGuideChannels();
+        }
+        FocusLiveGuideColumn(1);
+    }
+
+    private void LiveGuideChannelSelected(object sender, SelectionChangedEventArgs e)
+    {
+        if (!_playerGuideChanging) ShowPlayerGuidePrograms();
+    }
+
+    private void LiveGuideChannelInvoked(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is PlayerGuideChannel item) TunePlayerGuideChannel(item.Channel);
+    }
+
+    // An upcoming programme opens its reminder and VOD choices; one on air tunes its channel.
+    private void LiveGuideProgramInvoked(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is not PlayerGuideProgram item
+            || LiveGuideOverlayChannels.SelectedItem is not PlayerGuideChannel channel) return;
+        if (item.Program.Start > DateTimeOffset.Now) _ = ShowUpcomingLiveProgramAsync(channel.Channel, item.Program);
+        else TunePlayerGuideChannel(channel.Channel);
+    }
+
+    private void LiveGuideSearchChanged(object sender, TextChangedEventArgs e)
+    {
+        if (LivePlayerGuideOverlay.Visibility == Visibility.Visible) ShowPlayerGuideChannels();
+    }
+
+    private void LiveGuideWatchSelectedClick(object? sender, RoutedEventArgs e)
+    {
+        if (LiveGuideOverlayChannels.SelectedItem is PlayerGuideChannel item) TunePlayerGuideChannel(item.Channel);
+    }
+
     private static bool IsDescendantOf(DependencyObject? child, DependencyObject ancestor)
     {
         while (child is not null)

@@ -85,22 +85,8 @@ namespace BrilaVan.Windows
 
   void StartAutoEpgLoad(ClientSession session,List<Channel> playlist,IReadOnlyList<string> xmltvUrls,CancellationToken ct,bool isScheduledRefresh)
   {
-   _ = Task.Run(async()=>
-   {
-    IReadOnlyDictionary<string,IReadOnlyList<EpgProgramme>> guide;
-    try
-    {
-     await using var load=await Task.Run(()=>EpgGuideParser.LoadFirst(xmltvUrls,ct),ct);
-     Dictionary<string,IReadOnlyList<EpgProgramme>> mapped=EpgGuideParser.MapChannels(load.Guide,playlist);
-     bool coverage=EpgGuideParser.ReliableCoverage(playlist,mapped);
-     string refreshSources=EpgChannelSources.Fingerprint([load.SourceUrl],coverage);
-     if(isScheduledRefresh)EpgChannelSources.Remember(serverId(session),load.SourceUrl,coverage);
-     guide=mapped;
-     DispatcherQueue.TryEnqueue(()=>{if((object)_session==session&&(object)_channels==playlist){_lastEpgRefresh=DateTimeOffset.UtcNow;_lastEpgRefreshSources=refreshSources;}});
-     if(ct.IsCancellationRequested)return;Interlocked.Exchange(ref _epgGuide,new(guide));
-    }catch(OperationCanceledException){return;}catch{return;}
-    await PaintAutoEpgRows(session,playlist);
-   },ct);
+   // The cached guide is read before the first await: start the load off the UI thread.
+   _ = Task.Run(()=>RunAutoEpgAsync(session,playlist,xmltvUrls,isScheduledRefresh,ct));
   }
 
   async Task PaintAutoEpgRows(ClientSession session,List<Channel> playlist)

@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
     {
         if (!game.InProgress) return null;
         var now = DateTimeOffset.Now;
-        var guideNow = epg.Where(x => x.StartUtc <= now && x.EndUtc > now)
+        var guideNow = epg.Where(x => x.Start <= now && x.End > now)
             .GroupBy(x => NormalizedSearchText(x.ChannelId)).ToDictionary(g => g.Key, _ => true);
         foreach (var channel in channels)
         {
