@@ -201,7 +201,8 @@ public sealed partial class MainWindow
         ResetLivePlayerEnhancements();
         if (!IsLivePlayerActive()) return;
         StartLiveRecoveryBot(channel);
-        RecordProfileRecentChannel(channel);
+        // A sports source played without a playlist channel is not a recent channel.
+        if (_channels.Contains(channel)) RecordProfileRecentChannel(channel);
         _liveReplayPoll.Start();
     }
 
