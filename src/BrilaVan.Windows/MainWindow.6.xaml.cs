@@ -345,7 +345,7 @@ public sealed partial class MainWindow : Window
         }
         finally { _guideRowsUpdating = false; }
     }
-    private void GuideFilterChanged(object sender, RoutedEventArgs e) { if (sender is Button b && b.Tag is string s) { _guideScope = s; GuideScopeTitle.Text = GuideCategories().FirstOrDefault(c => c.Id == s)?.Title ?? "All Channels"; ApplyChannelFilter(); } }
+    private void GuideFilterChanged(object sender, RoutedEventArgs e) { if (sender is Button b && b.Tag is string s) { _guideScope = s; GuideScopeTitle.Text = s switch { "sports" => "Sports", "news" => "News", "kids" => "Kids", "movies" => "Movies", "favorites" => "Favorites", _ => "All Channels" }; ApplyChannelFilter(); } }
 
     // The guide's categories: the fixed ones, then the playlist's groups.
     private List<PlayerGuideCategory> GuideCategories()
@@ -363,19 +363,24 @@ public sealed partial class MainWindow : Window
             : (scope == "all" ? MatchesGuideCategory(c, _filter == "sports" ? "sports" : scope) : MatchesGuideCategory(c, scope)))
         && (query.Length == 0 || c.Name.Contains(query, StringComparison.OrdinalIgnoreCase) || c.Group.Contains(query, StringComparison.OrdinalIgnoreCase));
 
-    private void GuideCategoriesClick(object sender, RoutedEventArgs e)
+    // The category picker: a dialog of the guide's categories, walked with the arrows (GuideCategoryPicker, GuideCategoryButton).
+    private async void GuideCategoriesClick(object sender, RoutedEventArgs e)
     {
-        if (sender is not Button scopeButton) return;
-        var list = new StackPanel { Spacing = 4, MinWidth = 220 };
-        var flyout = new Flyout { Content = new ScrollViewer { Content = list, MaxHeight = 480 } };
-        foreach (var category in GuideCategories())
+        var list = new StackPanel { Spacing = 4, MinWidth = 260 };
+        var picker = new GuideCategoryPicker { Owner = this, Buttons = new(), Categories = GuideCategories().Select(c => (c.Id, c.Title)).ToList() };
+        picker.Dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = Ui("CATEGORIES"), CloseButtonText = Ui("CLOSE"),
+            Content = new ScrollViewer { Content = list, MaxHeight = 480 } };
+        foreach (var (category, index) in picker.Categories.Select((c, i) => (c, i)))
         {
-            var item = new Button { Content = category.Title, Tag = category.Id, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
-            item.Click += GuideFilterChanged;
-            item.Click += (_, _) => flyout.Hide();
-            list.Children.Add(item);
+            var button = new Button { Content = category.Title, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Left };
+            var choice = new GuideCategoryButton { Button = button, Category = category, ItemIndex = index, Picker = picker };
+            choice.SetFocused(false);
+            button.GotFocus += choice.OnGotFocus; button.LostFocus += choice.OnLostFocus; button.Click += choice.OnClick; button.KeyDown += choice.OnKeyDown;
+            picker.Buttons.Add(button); list.Children.Add(button);
         }
-        flyout.ShowAt(scopeButton);
+        picker.Dialog.Opened += picker.OnOpened;
+        await ShowBrilaVanDialogAsync(picker.Dialog);
+        if (picker.CategoryChosen && CanFocusLiveGuide()) GuideScopeButton.Focus(FocusState.Programmatic);
     }
 
     // The time header over the guide rows: the half-hour labels and the line at the present moment.
