@@ -149,4 +149,22 @@ public class VodTests
         Assert.Equal("", BrilaVanApi.ResolveVodEpisodeStream(Title("series", "1399"),
             [new BrilaVanApi.VodServer("Unknown", "tv", "https://x.test/{id}/{season}/{episode}/{lang}")], 1, 1));
     }
+
+    [Fact]
+    public void ProviderPageMediaRulesKeepWholeVideosAndManifestsAndRefuseAdverts()
+    {
+        Assert.True(MainWindow.LooksLikeVodMedia(new Uri("https://cdn.site.test/v/master.m3u8?token=1"), ""));
+        Assert.True(MainWindow.LooksLikeVodMedia(new Uri("https://cdn.site.test/play"), "video/mp4; codecs=avc1"));
+        Assert.False(MainWindow.LooksLikeVodMedia(new Uri("https://cdn.site.test/v/seg-001.m4s"), "video/mp4"));
+        Assert.False(MainWindow.LooksLikeVodMedia(new Uri("https://cdn.site.test/page.html"), "text/html"));
+        Assert.False(MainWindow.LooksLikeVodMedia(new Uri("https://ads.doubleclick.net/clip.mp4"), "video/mp4"));
+
+        Assert.True(MainWindow.IsVodAdvertisingDestination(new Uri("https://static.exoclick.com/x")));
+        Assert.False(MainWindow.IsVodAdvertisingDestination(new Uri("https://notdoubleclick.net/x")));
+
+        Assert.True(MainWindow.IsSameVodSite("www.site.test", "cdn.site.test"));
+        Assert.True(MainWindow.IsSameVodSite("a.bbc.co.uk", "www.bbc.co.uk"));
+        Assert.False(MainWindow.IsSameVodSite("other.co.uk", "bbc.co.uk"));
+        Assert.False(MainWindow.IsSameVodSite("site.test", "evil-site.test"));
+    }
 }
