@@ -2,14 +2,20 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using BrilaVan.Windows.Models;
 using BrilaVan.Windows.Services;
 
 namespace BrilaVan.Windows.Tests;
 
 public class BotTests
 {
-    private static string Row(string name, string hash, int seeders, long size, string imdb = "") =>
-        $$"""{"id":"1","name":"{{name}}","info_hash":"{{hash}}","leechers":"3","seeders":"{{seeders}}","num_files":"1","size":"{{size}}","username":"u","added":"1700000000","status":"member","category":"207","imdb":"{{imdb}}"}""";
+    // A Stremio add-on's stream entry as Torrentio writes it: the release name, then its peers and size, in the title.
+    private static string Entry(string name, string hash, int seeders, string size, string extra = "") =>
+        $$"""{"name":"Add-on\n1080p","title":"{{name}}\n👤 {{seeders}} 💾 {{size}} ⚙️ Index","infoHash":"{{hash.ToLowerInvariant()}}"{{extra}}}""";
+
+    private static IEnumerable<JsonObject> Streams(params string[] entries) =>
+        JsonRead.Items(JsonNode.Parse($$"""{"streams":[{{string.Join(",", entries)}}]}""")!, "streams").OfType<JsonObject>();
 
     private static string Hash(char c) => new(char.ToUpperInvariant(c), 40);
     private const long GB = 1_073_741_824, MB = 1_048_576;
@@ -41,51 +47,53 @@ public class BotTests
     }
 
     [Fact]
-    public void MovieSearchKeepsTheTitleAndRanksLanguageSeedersQualityAndSize()
+    public async Task MovieSearchReadsTheAddOnsTorrentEntriesAndRanksLanguageSeedersQualityAndSize()
     {
-        var first = "[" + string.Join(",",
-            Row("Dune.2021.2160p.UHD.BluRay.x265", Hash('1'), 900, 40 * GB),
-            Row("Dune.2021.720p.WEBRip.x264", Hash('2'), 40, 1 * GB),
-            Row("Dune.2021.1080p.WEB-DL.x264", Hash('3'), 20, 3 * GB),
-            Row("Dune.2021.1080p.FRENCH.WEB", Hash('4'), 500, 3 * GB),
-            Row("Dune.2021.HDCAM.x264", Hash('5'), 2000, 800 * MB),
-            Row("Dune.2021.1080p.BluRay.Tiny", Hash('6'), 3, 2 * GB),
-            Row("Dune.2021.1080p.Fake", Hash('7'), 60, 80 * MB),
-            Row("Dune.Part.Two.2024.1080p.WEB", Hash('8'), 999, 3 * GB),
-            Row("Dune.1984.1080p.BluRay", Hash('9'), 300, 8 * GB, "tt0087182"),
-            Row("Dune.2021.1080p.Dead", Hash('b'), 0, 3 * GB),
-            Row("Dune.S01E01.1080p", Hash('c'), 50, 1 * GB),
-            Row("No results returned", Hash('0'), 0, 0)) + "]";
-        var ranked = BotStreamService.RankReleases([first], "Dune", "2021", 0, 0, null, deep: false);
-        Assert.Equal([Hash('3'), Hash('2'), Hash('5'), Hash('7'), Hash('1'), Hash('6'), Hash('4')], ranked.Select(r => r.Hash));
+        var streams = Streams(
+            Entry("Dune.2021.2160p.UHD.BluRay.x265", Hash('1'), 900, "40 GB"),
+            Entry("Dune.2021.720p.WEBRip.x264", Hash('2'), 40, "1 GB"),
+            $$"""{"name":"Add-on","title":"Dune.2021.1080p.WEB-DL.x264\n👤 20 ⚙️ Index","infoHash":"{{Hash('3')}}","fileIdx":0,"sources":["tracker:udp://tracker.example:1337/announce","dht:""" +
+            $$"""{{Hash('3')}}"],"behaviorHints":{"filename":"Dune.mkv","videoSize":{{3 * GB}} } }""",
+            Entry("Dune.2021.1080p.FRENCH.WEB", Hash('4'), 500, "3 GB"),
+            $$"""{"name":"Add-on\nCAM","description":"Dune.2021.HDCAM.x264\n👤 2000 💾 800 MB","infoHash":"{{Hash('5')}}"}""",
+            Entry("Dune.2021.1080p.BluRay.Tiny", Hash('6'), 3, "2 GB"),
+            Entry("Dune.2021.1080p.Fake", Hash('7'), 60, "80 MB"),
+            $$"""{"name":"Other add-on","infoHash":"{{Hash('d')}}","behaviorHints":{"filename":"Dune.2021.1080p.BluRay.x264.mkv","videoSize":{{9 * GB}} } }""",
+            Entry("Dune.2021.1080p.Dead", Hash('b'), 0, "3 GB"),
+            Entry("Dune.S01E01.1080p", Hash('c'), 50, "1 GB"),
+            Entry("Dune.2021.1080p.Again", Hash('3'), 99, "3 GB"),
+            """{"name":"Direct","title":"Dune 1080p","url":"https://cdn.example/dune.mp4"}""");
+        var ranked = BotStreamService.RankReleases(streams, 0, 0, deep: false);
+        Assert.Equal([Hash('3'), Hash('2'), Hash('5'), Hash('7'), Hash('1'), Hash('6'), Hash('d'), Hash('4')], ranked.Select(r => r.Hash));
         var best = ranked[0];
-        Assert.Equal(("1080p", "English", 20, 3 * GB), (best.Quality, best.Language, best.Seeders, best.EstimatedBytes));
-        Assert.StartsWith("magnet:?xt=urn:btih:" + Hash('3') + "&dn=Dune.2021.1080p.WEB-DL.x264&tr=", best.Magnet);
+        Assert.Equal(("Dune.2021.1080p.WEB-DL.x264", "1080p", "English", 20, 3 * GB), (best.Name, best.Quality, best.Language, best.Seeders, best.EstimatedBytes));
+        Assert.Equal("magnet:?xt=urn:btih:" + Hash('3') + "&dn=Dune.2021.1080p.WEB-DL.x264&tr=udp%3A%2F%2Ftracker.example%3A1337%2Fannounce", best.Magnet);
+        Assert.Equal("magnet:?xt=urn:btih:" + Hash('2') + "&dn=Dune.2021.720p.WEBRip.x264", ranked[1].Magnet);
+        Assert.Equal(("CAM", 800 * MB, 2000), (ranked[2].Quality, ranked[2].EstimatedBytes, ranked[2].Seeders));
+        Assert.Equal(("Dune.2021.1080p.BluRay.x264.mkv", 0, 9 * GB), (ranked[6].Name, ranked[6].Seeders, ranked[6].EstimatedBytes));
         Assert.Equal(("French", "1080p"), (ranked[^1].Language, ranked[^1].Quality));
-        Assert.Equal("CAM", ranked[2].Quality);
 
-        // Once the IMDb id is known: releases tagged with another title go, the tagged one stays whatever its name,
-        // a release met in two answers counts once, and Deep Search keeps English-labeled releases only.
-        var byId = "[" + Row("Dune.Part.One.2021.1080p.BluRay", Hash('d'), 70, 4 * GB, "tt1160419") + "," +
-                   Row("Dune.2021.1080p.WEB-DL.x264", Hash('3'), 20, 3 * GB, "tt1160419") + "]";
-        var deep = BotStreamService.RankReleases([first, byId], "Dune", "2021", 0, 0, "tt1160419", deep: true);
-        Assert.Equal([Hash('d'), Hash('3'), Hash('2'), Hash('5'), Hash('7'), Hash('1'), Hash('6')], deep.Select(r => r.Hash));
-        Assert.DoesNotContain(deep, r => r.Hash == Hash('9') || r.Language != "English");
+        // Deep Search keeps English-labeled releases only; without an IMDb id the add-ons are not asked and there is none.
+        var deep = BotStreamService.RankReleases(streams, 0, 0, deep: true);
+        Assert.Equal(ranked.SkipLast(1).Select(r => r.Hash), deep.Select(r => r.Hash));
+        await using var bot = new BotStreamService(isolateTorClient: false);
+        Assert.Empty(await bot.SearchAsync("Dune", "2021", 0, 0, Task.FromResult<string?>(null), deep: false, CancellationToken.None));
     }
 
     [Fact]
     public void EpisodeSearchAndFileSelectionFindTheEpisodeInReleasesAndPacks()
     {
-        var answer = "[" + string.Join(",",
-            Row("The.Office.US.S02.Complete.720p", Hash('1'), 80, 12 * GB),
-            Row("The Office US S02E03 720p HDTV", Hash('2'), 30, 300 * MB),
-            Row("The.Office.US.S02E01-E04.1080p", Hash('3'), 25, 2 * GB),
-            Row("The.Office.US.S02E04.720p", Hash('4'), 90, 300 * MB),
-            Row("The.Office.US.S03E03.720p", Hash('5'), 90, 300 * MB),
-            Row("The.Office.US.Season.3.720p", Hash('6'), 90, 9 * GB),
-            Row("The Officer S02E03 720p", Hash('7'), 90, 300 * MB)) + "]";
-        var ranked = BotStreamService.RankReleases([answer], "The Office US", "2005", 2, 3, null, deep: false);
-        Assert.Equal([Hash('3'), Hash('2'), Hash('1')], ranked.Select(r => r.Hash));
+        var streams = Streams(
+            Entry("The.Office.US.S02.Complete.720p\\nThe.Office.US.S02E03.720p.mkv", Hash('1'), 80, "12 GB", ",\"fileIdx\":2"),
+            Entry("The Office US S02E03 720p HDTV", Hash('2'), 30, "300 MB"),
+            Entry("The.Office.US.S02E01-E04.1080p", Hash('3'), 25, "2 GB"),
+            Entry("The.Office.US.S02E04.720p", Hash('4'), 90, "300 MB"),
+            Entry("The.Office.US.S03E03.720p", Hash('5'), 90, "300 MB"),
+            Entry("The.Office.US.Season.3.720p", Hash('6'), 90, "9 GB"),
+            Entry("The.Office.US.Complete.Series.720p", Hash('7'), 90, "40 GB", ",\"behaviorHints\":{\"filename\":\"The.Office.US.S02E03.mkv\"}"),
+            Entry("The.Office.US.Complete.Series.1080p", Hash('8'), 90, "60 GB"));
+        var ranked = BotStreamService.RankReleases(streams, 2, 3, deep: false);
+        Assert.Equal([Hash('3'), Hash('2'), Hash('7'), Hash('1')], ranked.Select(r => r.Hash));
 
         var pack = new List<(string, long)>
         {

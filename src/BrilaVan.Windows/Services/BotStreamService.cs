@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using BrilaVan.Windows.Models;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using MonoTorrent;
 using MonoTorrent.Client;
 using ReusableTasks;
@@ -35,18 +36,12 @@ public sealed record BotVideo(int Index, string Path, long SizeBytes, string Lan
     public string DisplayLabel => $"{Path}  •  {BotStreamService.FormatSize(SizeBytes)}  •  {Language}";
 }
 
-/// <summary>Streaming Bot / Deep Search: finds releases of a title on a public torrent index, opens the chosen
-/// release's magnet in the BitTorrent engine and serves its video file to the player from a loopback HTTP address.</summary>
+/// <summary>Streaming Bot / Deep Search: finds releases of a title among the torrent entries (<c>infoHash</c>) that the
+/// account's own add-on providers give for its IMDb id (the same provider list as Deep Link, read by
+/// <see cref="BrilaVanApi.GetDeepLinkStreams"/>), opens the chosen release's magnet in the BitTorrent engine and serves
+/// its video file to the player from a loopback HTTP address.</summary>
 public sealed class BotStreamService : IAsyncDisposable
 {
-    // The index's JSON search in its video category: an array of {name, info_hash, seeders, size, imdb},
-    // all strings; an empty answer is one row with an all-zero hash.
-    private const string SearchUrl = "https://apibay.org/q.php?cat=200&q=";
-    private static readonly string[] Trackers =
-    [
-        "udp://tracker.opentrackr.org:1337/announce", "udp://open.stealth.si:80/announce",
-        "udp://tracker.torrent.eu.org:451/announce", "udp://exodus.desync.com:6969/announce"
-    ];
     private static readonly HashSet<string> VideoExtensions = [".mkv", ".mp4", ".m4v", ".avi", ".mov", ".webm", ".ts", ".m2ts", ".wmv", ".mpg", ".mpeg"];
     private static readonly (string Quality, string[] Tags)[] QualityTags =
     [
@@ -67,7 +62,8 @@ public sealed class BotStreamService : IAsyncDisposable
         ["dutch"] = "Dutch", ["multi"] = "Multi", ["dual"] = "Multi"
     };
     private static readonly Regex NonWord = new(@"[^\p{L}\p{N}]+");
-    private static readonly Regex Year = new(@"\b(?:19|20)\d\d\b");
+    // The peers an add-on's entry text names: "👤 123" (or "🌱 123", "Seeders: 123").
+    private static readonly Regex Seeds = new(@"(?:👤|🌱|seeders?:?)\s*(\d{1,9})\b", RegexOptions.IgnoreCase);
     // Where a release name leaves its title: the year, the episode or the resolution.
     private static readonly Regex AfterTitle = new(@"\b(?:(?:19|20)\d\d|s\d{1,2}e\d{1,3}|\d{3,4}[pi])\b");
     private static readonly Regex EpisodeMarker = new(@"\bs(?<s>\d{1,2})[ ._]?e(?<e>\d{1,3})(?:(?:-?e|-)(?<last>\d{1,3}))?(?!\d)|\b(?<s>\d{1,2})x(?<e>\d{2,3})\b", RegexOptions.IgnoreCase);
@@ -79,8 +75,7 @@ public sealed class BotStreamService : IAsyncDisposable
     // The player's stream is on this machine: loopback requests never go through Tor.
     private static readonly HttpClient LoopbackHttp = TorConnection.CreateHttpClient(Timeout.InfiniteTimeSpan, direct: true);
 
-    private readonly HttpClient _http;
-    private readonly bool _ownsHttp;
+    private readonly BrilaVanApi _api = new(new LocalState());
     private readonly string _cacheFolder;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private ClientEngine? _engine;
@@ -93,9 +88,8 @@ public sealed class BotStreamService : IAsyncDisposable
 
     public BotStreamService(bool isolateTorClient)
     {
-        // The download service keeps a Tor client and a torrent cache of its own, apart from the player's.
-        _ownsHttp = isolateTorClient;
-        _http = isolateTorClient ? TorConnection.CreateHttpClient(TimeSpan.FromSeconds(30)) : SharedHttp;
+        // The download service keeps a torrent cache of its own, apart from the player's (each service asks the
+        // providers through its own API client).
         _cacheFolder = Path.Combine(Path.GetTempPath(), "BrilaVan-StreamingBot", isolateTorClient ? "download" : "stream");
     }
 
@@ -126,46 +120,42 @@ public sealed class BotStreamService : IAsyncDisposable
         }
     }
 
-    /// <summary>Searches the index for the title (the episode, or the movie of that year), reports the first ranked
-    /// answer, then asks by IMDb id when the answer lacks a 1080p/720p release (always in Deep Search, which also
-    /// looks for season packs and keeps English-labeled releases only).</summary>
+    /// <summary>Asks the account's add-on providers for the title's streams by its IMDb id (an episode as
+    /// id:season:episode) and ranks their torrent entries with <see cref="RankReleases"/> (Deep Search keeps
+    /// English-labeled releases only). Without an IMDb id (no TMDB key, no TMDB id or no answer) there are no releases.
+    /// The providers answer together, so there is no earlier partial answer to report through <paramref name="progress"/>.</summary>
     public async Task<IReadOnlyList<BotRelease>> SearchAsync(string title, string year, int season, int episode, Task<string?> imdb, bool deep, CancellationToken token, IProgress<IReadOnlyList<BotRelease>>? progress = null)
     {
-        var answers = new List<string> { await _http.GetStringAsync(SearchUrl + Uri.EscapeDataString(episode > 0 ? $"{title} S{season:00}E{episode:00}" : $"{title} {year}".Trim()), token) };
-        var ranked = RankReleases(answers, title, year, season, episode, null, deep);
-        if (ranked.Count > 0) progress?.Report(ranked);
-        if (deep && episode > 0) answers.Add(await _http.GetStringAsync(SearchUrl + Uri.EscapeDataString($"{title} S{season:00}"), token));
-        var id = await imdb;
-        if (id is not null && (deep || !ranked.Any(r => r.Quality is "1080p" or "720p")))
-            answers.Add(await _http.GetStringAsync(SearchUrl + Uri.EscapeDataString(id), token));
-        return RankReleases(answers, title, year, season, episode, id, deep);
+        if (await imdb is not { } id) return [];
+        var streams = await _api.GetDeepLinkStreams(episode > 0, id, 0, season, episode, token);
+        return RankReleases(streams.Select(s => s.Stream), season, episode, deep);
     }
 
-    /// <summary>Reads the index's answers into releases of the wanted title and ranks them: English first, then
-    /// releases with at least five seeders, the wanted episode before season packs, a size that fits the quality before
-    /// an odd one, 1080p, 720p, 2160p, SD, unknown, CAM, more seeders, then the smaller release. Releases without
-    /// seeders, of another title (by name, or by IMDb tag once the id is known) or of another episode are left out.</summary>
-    internal static IReadOnlyList<BotRelease> RankReleases(IEnumerable<string> answers, string title, string year, int season, int episode, string? imdb, bool deep)
+    /// <summary>Reads the add-ons' stream entries that carry an <c>infoHash</c> into releases and ranks them: English
+    /// first, then releases with at least five seeders, the wanted episode before season packs, a size that fits the
+    /// quality before an odd one, 1080p, 720p, 2160p, SD, unknown, CAM, more seeders, then the smaller release. The name
+    /// is the first line of the entry's title (or description, else its file name); the magnet carries the entry's own
+    /// trackers. Entries whose text shows no peers, of another episode (or, for a movie, of an episode) are left out.</summary>
+    internal static IReadOnlyList<BotRelease> RankReleases(IEnumerable<JsonObject> streams, int season, int episode, bool deep)
     {
-        var wanted = Words(title);
         var releases = new Dictionary<string, BotRelease>(StringComparer.OrdinalIgnoreCase);
-        foreach (var answer in answers)
+        foreach (var stream in streams)
         {
-            using var document = JsonDocument.Parse(answer);
-            if (document.RootElement.ValueKind != JsonValueKind.Array) continue;
-            foreach (var row in document.RootElement.EnumerateArray())
-            {
-                string name = Field(row, "name"), hash = Field(row, "info_hash"), tag = Field(row, "imdb");
-                long.TryParse(Field(row, "seeders"), out var seeders);
-                long.TryParse(Field(row, "size"), out var size);
-                if (!InfoHash.IsMatch(hash) || hash.All(c => c == '0') || seeders <= 0 || releases.ContainsKey(hash)) continue;
-                bool tagged = imdb is not null && tag.Equals(imdb, StringComparison.OrdinalIgnoreCase);
-                if (!tagged && (imdb is not null && tag.Length > 0 || !TitleMatches(Words(name), wanted, year, episode > 0))) continue;
-                if (episode > 0 ? !CoversEpisode(name, season, episode) : EpisodeMarker.IsMatch(name)) continue;
-                var language = Language(name);
-                if (deep && language != "English") continue;
-                releases[hash] = new BotRelease(name, hash.ToUpperInvariant(), Magnet(hash, name), size, (int)Math.Min(seeders, int.MaxValue), language, Quality(name));
-            }
+            var hash = JsonRead.Str(stream, "infoHash");
+            if (!InfoHash.IsMatch(hash) || releases.ContainsKey(hash)) continue;
+            var file = stream["behaviorHints"] is JsonObject hints ? JsonRead.Str(hints, "filename") : "";
+            var text = $"{JsonRead.Str(stream, "title")}\n{JsonRead.Str(stream, "description")}";
+            var name = text.Split('\n').Select(line => line.Trim()).FirstOrDefault(line => line.Length > 0)
+                ?? (file.Length > 0 ? file : JsonRead.Str(stream, "name"));
+            var peers = Seeds.Match(text);
+            int seeders = peers.Success ? int.Parse(peers.Groups[1].Value) : 0;
+            if (peers.Success && seeders == 0) continue;
+            if (episode > 0 ? !CoversEpisode($"{text}\n{file}", season, episode) : EpisodeMarker.IsMatch(name)) continue;
+            var language = Language(name);
+            if (deep && language != "English") continue;
+            var trackers = JsonRead.Strings(stream, "sources").Where(s => s.StartsWith("tracker:", StringComparison.OrdinalIgnoreCase)).Select(s => s["tracker:".Length..]);
+            releases[hash] = new BotRelease(name, hash.ToUpperInvariant(), Magnet(hash, name, trackers),
+                BrilaVanApi.DeepLinkStreamSize(stream, text), seeders, language, Quality(name));
         }
         return releases.Values
             .OrderBy(r => r.Language == "English" ? 0 : 1)
@@ -178,11 +168,6 @@ public sealed class BotStreamService : IAsyncDisposable
             .ToList();
     }
 
-    private static string Field(JsonElement row, string name) =>
-        row.ValueKind == JsonValueKind.Object && row.TryGetProperty(name, out var value)
-            ? value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : value.ToString()
-            : "";
-
     // A release far smaller than its quality needs is usually fake or broken; a far larger one streams slowly.
     private static bool PlausibleSize(BotRelease release, bool episode)
     {
@@ -191,8 +176,8 @@ public sealed class BotStreamService : IAsyncDisposable
         return mb >= least && mb <= (episode ? 8_192 : 30_720);
     }
 
-    private static string Magnet(string hash, string name) =>
-        $"magnet:?xt=urn:btih:{hash.ToUpperInvariant()}&dn={Uri.EscapeDataString(name)}" + string.Concat(Trackers.Select(t => "&tr=" + Uri.EscapeDataString(t)));
+    private static string Magnet(string hash, string name, IEnumerable<string> trackers) =>
+        $"magnet:?xt=urn:btih:{hash.ToUpperInvariant()}&dn={Uri.EscapeDataString(name)}" + string.Concat(trackers.Select(t => "&tr=" + Uri.EscapeDataString(t)));
 
     /// <summary>Lower-case words without accents or punctuation; "&amp;" reads as "and".</summary>
     private static string Words(string text)
@@ -200,17 +185,6 @@ public sealed class BotStreamService : IAsyncDisposable
         var plain = new string(text.Replace("&", " and ").Replace("'", "").Replace("’", "").Normalize(NormalizationForm.FormD)
             .Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark).ToArray());
         return string.Join(' ', NonWord.Split(plain.ToLowerInvariant()).Where(w => w.Length > 0));
-    }
-
-    // The title's words in a row; for a movie, a year after them must be the wanted one (give or take one).
-    private static bool TitleMatches(string name, string title, string year, bool series)
-    {
-        if (title.Length == 0) return false;
-        var at = $" {name} ".IndexOf($" {title} ", StringComparison.Ordinal);
-        if (at < 0) return false;
-        if (series || !int.TryParse(year, out var wanted)) return true;
-        var years = Year.Matches(name[Math.Min(name.Length, at + title.Length)..]);
-        return years.Count == 0 || years.Any(m => Math.Abs(int.Parse(m.Value) - wanted) <= 1);
     }
 
     /// <summary>True or false when the text names episodes (S01E02, S01E01-E03, 1x02), null when it names none.</summary>
@@ -442,6 +416,6 @@ public sealed class BotStreamService : IAsyncDisposable
     {
         await StopCurrentAsync();
         _engine?.Dispose();
-        if (_ownsHttp) _http.Dispose();
+        _api.Dispose();
     }
 }

@@ -937,9 +937,7 @@ public sealed class BrilaVanApi : IDisposable
     {
         var id = MetadataId(item);
         if (id <= 0) { return []; }
-        var type = series ? "series" : "movie";
 
-        var config = await ReadDeepLinkJson(new Uri(new Uri(_state.DirectApi), "../deeplink/providers.php"), ct);
         var imdb = "";
         if (!string.IsNullOrWhiteSpace(_state.TmdbKey))
         {
@@ -954,6 +952,34 @@ public sealed class BrilaVanApi : IDisposable
             catch (Exception ex) when (IsDeepLinkLookupFailure(ex, ct)) { }
         }
 
+        var results = new List<DeepLinkSource>();
+        foreach (var (providerName, stream) in await GetDeepLinkStreams(series, imdb, id, season, episode, ct))
+        {
+            if (!TryDeepLinkUrl(JsonRead.Str(stream, "url"), out var streamUrl)) continue;
+            var rawLabel = JsonRead.Str(stream, "title");
+            if (string.IsNullOrWhiteSpace(rawLabel)) rawLabel = JsonRead.Str(stream, "name");
+            if (string.IsNullOrWhiteSpace(rawLabel)) rawLabel = "Direct stream";
+            var size = DeepLinkStreamSize(stream, $"{rawLabel} {JsonRead.Str(stream, "description")}");
+            results.Add(new DeepLinkSource(providerName, rawLabel[..Math.Min(140, rawLabel.Length)], streamUrl, size));
+        }
+
+        return results
+            .DistinctBy(source => source.Url.AbsoluteUri)
+            .OrderBy(source => source.Size > 0 ? source.Size : long.MaxValue)
+            .ThenBy(source => source.Provider, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(source => source.Label, StringComparer.OrdinalIgnoreCase)
+            .ToArray();
+    }
+
+    /// <summary>The stream entries (Stremio: <c>url</c>, or <c>infoHash</c> with <c>sources</c>) that each enabled add-on
+    /// of the account's provider list gives for the title, by its IMDb id (or <c>tmdb:{id}</c> where an add-on takes
+    /// those and <paramref name="tmdbId"/> is known), a series episode as <c>id:season:episode</c>; with the provider's
+    /// name. An add-on that fails gives none.</summary>
+    internal async Task<(string Provider, System.Text.Json.Nodes.JsonObject Stream)[]> GetDeepLinkStreams(
+        bool series, string imdb, int tmdbId, int season, int episode, CancellationToken ct)
+    {
+        var type = series ? "series" : "movie";
+        var config = await ReadDeepLinkJson(new Uri(new Uri(_state.DirectApi), "../deeplink/providers.php"), ct);
         var resolved = await Task.WhenAll(JsonRead.Items(config, "providers").OfType<System.Text.Json.Nodes.JsonObject>()
                 .Where(provider => JsonRead.Bool(provider, "enabled"))
                 .Select(async provider =>
@@ -961,10 +987,10 @@ public sealed class BrilaVanApi : IDisposable
                     try
                     {
                         if (!TryDeepLinkUrl(JsonRead.Str(provider, "manifest"), out var manifest) ||
-                            !manifest.AbsolutePath.EndsWith("/manifest.json", StringComparison.OrdinalIgnoreCase)) return Array.Empty<DeepLinkSource>();
+                            !manifest.AbsolutePath.EndsWith("/manifest.json", StringComparison.OrdinalIgnoreCase)) return [];
                         var document = await ReadDeepLinkJson(manifest, ct);
                         var declaredTypes = DeepLinkStrings(document["types"]);
-                        if (declaredTypes.Length > 0 && !declaredTypes.Contains(type)) return Array.Empty<DeepLinkSource>();
+                        if (declaredTypes.Length > 0 && !declaredTypes.Contains(type)) return [];
                         var providerName = JsonRead.Str(provider, "name");
                         if (string.IsNullOrWhiteSpace(providerName)) providerName = JsonRead.Str(document, "name");
                         if (string.IsNullOrWhiteSpace(providerName)) providerName = "Add-on";
@@ -978,48 +1004,39 @@ public sealed class BrilaVanApi : IDisposable
                             var resourceTypes = DeepLinkStrings(r?["types"]);
                             if (resourceTypes.Length > 0 && !resourceTypes.Contains(type)) continue;
                             var prefixes = DeepLinkStrings(r?["idPrefixes"] ?? document["idPrefixes"]);
-                            var tmdb = $"tmdb:{id}";
+                            var tmdb = $"tmdb:{tmdbId}";
                             var streamId = imdb.Length > 0 && (prefixes.Length == 0 || prefixes.Any(p => imdb.StartsWith(p, StringComparison.Ordinal)))
                                     ? imdb
-                                    : prefixes.Any(p => tmdb.StartsWith(p, StringComparison.Ordinal)) ? tmdb : "";
+                                    : tmdbId > 0 && prefixes.Any(p => tmdb.StartsWith(p, StringComparison.Ordinal)) ? tmdb : "";
                             if (streamId.Length == 0) continue;
                             var stremioId = series ? $"{streamId}:{season}:{episode}" : streamId;
                             // Stremio's manifest.json lives at the resource base URL.
                             var streams = await ReadDeepLinkJson(new Uri(manifest,
                                 $"stream/{type}/{stremioId}.json"), ct);
-                            var results = new List<DeepLinkSource>();
-                            foreach (var stream in JsonRead.Items(streams, "streams").OfType<System.Text.Json.Nodes.JsonObject>())
-                            {
-                                if (!TryDeepLinkUrl(JsonRead.Str(stream, "url"), out var streamUrl)) continue;
-                                var rawLabel = JsonRead.Str(stream, "title");
-                                if (string.IsNullOrWhiteSpace(rawLabel)) rawLabel = JsonRead.Str(stream, "name");
-                                if (string.IsNullOrWhiteSpace(rawLabel)) rawLabel = "Direct stream";
-                                var text = $"{rawLabel} {JsonRead.Str(stream, "description")}";
-                                var size = new[] { "sizeBytes", "size_bytes", "contentLength", "content_length", "size" }
-                                    .Select(key => DeepLinkSize(stream[key]?.ToString())).FirstOrDefault(value => value > 0);
-                                if (size == 0 && stream["behaviorHints"] is System.Text.Json.Nodes.JsonObject behavior)
-                                {
-                                    size = DeepLinkSize(behavior["videoSize"]?.ToString());
-                                }
-                                if (size == 0) size = DeepLinkSize(text);
-                                results.Add(new DeepLinkSource(providerName, rawLabel[..Math.Min(140, rawLabel.Length)], streamUrl, size));
-                            }
-                            return results.ToArray();
+                            return JsonRead.Items(streams, "streams").OfType<System.Text.Json.Nodes.JsonObject>()
+                                .Select(stream => (providerName, stream)).ToArray();
                         }
-                        return Array.Empty<DeepLinkSource>();
+                        return [];
                     }
                     catch (Exception ex) when (IsDeepLinkLookupFailure(ex, ct))
                     {
-                        return Array.Empty<DeepLinkSource>();
+                        return Array.Empty<(string, System.Text.Json.Nodes.JsonObject)>();
                     }
                 }));
+        return resolved.SelectMany(streams => streams).ToArray();
+    }
 
-        return resolved.SelectMany(sources => sources)
-            .DistinctBy(source => source.Url.AbsoluteUri)
-            .OrderBy(source => source.Size > 0 ? source.Size : long.MaxValue)
-            .ThenBy(source => source.Provider, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(source => source.Label, StringComparer.OrdinalIgnoreCase)
-            .ToArray();
+    /// <summary>A stream entry's size: its own byte count, the add-on's <c>behaviorHints.videoSize</c>, or the size its
+    /// <paramref name="text"/> names ("1.4 GB"); 0 when none.</summary>
+    internal static long DeepLinkStreamSize(System.Text.Json.Nodes.JsonObject stream, string text)
+    {
+        var size = new[] { "sizeBytes", "size_bytes", "contentLength", "content_length", "size" }
+            .Select(key => DeepLinkSize(stream[key]?.ToString())).FirstOrDefault(value => value > 0);
+        if (size == 0 && stream["behaviorHints"] is System.Text.Json.Nodes.JsonObject behavior)
+        {
+            size = DeepLinkSize(behavior["videoSize"]?.ToString());
+        }
+        return size == 0 ? DeepLinkSize(text) : size;
     }
 
     private static long DeepLinkSize(string? text)
