@@ -9,11 +9,11 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial record RemoteAssistSession;
 
-    private sealed record SportsSourceOption(string Caption, SportsHubSource? Imported, Channel? Backup);
+    public sealed record SportsSourceOption(string Caption, SportsHubSource? Imported, Channel? Backup);
 
-    private sealed record CatalogGenreChoice(string Key, string Name);
+    public sealed record CatalogGenreChoice(string Key, string Name);
 
-    private sealed class LiveGuideRow
+    public sealed class LiveGuideRow
     {
         public required Channel Channel { get; init; }
 

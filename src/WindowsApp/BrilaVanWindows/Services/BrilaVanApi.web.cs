@@ -927,7 +927,7 @@ public sealed class BrilaVanApi : IDisposable
         return "";
     }
 
-    internal sealed record DeepLinkSource(string Provider, string Label, Uri Url, long Size)
+    public sealed record DeepLinkSource(string Provider, string Label, Uri Url, long Size)
     {
         public string SizeLabel => BotStreamService.FormatSize(Size);
     }
