@@ -154,4 +154,13 @@ public class BotTests
         await bot.StopCurrentAsync();
         await Assert.ThrowsAnyAsync<HttpRequestException>(() => http.GetAsync(url, timeout.Token));
     }
+
+    [Fact]
+    public async Task AReleaseWithoutMetadataInTimeFailsAsATimeoutNotAsTheUsersCancellation()
+    {
+        // The stand-in's torrents never get their metadata: the 60 s deadline is what ends the wait.
+        await using var bot = new BotStreamService(isolateTorClient: true);
+        var release = new BotRelease("Film.2020.1080p", Hash('a'), "magnet:?xt=urn:btih:" + Hash('a'), GB, 5, "English", "1080p");
+        await Assert.ThrowsAsync<TimeoutException>(() => bot.InspectAsync(release, 0, 0, deep: false, CancellationToken.None));
+    }
 }

@@ -236,7 +236,8 @@ public sealed class BotStreamService : IAsyncDisposable
             await torrent.StartAsync();
         }
         finally { _gate.Release(); }
-        await torrent.WaitForMetadataAsync(metadata);
+        try { await torrent.WaitForMetadataAsync(metadata); }
+        catch (OperationCanceledException) when (!token.IsCancellationRequested) { throw new TimeoutException("The source sent no file list in time."); }
         return SelectVideos(torrent.Files.Select(f => (f.Path, f.Length)).ToList(), release.Name, season, episode);
     }
 
