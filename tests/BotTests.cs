@@ -77,7 +77,7 @@ public class BotTests
         var deep = BotStreamService.RankReleases(streams, 0, 0, deep: true);
         Assert.Equal(ranked.SkipLast(1).Select(r => r.Hash), deep.Select(r => r.Hash));
         await using var bot = new BotStreamService(isolateTorClient: false);
-        Assert.Empty(await bot.SearchAsync("Dune", "2021", 0, 0, Task.FromResult<string?>(null), deep: false, CancellationToken.None));
+        Assert.Empty(await bot.SearchAsync("Dune", "2021", 0, 0, Task.FromResult(""), deep: false, CancellationToken.None));
     }
 
     [Fact]

@@ -1,13 +1,11 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using BrilaVan.Windows.Models;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using MonoTorrent;
 using MonoTorrent.Client;
@@ -71,7 +69,6 @@ public sealed class BotStreamService : IAsyncDisposable
     private static readonly Regex InfoHash = new("^[0-9a-fA-F]{40}$");
     private static readonly Regex Sample = new(@"(?:^|[/\\. _-])(?:sample|trailer)(?:[/\\. _-]|$)", RegexOptions.IgnoreCase);
     private static readonly Regex RangeHeader = new(@"^bytes=(\d{0,18})-(\d{0,18})$", RegexOptions.IgnoreCase);
-    private static readonly HttpClient SharedHttp = TorConnection.CreateHttpClient(TimeSpan.FromSeconds(30));
     // The player's stream is on this machine: loopback requests never go through Tor.
     private static readonly HttpClient LoopbackHttp = TorConnection.CreateHttpClient(Timeout.InfiniteTimeSpan, direct: true);
 
@@ -102,31 +99,13 @@ public sealed class BotStreamService : IAsyncDisposable
         _ => "Size unknown"
     };
 
-    /// <summary>The title's IMDb id from TMDB's external ids, or null when there is no key, no TMDB id or no answer.</summary>
-    public static async Task<string?> FindImdbIdAsync(VodItem item, string tmdbKey, CancellationToken token)
-    {
-        if (string.IsNullOrWhiteSpace(tmdbKey) || !long.TryParse(item.ExternalId, out var id) || id <= 0) return null;
-        var kind = item.MediaType.ToLowerInvariant() is "tv" or "series" or "show" ? "tv" : "movie";
-        try
-        {
-            var ids = await SharedHttp.GetFromJsonAsync<JsonElement>(
-                $"https://api.themoviedb.org/3/{kind}/{id}/external_ids?api_key={Uri.EscapeDataString(tmdbKey)}", token);
-            var imdb = ids.ValueKind == JsonValueKind.Object && ids.TryGetProperty("imdb_id", out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-            return imdb is not null && Regex.IsMatch(imdb, "^tt[0-9]{5,12}$") ? imdb : null;
-        }
-        catch (Exception ex) when (ex is HttpRequestException or JsonException || ex is OperationCanceledException && !token.IsCancellationRequested)
-        {
-            return null;
-        }
-    }
-
     /// <summary>Asks the account's add-on providers for the title's streams by its IMDb id (an episode as
     /// id:season:episode) and ranks their torrent entries with <see cref="RankReleases"/> (Deep Search keeps
     /// English-labeled releases only). Without an IMDb id (no TMDB key, no TMDB id or no answer) there are no releases.
     /// The providers answer together, so there is no earlier partial answer to report through <paramref name="progress"/>.</summary>
-    public async Task<IReadOnlyList<BotRelease>> SearchAsync(string title, string year, int season, int episode, Task<string?> imdb, bool deep, CancellationToken token, IProgress<IReadOnlyList<BotRelease>>? progress = null)
+    public async Task<IReadOnlyList<BotRelease>> SearchAsync(string title, string year, int season, int episode, Task<string> imdb, bool deep, CancellationToken token, IProgress<IReadOnlyList<BotRelease>>? progress = null)
     {
-        if (await imdb is not { } id) return [];
+        if (await imdb is not { Length: > 0 } id) return [];
         var streams = await _api.GetDeepLinkStreams(episode > 0, id, 0, season, episode, token);
         return RankReleases(streams.Select(s => s.Stream), season, episode, deep);
     }

@@ -65,7 +65,7 @@ private async Task BeginBotSearch(VodItem item,bool deep,int season,int episode)
             BotSearchStatus.Text=$"{hits.Count} results · choose Play or Download";
             ScheduleBotAutoStart(generation,token);
         }));
-        var imdb=BotStreamService.FindImdbIdAsync(item,_local.TmdbKey,token);
+        var imdb=_api.FindImdbIdAsync(item,IsSeries(item),token);
         var initial=await _streamingBot.SearchAsync(item.Title,item.Year,season,episode,imdb,deep,token,missingQualityProgress);
         if(generation!=_botGeneration)return;searchComplete=true;
         if(_openingBotRelease||_preparingBotPlayback||_botStreamUrl!=null){

@@ -927,16 +927,11 @@ public sealed class BrilaVanApi : IDisposable
         return "";
     }
 
-    internal sealed record DeepLinkSource(string Provider, string Label, Uri Url, long Size)
-    {
-        public string SizeLabel => BotStreamService.FormatSize(Size);
-    }
-
-    internal async Task<DeepLinkSource[]> GetDeepLinkSources(
-        VodItem item, bool series, int season, int episode, CancellationToken ct)
+    /// <summary>The title's IMDb id from TMDB's external ids, or "" when there is no key, no TMDB id or no answer.</summary>
+    internal async Task<string> FindImdbIdAsync(VodItem item, bool series, CancellationToken ct)
     {
         var id = MetadataId(item);
-        if (id <= 0) { return []; }
+        if (id <= 0) { return ""; }
 
         var imdb = "";
         if (!string.IsNullOrWhiteSpace(_state.TmdbKey))
@@ -951,6 +946,21 @@ public sealed class BrilaVanApi : IDisposable
             }
             catch (Exception ex) when (IsDeepLinkLookupFailure(ex, ct)) { }
         }
+        return imdb;
+    }
+
+    internal sealed record DeepLinkSource(string Provider, string Label, Uri Url, long Size)
+    {
+        public string SizeLabel => BotStreamService.FormatSize(Size);
+    }
+
+    internal async Task<DeepLinkSource[]> GetDeepLinkSources(
+        VodItem item, bool series, int season, int episode, CancellationToken ct)
+    {
+        var id = MetadataId(item);
+        if (id <= 0) { return []; }
+
+        var imdb = await FindImdbIdAsync(item, series, ct);
 
         var results = new List<DeepLinkSource>();
         foreach (var (providerName, stream) in await GetDeepLinkStreams(series, imdb, id, season, episode, ct))
