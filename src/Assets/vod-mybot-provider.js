@@ -49,6 +49,18 @@
     }));
   }, 1000);
 
+  // Watch party guest: BrilaVan posts the host's state into the page as
+  // {kind:'GC_VOD_PARTY_SYNC', positionMs (null: keep the position), paused}.
+  window.addEventListener('message', function (event) {
+    var sync = event.data;
+    if (!sync || sync.kind !== 'GC_VOD_PARTY_SYNC') return;
+    var media = mainMedia();
+    if (!media) return;
+    if (typeof sync.positionMs === 'number') media.currentTime = sync.positionMs / 1000;
+    if (sync.paused) media.pause();
+    else media.play();
+  });
+
   // Smart VOD ad close.
   var enabled = function () { return window.__gcSmartVodAdCloseEnabled === true; };
   var nativeOpen = window.open;
