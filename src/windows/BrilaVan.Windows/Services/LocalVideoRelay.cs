@@ -20,7 +20,7 @@ internal sealed class LocalVideoRelay : IAsyncDisposable
     private readonly string _secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
     private readonly TaskCompletionSource<bool> _receiverRequestedVideo =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
-    private readonly HttpClient _upstream = TorConnection.CreateHttpClient(Timeout.InfiniteTimeSpan, true, false);
+    private readonly HttpClient _upstream;
     private readonly CancellationTokenSource _cts = new();
     private TcpListener? _listener;
     private Task? _acceptLoop;
@@ -28,6 +28,8 @@ internal sealed class LocalVideoRelay : IAsyncDisposable
     public LocalVideoRelay(IPAddress bind, IPAddress receiver, Uri source, string mimeType, string? fileExtension = null)
     {
         _bind = bind; _receiver = receiver; _source = source; _mimeType = mimeType;
+        // A loopback source (the streaming bot's) is on this machine: Tor refuses it, so it is fetched directly.
+        _upstream = TorConnection.CreateHttpClient(Timeout.InfiniteTimeSpan, true, source.IsLoopback);
         var ext = CastMediaInfo.SafeExtension(fileExtension);
         _route = "/" + _secret + "/video" + ext;
     }
