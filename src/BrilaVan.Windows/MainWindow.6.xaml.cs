@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window
     }
 
     // A support session belongs to the account and profile that approved it: end it and stop its poller.
-    private void StopRemoteSupportForAccountChange() => StopRemoteSupport(tellServer: true, "Support session ended: account changed.");
+    private void StopRemoteSupportForAccountChange() { if (_remoteAssist != null) StopRemoteSupport(tellServer: true, "Support session ended: account changed."); }
 
     // The service's https banner on Home, through the Tor artwork relay like the operator logo.
     private void UpdateHomeServiceBanner()
