@@ -382,6 +382,10 @@ public sealed partial class MainWindow : Window
         UpdateCatalogHero(item);
         StopCatalogTrailerPreview();
         _catalogPreviewItem = item;
+        if (!_playbackSettings.TrailerPreviews)
+            return;
+        _catalogPreviewLifetime = new CancellationTokenSource();
+        _ = LoadCatalogTrailerAfterHover(item, _catalogPreviewLifetime);
     }
 
     private bool IsCurrentCatalogTrailer(VodItem item, CancellationTokenSource lifetime)
