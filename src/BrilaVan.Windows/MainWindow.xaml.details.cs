@@ -103,6 +103,7 @@ public sealed partial class MainWindow
                 }
             }
             _detailsTrailerUrl = metadata.TrailerUrl;
+            UpdateDetailsTrailerButton();
             SetDetailsTab(_detailsSelectedTab);
         }
         catch (Exception e)
@@ -138,6 +139,17 @@ public sealed partial class MainWindow
         {
             Footer.Text = "Trailer unavailable: " + SafeError(ex);
         }
+    }
+
+    private void UpdateDetailsTrailerButton()
+    {
+        if (DetailsPlayButton.Parent is not StackPanel actions) return;
+        foreach (var old in actions.Children.OfType<Button>().Where(b => b.Tag is "trailer").ToList())
+            actions.Children.Remove(old);
+        if (TrailerYouTubeId(_detailsTrailerUrl) is null) return;
+        var trailer = new Button { Content = Ui("TRAILER"), Tag = "trailer" };
+        trailer.Click += OpenDetailsTrailer;
+        actions.Children.Add(trailer);
     }
 
     private void UpdateDetailsWatchProgress(Models.VodItem item, long resumeMillis, int runtimeMinutes = 0)
@@ -212,6 +224,7 @@ public sealed partial class MainWindow
         DetailsCrew.Visibility = Visibility.Collapsed;
         DetailsCrewHeading.Visibility = Visibility.Collapsed;
         _detailsTrailerUrl = "";
+        UpdateDetailsTrailerButton();
         _detailsReleaseDate = null;
         UpdateReleaseReminderButton();
 
