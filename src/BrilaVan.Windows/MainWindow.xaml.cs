@@ -153,12 +153,10 @@ public sealed partial class MainWindow : Window {
             string resultPath; string segmentDir;
             if (hls) {
                 var baseName = SanitizeName(item.Title);
-                var destination = _downloadLibrary.Allocate(baseName + ".m3u8");
-                segmentDir = Path.ChangeExtension(destination, null) + "-segments";
+                segmentDir = _downloadLibrary.Allocate(baseName + "-segments");
                 Directory.CreateDirectory(segmentDir);
                 try {
-                    var baseFile = Path.GetFileNameWithoutExtension(destination);
-                    resultPath = await SegmentedHlsDownload.SaveAsync(client, uri, segmentDir, baseFile,
+                    resultPath = await SegmentedHlsDownload.SaveAsync(client, uri, segmentDir, baseName,
                         (done, total) => DispatcherQueue.TryEnqueue(() => SetDownloadStatus($"Downloading segments: {done}/{total}")), token);
                 }
                 catch { try { Directory.Delete(segmentDir, true); } catch { } throw; }
