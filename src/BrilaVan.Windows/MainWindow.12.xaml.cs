@@ -134,6 +134,7 @@ public sealed partial class MainWindow
             {
                 CancelHandoff();
                 _nativeVodPending = false;
+                _playingMediaUrl = media.AbsoluteUri;
                 StopProviderWebPlayback();
                 return;
             }
