@@ -28,18 +28,4 @@ namespace BrilaVan.Windows;
 
 public sealed partial class MainWindow
 {
-    private async void PlayVodClick(object sender, RoutedEventArgs e)
-    {
-        await PlaySelectedVod();
-    }
-
-    /// <summary>Plays the title selected on the details page through the provider chosen there.</summary>
-    private async Task PlaySelectedVod()
-    {
-        if (_detailsItem is not { } item) return;
-        SavePlaybackPosition();
-        _currentVod = item;
-        _activeChosenVodProvider = _detailsSelectedProvider;
-        await PlayCurrentVodAsync();
-    }
 }
