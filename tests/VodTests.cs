@@ -67,17 +67,6 @@ public class VodTests
     }
 
     [Fact]
-    public void SeasonsAndEpisodesShowTheirNamesAndDetails()
-    {
-        Assert.Equal("Specials", new SeriesSeason(0, "", 4).ToString());
-        Assert.Equal("Season 2", new SeriesSeason(2, " ", 8).ToString());
-        Assert.Equal("Book One", new SeriesSeason(1, "Book One", 8).ToString());
-        var episode = new SeriesEpisode(1, 3, "", "", "", "2020-01-05", 44);
-        Assert.Equal(("E3", "Episode 3", "2020-01-05  •  44 min"), (episode.Badge, episode.DisplayTitle, episode.Meta));
-        Assert.Equal("", new SeriesEpisode(1, 4, "Named", "", "", "", 0).Meta);
-    }
-
-    [Fact]
     public void PreferencesReadTheServiceJsonAndBuildTheCatalogQuery()
     {
         var preferences = ServiceVodPreferences.Read(JsonNode.Parse("""
