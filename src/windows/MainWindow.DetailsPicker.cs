@@ -28,4 +28,8 @@ namespace BrilaVan.Windows;
 
 public sealed partial class MainWindow
 {
+    private async void PlayVodClick(object sender, RoutedEventArgs e)
+    {
+        await PlayCurrentVodAsync();
+    }
 }
