@@ -257,7 +257,7 @@ public sealed partial class MainWindow : Window
                     if (_botStreamUrl != null && source.AbsoluteUri == _botStreamUrl) _ = TryNextBotReleaseAsync("Embedded playback could not start.");
                     else HideBuffering();
                 }
-                else if (_botStreamUrl != null && source.ToString() == _botStreamUrl)
+                else if (_botStreamUrl != null && source.AbsoluteUri == _botStreamUrl)
                 {
                     if (_videoOutputCount > 0 && _player.IsPlaying)
                     {

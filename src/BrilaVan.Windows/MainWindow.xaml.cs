@@ -134,6 +134,7 @@ public sealed partial class MainWindow : Window {
             return;
         }
         var item = _currentVod; var session = _session; var account = DownloadAccount(); var profile = DownloadProfile();
+        var season = _activeSeason; var episode = _activeEpisode;
         _vodFileDownloading = true;
         using var cancel = new CancellationTokenSource();
         _vodDownloadCancellation = cancel;
@@ -192,7 +193,7 @@ public sealed partial class MainWindow : Window {
             }
             if (!ReferenceEquals(_session, session) || account != DownloadAccount() || profile != DownloadProfile())
                 throw new OperationCanceledException("Account changed during download.");
-            RegisterSavedDownload(resultPath, item, _activeSeason, _activeEpisode);
+            RegisterSavedDownload(resultPath, item, season, episode);
             SetDownloadStatus("Saved in BrilaVan: " + resultPath);
         }
         catch (OperationCanceledException) { SetDownloadStatus("Download cancelled."); }

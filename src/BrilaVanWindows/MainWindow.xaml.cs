@@ -47,13 +47,13 @@ public sealed partial class MainWindow
             .Select(x => x.Year).Where(x => int.TryParse(x, out var y) && y >= 1900).Distinct().OrderByDescending(x => x)).ToList();
         CatalogYears.ItemsSource = years;
         _selectedYearPill = null;
-        CatalogAllYears.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["GCAction"];
+        CatalogAllYears.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources[_catalogYear == "all" ? "GCAction" : "GCSecondaryAction"];
         var genres = MovieGenres.Where(entry => _session?.Mode == AccountMode.DirectBrilaVan || _catalogUnfiltered.Any(item => HasGenre(item, entry.Key.ToString())))
             .Select(entry => new CatalogGenreChoice(entry.Key.ToString(), Ui(entry.Value))).OrderBy(entry => entry.Name).ToArray();
         CatalogGenres.ItemsSource = genres;
         _selectedGenrePill = null;
-        CatalogAllGenres.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["GCAction"];
         if (_catalogGenre != "all" && !genres.Any(g => g.Key == _catalogGenre)) _catalogGenre = "all";
+        CatalogAllGenres.Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources[_catalogGenre == "all" ? "GCAction" : "GCSecondaryAction"];
         CatalogMovieGenreFilter.Visibility = _vodView == "series" ? Visibility.Collapsed : Visibility.Visible;
         CatalogSeriesYearFilter.Visibility = _vodView == "series" ? Visibility.Visible : Visibility.Collapsed;
         PopulateCatalogSections();

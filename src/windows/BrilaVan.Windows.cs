@@ -125,7 +125,7 @@ public sealed partial class MainWindow
         NavigateTo("live"); ChannelList.SelectedItem = _liveGuideRows.FirstOrDefault(v => v.Channel.StreamUrl == channel.StreamUrl);
     }
     private void UnifiedSearchChanged(object sender, TextChangedEventArgs e)
-    { string term = UnifiedSearchBox.Text.Trim(); SearchFeedbackText.Text = term.Length < 2 ? "Enter at least two characters to search." : "Press Enter or SEARCH to search authorized titles."; if (term.Length < 2) UpdateSearchLists([], ""); }
+    { string term = UnifiedSearchBox.Text.Trim(); if (term.Length < 2) UpdateSearchLists([], ""); SearchFeedbackText.Text = term.Length < 2 ? "Enter at least two characters to search." : "Press Enter or SEARCH to search authorized titles."; }
     private void UnifiedChannelSelected(object sender, SelectionChangedEventArgs e) { }
     private async void VodSearchClick(object sender, RoutedEventArgs e) => await SearchVod();
     private async void VodSearchKey(object sender, KeyRoutedEventArgs e) { if (e.Key == VirtualKey.Enter) await SearchVod(); }

@@ -40,6 +40,10 @@ public sealed class OfflineDownloadLibrary
                 var value = System.Text.Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(_settings), null, DataProtectionScope.CurrentUser));
                 if (Path.IsPathFullyQualified(value)) _folder = value;
             }
+        }
+        catch (Exception error) when (error is IOException or CryptographicException or UnauthorizedAccessException) { }
+        try
+        {
             if (File.Exists(_index)) _entries = JsonSerializer.Deserialize<List<OfflineVideo>>(ProtectedData.Unprotect(File.ReadAllBytes(_index), null, DataProtectionScope.CurrentUser)) ?? new();
         }
         catch (Exception error) when (error is IOException or CryptographicException or JsonException or UnauthorizedAccessException) { _entries = new(); }

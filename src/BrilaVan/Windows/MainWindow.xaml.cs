@@ -164,7 +164,7 @@ private async void DownloadBotReleaseClicked(object sender,RoutedEventArgs e)
             try
             {
                 ShowBotDownloadProgress($"Checking BrilaVan source {attempts}/8: {release.Name}",true);
-                var videos=await _botDownloadService.InspectAsync(release,_botSeason,_botEpisode,_botDeepMode,ct);
+                var videos=await _botDownloadService.InspectAsync(release,downloadSeason,downloadEpisode,_botDeepMode,ct);
                 if(videos.Count==0)throw new InvalidOperationException("No matching video file in this result.");
                 var video=videos[0];
                 var downloadUrl=await _botDownloadService.PrepareAsync(release,video,ct);

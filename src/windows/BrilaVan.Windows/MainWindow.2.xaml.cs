@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
         var isSeries=credit.MediaType.Equals("tv",StringComparison.OrdinalIgnoreCase);
         bool matches(VodItem item)=>IsSeries(item)==isSeries&&item.ExternalId==credit.Id.ToString(System.Globalization.CultureInfo.InvariantCulture);
         var known=_vod.Concat(_directFilterCache.Values.SelectMany(items=>items)).ToList();
-        var found=known.FirstOrDefault(matches)??known.FirstOrDefault(item=>item.Title.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
+        var found=known.FirstOrDefault(matches)??known.FirstOrDefault(item=>IsSeries(item)==isSeries&&item.Title.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
         if(found==null&&observedSession.Mode==AccountMode.ManagedOperator&&observedSession.VodAllowed&&observedSession.Allows("search"))
         {
             PersonStatus.Text="Checking the authorized catalog…";
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window
             {
                 var response=await _api.GetVod(observedSession,credit.Title);
                 if(_session!=observedSession||generation!=_personPageGeneration||PersonDetailOverlay.Visibility!=Visibility.Visible)return;
-                found=response.items.FirstOrDefault(matches)??response.items.FirstOrDefault(item=>item.Title.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
+                found=response.items.FirstOrDefault(matches)??response.items.FirstOrDefault(item=>IsSeries(item)==isSeries&&item.Title.Equals(credit.Title,StringComparison.OrdinalIgnoreCase));
             }
             catch(Exception){}
         }
