@@ -98,7 +98,10 @@ public class CastTests
 
             Assert.Empty((await GetAsync(new Uri(entry, "notes.ts"))).Head);
             Assert.Empty((await GetAsync(new Uri(entry, "/0000/seg0.ts"))).Head);
-            Assert.Empty((await GetAsync(new Uri(entry, "seg0.ts"), "bytes=900-1000")).Head);
+            (head, body) = await GetAsync(new Uri(entry, "seg0.ts"), "bytes=900-1000");
+            Assert.Contains("Content-Range: bytes 900-999/1000", head);
+            Assert.Equal(Video[900..], body);
+            Assert.Empty((await GetAsync(new Uri(entry, "seg0.ts"), "bytes=1000-1000")).Head);
             Assert.Empty((await GetAsync(entry, from: IPAddress.Parse("127.0.0.2"))).Head);
         }
         finally { Directory.Delete(folder, true); }

@@ -151,6 +151,7 @@ public sealed partial class MainWindow : Window
         }
         catch
         {
+            if (stats.Children.Count > 1) stats.Children.RemoveAt(1);
             stats.Children.Add(new TextBlock { Text = "Stats temporarily unavailable." });
         }
         await dialog.ShowAsync();

@@ -148,7 +148,7 @@ public sealed partial class MainWindow
         try
         {
             player.EncounteredError += failed;
-            _currentMedia?.Dispose();
+            _currentMedia?.Dispose(); _currentMedia = null;
             string? cookies = null;
             try
             {

@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
     if (player) player.controls = false;
     return;
   }
-  var state = window.__gcExternalWebState || (window.__gcExternalWebState = { hide: true });
+  var state = window.__gcExternalWebState || (window.__gcExternalWebState = { hide: null });
   if (state.hide === wantsControls) return;
   state.hide = wantsControls;
   var styleId = 'gcNoPageControlsStyle';

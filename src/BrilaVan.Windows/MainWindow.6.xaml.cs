@@ -29,8 +29,11 @@ public sealed partial class MainWindow : Window
         if (Uri.TryCreate(s.LogoUrl, UriKind.Absolute, out var logoUri) && logoUri.Scheme == Uri.UriSchemeHttps)
         {
             var safeArtwork = TorArtworkRelay.Rewrite(logoUri.AbsoluteUri);
-            if (!string.IsNullOrWhiteSpace(safeArtwork)) OperatorLogo.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(safeArtwork));
-            OperatorLogo.Visibility = Visibility.Visible;
+            if (!string.IsNullOrWhiteSpace(safeArtwork))
+            {
+                OperatorLogo.Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(safeArtwork));
+                OperatorLogo.Visibility = Visibility.Visible;
+            }
         }
         UpdateAccountLabels();
         UpdateHomeServiceBanner();

@@ -16,6 +16,7 @@ internal sealed class GoogleCastService : IAsyncDisposable
     private long _positionMs;
 
     public bool IsCasting => _client != null;
+    public bool IsPaused => _paused;
     public string ActiveDeviceName => _name;
 
     public async Task<IReadOnlyList<ChromecastReceiver>> DiscoverAsync(CancellationToken token) =>

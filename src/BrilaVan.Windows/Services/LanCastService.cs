@@ -28,6 +28,7 @@ public sealed class LanCastService : IAsyncDisposable
     private bool _paused;
 
     public bool IsCasting => _renderer != null;
+    public bool IsPaused => _paused;
     public string ActiveDeviceName => _name;
 
     public async Task<IReadOnlyList<LanCastDevice>> DiscoverAsync(CancellationToken token) =>

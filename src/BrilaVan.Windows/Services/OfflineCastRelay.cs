@@ -102,8 +102,8 @@ public sealed class OfflineCastRelay : IAsyncDisposable
                     var match = System.Text.RegularExpressions.Regex.Match(range, @"^bytes=(\d+)-(\d*)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (!match.Success) return;
                     start = long.Parse(match.Groups[1].Value);
-                    if (match.Groups[2].Success && match.Groups[2].Value.Length > 0) end = long.Parse(match.Groups[2].Value);
-                    if (start >= length || end >= length || start > end) return;
+                    if (match.Groups[2].Success && match.Groups[2].Value.Length > 0) end = Math.Min(long.Parse(match.Groups[2].Value), length - 1);
+                    if (start >= length || start > end) return;
                     partial = true;
                 }
                 long size = end - start + 1;

@@ -101,7 +101,11 @@ internal sealed class LocalVideoRelay : IAsyncDisposable
             if (range is not null) request.Headers.TryAddWithoutValidation("Range", range);
             using var response = await _upstream.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
             if (response.StatusCode is not (HttpStatusCode.OK or HttpStatusCode.PartialContent
-                    or HttpStatusCode.RequestedRangeNotSatisfiable)) return;
+                    or HttpStatusCode.RequestedRangeNotSatisfiable))
+            {
+                _receiverRequestedVideo.TrySetException(new HttpRequestException($"The video source answered {(int)response.StatusCode} {response.ReasonPhrase}."));
+                return;
+            }
             int statusCode = (int)response.StatusCode;
             if ((statusCode is 200 or 206) && parts[0] == "GET")
                 _receiverRequestedVideo.TrySetResult(true);
@@ -122,6 +126,7 @@ internal sealed class LocalVideoRelay : IAsyncDisposable
             await using var input = await response.Content.ReadAsStreamAsync(ct);
             await input.CopyToAsync(stream, 64 * 1024, ct);
         }
+        catch (HttpRequestException error) { _receiverRequestedVideo.TrySetException(error); }
         catch (Exception) { }
     }
 

@@ -260,6 +260,13 @@ public sealed partial class MainWindow : Window
                 else
                     await _lanCast.SeekAsync(target, timeout.Token);
             }
+            if (paused != (_googleCast.IsCasting ? _googleCast.IsPaused : _lanCast.IsPaused))
+            {
+                if (_googleCast.IsCasting)
+                    await _googleCast.TogglePauseAsync(timeout.Token);
+                else
+                    await _lanCast.TogglePauseAsync(timeout.Token);
+            }
         }
         catch (Exception ex)
         {

@@ -33,7 +33,7 @@ public static class TorConnection
         lock (Sync)
         {
             _profileReady = ready;
-            if (!ready) { _connectionGeneration++; _port = 0; _enabled = false; Save(); }
+            if (!ready) { _connectionGeneration++; _port = 0; _enabled = false; Save(); StopOwnedTor(); }
         }
     }
     public static int Port { get { lock (Sync) return _port; } }
@@ -77,7 +77,15 @@ public static class TorConnection
         catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
-    public static void TurnOff() { lock (Sync) { _connectionGeneration++; _enabled = false; _port = 0; Save(); } }
+    public static void TurnOff() { lock (Sync) { _connectionGeneration++; _enabled = false; _port = 0; Save(); StopOwnedTor(); } }
+
+    private static void StopOwnedTor()
+    {
+        var owned = _ownedTor;
+        _ownedTor = null;
+        try { owned?.Kill(true); } catch { }
+        owned?.Dispose();
+    }
 
     /// <summary>Checks known SOCKS ports, including CLI/bundled Tor (9050) and Tor Browser (9150).</summary>
     public static async Task<IReadOnlyList<(int Port, long Ms)>> ScanAsync(string extraPorts, CancellationToken ct = default)
