@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
         {
             if (slots[i] is not null)
             {
-                slots[i]!.Text = window.AddMinutes(30 * i).ToLocalTime().ToString("h:mm tt");
+                slots[i]!.Text = TimeZoneInfo.ConvertTime(window.AddMinutes(30 * i), WindowsDeviceEnvironment.TimeZone).ToString("h:mm tt");
             }
         }
 

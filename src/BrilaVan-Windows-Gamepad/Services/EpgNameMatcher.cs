@@ -9,7 +9,7 @@ internal static class EpgNameMatcher
     private static readonly Regex Region = new(@"^(?:[A-Z]{2,3})\s*(?:\||:|-)\s*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex Quality = new(@"\s*(?:\[(?:HD|FHD|FULL HD|UHD|SD|4K|8K|HEVC)\]|\((?:HD|FHD|FULL HD|UHD|SD|4K|8K|HEVC)\)|(?:HD|FHD|FULL HD|UHD|SD|4K|8K|HEVC))\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex Country = new(@"\.[a-z]{2}$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex Callsign = new(@"\b[KW][A-Z]{2,4}(?:-TV)?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex Callsign = new(@"\b[KW][A-Z]{2,4}(?:-TV)?\b", RegexOptions.Compiled);
 
     public static string Key(Channel c) =>
         string.IsNullOrWhiteSpace(c.EpgId)

@@ -26,7 +26,7 @@ internal static class AutoEpgPipeline
         var guard = new object(); var acceptedKeys = channels.Select(EpgNameMatcher.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var priority = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         var byChannel = new Dictionary<string, List<EpgEntry>>(StringComparer.OrdinalIgnoreCase);
-        var lastCacheUpdate = DateTimeOffset.MinValue;
+        var lastCacheUpdate = DateTimeOffset.MinValue; var pendingSave = Task.CompletedTask;
         void Offer(IReadOnlyList<EpgEntry> batch, int strength, string source)
         {
             if (ct.IsCancellationRequested || batch.Count == 0) return; List<EpgEntry>? snapshot = null;
@@ -43,7 +43,7 @@ internal static class AutoEpgPipeline
                 }
                 if (changed) snapshot = byChannel.Values.SelectMany(v => v).ToList();
             }
-            if (snapshot != null) { onProgress(snapshot, source); bool save = false; lock (guard) { if (DateTimeOffset.UtcNow - lastCacheUpdate > TimeSpan.FromSeconds(12)) { lastCacheUpdate = DateTimeOffset.UtcNow; save = true; } } if (save) _ = Task.Run(() => SaveCached(session, snapshot, CancellationToken.None)); }
+            if (snapshot != null) { onProgress(snapshot, source); lock (guard) { if (DateTimeOffset.UtcNow - lastCacheUpdate > TimeSpan.FromSeconds(12)) { lastCacheUpdate = DateTimeOffset.UtcNow; pendingSave = pendingSave.ContinueWith(_ => SaveCached(session, snapshot, CancellationToken.None), TaskScheduler.Default).Unwrap(); } } }
         }
         Offer(LoadCached(session, channels), 0, "saved guide");
         var urls = BrilaVanApi.SafeUrls(configuredUrls).Take(24).ToArray();
@@ -71,7 +71,7 @@ internal static class AutoEpgPipeline
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; } catch (Exception) { }
         }, ct);
         await Task.WhenAll(xmlTv, authorized, search).ConfigureAwait(false);
-        List<EpgEntry> completed; lock (guard) completed = byChannel.Values.SelectMany(v => v).ToList(); await SaveCached(session, completed, ct).ConfigureAwait(false); return completed;
+        List<EpgEntry> completed; Task saving; lock (guard) { completed = byChannel.Values.SelectMany(v => v).ToList(); saving = pendingSave; } await saving.ConfigureAwait(false); await SaveCached(session, completed, ct).ConfigureAwait(false); return completed;
     }
     private static async Task<byte[]> LoadXmlTvBytes(BrilaVanApi api, ClientSession session, string url, CancellationToken ct)
     {

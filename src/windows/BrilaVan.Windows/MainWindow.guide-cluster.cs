@@ -528,7 +528,7 @@ public sealed partial class MainWindow
             }
             // Nothing matched: allow one delayed retry for the still-current row.
             if (match is null && !ct.IsCancellationRequested
-                && generation == _liveReplayGeneration && key == _liveReplayLastProgram)
+                && generation == _liveReplayGeneration && key == _liveReplayLastProgram && key != _liveReplayRetryProgram)
             {
                 _liveReplayRetryProgram = key;
                 _liveReplayNextRetryAt = DateTimeOffset.UtcNow.AddSeconds(20);
@@ -560,7 +560,7 @@ public sealed partial class MainWindow
             // suppress the next detected programme. Allow at most one delayed
             // retry for the still-current row, keeping nuisance searches bounded.
             if (!ct.IsCancellationRequested && generation == _liveReplayGeneration
-                && key == _liveReplayLastProgram)
+                && key == _liveReplayLastProgram && key != _liveReplayRetryProgram)
             {
                 _liveReplayRetryProgram = key;
                 _liveReplayNextRetryAt = DateTimeOffset.UtcNow.AddSeconds(20);

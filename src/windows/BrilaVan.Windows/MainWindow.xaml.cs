@@ -116,7 +116,7 @@ namespace BrilaVan.Windows
         private VodItem _liveReplayMatchedItem;
         private VirtualKey _lastHandledLiveKey;
         private long _lastHandledLiveKeyTick;
-        private static readonly Regex ReplayPrefix = new(@"^(APP:\s*)|(EN:\s*)|(ENTV\s+[A-Z]{0,3}\s*\|\s*)", RegexOptions.IgnoreCase);
+        private static readonly Regex ReplayPrefix = new(@"^(?:(APP:\s*)|(EN:\s*)|(ENTV\s+[A-Z]{0,3}\s*\|\s*))", RegexOptions.IgnoreCase);
         private static readonly Regex ReplayTags = new(@"\s*\(.*$|\s*\[[^\]]*\]|\s*\|.*$|\s*\b(FHD|UHD|HD|SD|HEVC|H264|1080p|720p)\b.*$", RegexOptions.IgnoreCase);
         private static readonly Regex ReplaySeason = new(@"\s*(S\d{1,2}E\d{1,3}|Season\s*\d{1,2}.*|\d{1,2}x\d{1,3})$", RegexOptions.IgnoreCase);
         private static readonly Regex ReplayYear = new(@"\s*-?\s*(18|19|20)\d{2}\s*$");

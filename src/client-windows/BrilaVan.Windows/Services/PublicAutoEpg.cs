@@ -162,7 +162,7 @@ internal static class PublicAutoEpg
             string html = await GetCachedIndexAsync(EpgShareIndex, "epgshare-index.html", ct).ConfigureAwait(false);
             foreach (Match m in Regex.Matches(html, @"epg_ripper_([A-Z]{2})(?:_([A-Z_]+))?(\d+)\.xml\.gz", RegexOptions.IgnoreCase))
             {
-                string country = m.Groups[1].Value.ToUpperInvariant();
+                string country = CountryAliases.GetValueOrDefault(m.Groups[1].Value.ToUpperInvariant(), m.Groups[1].Value.ToUpperInvariant());
                 if (countries.Contains(country, StringComparer.OrdinalIgnoreCase))
                 {
                     string value = m.Value;
@@ -415,7 +415,7 @@ internal static class PublicAutoEpg
     private static readonly Regex Region = new(@"^\s*([a-z]{2,3})\s*[|:\-]\s*", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex CountrySuffix = new(@"\.([a-z]{2})$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex Quality = new(@"\s*(?:\[(?:SD|HD|FHD|FULL HD|UHD|4K|8K|HEVC|H265|H264)\]|\((?:SD|HD|FHD|FULL HD|UHD|4K|8K|HEVC|H265|H264)\)|(?:SD|HD|FHD|FULL HD|UHD|4K|8K|HEVC|H265|H264))\s*$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    private static readonly Regex Callsign = new(@"\b[KW][A-Z]{2,4}(?:-TV)?\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex Callsign = new(@"\b[KW][A-Z]{2,4}(?:-TV)?\b", RegexOptions.Compiled);
     private static readonly Dictionary<string, string> CountryAliases = new(StringComparer.OrdinalIgnoreCase)
     { ["USA"] = "US", ["UK"] = "GB", ["ENG"] = "GB", ["CAN"] = "CA", ["AUS"] = "AU", ["UAE"] = "AE", ["KOR"] = "KR", ["IND"] = "IN" };
 }
