@@ -842,8 +842,7 @@ public sealed class BrilaVanApi : IDisposable
             }));
             segments.AddRange(results);
         }
-        var items2 = segments.SelectMany(x => x).Where(preferences.Allows).ToList();
-        return (items2, servers);
+        return (segments.SelectMany(x => x).Where(preferences.Allows).ToList(), servers);
     }
 
     public async Task<List<VodItem>> GetDirectFilteredMetadata(ClientSession session, string movieGenre,
@@ -1540,9 +1539,8 @@ public sealed class BrilaVanApi : IDisposable
             }
             if (!response.IsSuccessStatusCode)
             {
-                var status = (int)response.StatusCode;
                 response.Dispose();
-                throw new InvalidOperationException($"{label} download failed (HTTP {status}).");
+                throw new InvalidOperationException($"{label} download failed (HTTP {statusCode}).");
             }
             return response;
         }
