@@ -105,10 +105,10 @@ internal sealed class GoogleCastService : IAsyncDisposable
                 await client.MediaChannel.StopAsync().WaitAsync(TimeSpan.FromSeconds(2));
             }
             catch { }
-            if (client is IAsyncDisposable disposableClient)
-                await disposableClient.DisposeAsync();
-            else if (client is IDisposable disposableClient2)
-                disposableClient2.Dispose();
+            if (client is IAsyncDisposable asyncDisposableClient)
+                await asyncDisposableClient.DisposeAsync();
+            else if (client is IDisposable disposableClient)
+                disposableClient.Dispose();
             // A failed attempt leaves no local HTTP relay behind.
             if (_relay != null)
             {
@@ -151,10 +151,10 @@ internal sealed class GoogleCastService : IAsyncDisposable
                 await old.MediaChannel.StopAsync().WaitAsync(TimeSpan.FromSeconds(3));
             }
             catch { }
-            if (old is IAsyncDisposable disposableOld)
-                await disposableOld.DisposeAsync();
-            else if (old is IDisposable disposableOld2)
-                disposableOld2.Dispose();
+            if (old is IAsyncDisposable asyncDisposableOld)
+                await asyncDisposableOld.DisposeAsync();
+            else if (old is IDisposable disposableOld)
+                disposableOld.Dispose();
         }
         if (_relay != null)
         {
