@@ -72,9 +72,9 @@ internal static class PublicAutoEpg
                 var match = Region.Match(text ?? "");
                 if (match.Success) Add(match.Groups[1].Value, 3);
             }
-            var keys = NameKeys(channel.TvgName).Concat(NameKeys(channel.Name))
+            var countries = NameKeys(channel.TvgName).Concat(NameKeys(channel.Name))
                 .Where(names.ContainsKey).SelectMany(v => names[v]).Distinct().ToArray();
-            if (keys.Length == 1) Add(keys[0], 1);
+            if (countries.Length == 1) Add(countries[0], 1);
             if (Callsign.IsMatch(channel.TvgName ?? "") || Callsign.IsMatch(channel.Name ?? "")) Add("US", 3);
         }
         if (counts.Count == 0) foreach (string c in new[] { "US", "GB", "CA", "AU" }) Add(c, 1);
@@ -165,8 +165,7 @@ internal static class PublicAutoEpg
                 string country = CountryAliases.GetValueOrDefault(m.Groups[1].Value.ToUpperInvariant(), m.Groups[1].Value.ToUpperInvariant());
                 if (countries.Contains(country, StringComparer.OrdinalIgnoreCase))
                 {
-                    string value = m.Value;
-                    found.Add(EpgShareIndex + value);
+                    found.Add(EpgShareIndex + m.Value);
                 }
             }
         }
@@ -357,8 +356,8 @@ internal static class PublicAutoEpg
                             }
                         if (liveId is null) continue;  // blank is better than cross-matching.
                         if (!acceptedChannels.TryGetValue(liveId, out var assignedKeys)) acceptedChannels[liveId] = assignedKeys = new List<string>();
-                        string key2 = Key(channel);
-                        if (!assignedKeys.Contains(key2, StringComparer.OrdinalIgnoreCase)) assignedKeys.Add(key2);
+                        string channelKey = Key(channel);
+                        if (!assignedKeys.Contains(channelKey, StringComparer.OrdinalIgnoreCase)) assignedKeys.Add(channelKey);
                     }
                 }
                 string liveChannel = reader.GetAttribute("channel") ?? "";
@@ -371,7 +370,7 @@ internal static class PublicAutoEpg
                 string? title = e.Elements().FirstOrDefault(x => x.Name.LocalName == "title")?.Value?.Trim();
                 if (string.IsNullOrWhiteSpace(title)) continue;
                 string desc = e.Elements().FirstOrDefault(x => x.Name.LocalName == "desc")?.Value ?? "";
-                foreach (string iphoneChannel in assigned) results.Add(new EpgEntry(iphoneChannel, start, end, title, desc));
+                foreach (string channelKey in assigned) results.Add(new EpgEntry(channelKey, start, end, title, desc));
                 if (results.Count >= 150000) break;
             }
         }
