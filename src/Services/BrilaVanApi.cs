@@ -1470,10 +1470,10 @@ public sealed class BrilaVanApi : IDisposable
             }
             if (s.Mode != AccountMode.DirectBrilaVan || s.IsTrial) { throw new InvalidOperationException("Paid BrilaVan license required for support."); }
             var screen = new Dictionary<string, object?> { ["section"] = view.Length > 32 ? view[..32] : view, ["view"] = view.Length > 32 ? view[..32] : view, ["device"] = "Windows BrilaVan", ["version"] = BrilaVanVersion.Display, ["network"] = "Connected", ["diagnostics"] = "Customer approved support", ["thumbnail"] = frame };
-            var body2 = new Dictionary<string, object?> { ["p_action"] = "CUSTOMER_FRAME", ["p_license_id"] = s.LicenseId, ["p_device_id"] = s.DeviceId, ["p_session_id"] = sessionId, ["p_customer_token"] = customerSecret, ["p_ack_revision"] = lastRevision, ["p_screen_state"] = screen };
+            var frameBody = new Dictionary<string, object?> { ["p_action"] = "CUSTOMER_FRAME", ["p_license_id"] = s.LicenseId, ["p_device_id"] = s.DeviceId, ["p_session_id"] = sessionId, ["p_customer_token"] = customerSecret, ["p_ack_revision"] = lastRevision, ["p_screen_state"] = screen };
             var relayBase = new Uri(_state.DirectApi);
             var relay = new Uri(relayBase.GetLeftPart(UriPartial.Authority) + "/api/support_relay.php");
-            return Post(relay.ToString(), body2, ct);
+            return Post(relay.ToString(), frameBody, ct);
         }
         if (s.Mode == AccountMode.ManagedOperator)
         {
@@ -1486,12 +1486,12 @@ public sealed class BrilaVanApi : IDisposable
             if (action == "FRAME" && frame is not null) { managedFields["thumbnail"] = frame; }
             return ManagedCall(s, managedAction, managedFields, ct);
         }
-        var body3 = new Dictionary<string, object?> { ["p_action"] = action switch { "CREATE" => "CREATE", "POLL" => "CUSTOMER_POLL", "FRAME" => "CUSTOMER_UPDATE", "APPROVE" => "APPROVE", "DENY" => "DENY", "END" => "CUSTOMER_END", _ => throw new InvalidOperationException("Invalid remote support action.") } };
-        if (action == "CREATE") { body3["p_license_session_token"] = s.SessionToken; }
-        if (sessionId is not null) { body3["p_session_id"] = sessionId; }
-        if (customerSecret is not null) { body3["p_customer_token"] = customerSecret; }
-        if (action == "FRAME") { body3["p_ack_revision"] = lastRevision; body3["p_screen_state"] = new Dictionary<string, object?> { ["section"] = view.Length > 32 ? view[..32] : view, ["view"] = view.Length > 32 ? view[..32] : view, ["device"] = "Windows BrilaVan", ["version"] = BrilaVanVersion.Display, ["network"] = "Connected", ["diagnostics"] = "Customer approved support", ["thumbnail"] = frame ?? "" }; }
-        return DirectCall(s, "gc_rs_support", body3, ct);
+        var directBody = new Dictionary<string, object?> { ["p_action"] = action switch { "CREATE" => "CREATE", "POLL" => "CUSTOMER_POLL", "FRAME" => "CUSTOMER_UPDATE", "APPROVE" => "APPROVE", "DENY" => "DENY", "END" => "CUSTOMER_END", _ => throw new InvalidOperationException("Invalid remote support action.") } };
+        if (action == "CREATE") { directBody["p_license_session_token"] = s.SessionToken; }
+        if (sessionId is not null) { directBody["p_session_id"] = sessionId; }
+        if (customerSecret is not null) { directBody["p_customer_token"] = customerSecret; }
+        if (action == "FRAME") { directBody["p_ack_revision"] = lastRevision; directBody["p_screen_state"] = new Dictionary<string, object?> { ["section"] = view.Length > 32 ? view[..32] : view, ["view"] = view.Length > 32 ? view[..32] : view, ["device"] = "Windows BrilaVan", ["version"] = BrilaVanVersion.Display, ["network"] = "Connected", ["diagnostics"] = "Customer approved support", ["thumbnail"] = frame ?? "" }; }
+        return DirectCall(s, "gc_rs_support", directBody, ct);
     }
 
     public Task<System.Text.Json.Nodes.JsonNode> StartSupport(ClientSession s, CancellationToken ct = default) =>
