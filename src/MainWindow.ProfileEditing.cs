@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                verified=RestoreLocalProfileLock(session,profile.Id,entry.Password); eventArgs.Cancel=!verified; error.Text=verified?"":Ui("Incorrect PIN.");
+                verified=CheckProfilePin(session,profile.Id,entry.Password); eventArgs.Cancel=!verified; error.Text=verified?"":Ui("Incorrect PIN.");
             }
             catch(ApiException exception) when(exception.StatusCode==HttpStatusCode.Forbidden)
             {

@@ -516,7 +516,7 @@ public sealed partial class MainWindow
     private void SettingsSwitchProfile(object sender, RoutedEventArgs e) => SwitchViewerClick(sender, e);
 
     // The PIN dialog's check: the local PBKDF2 lock, or the master's for a cloud profile (off the UI thread's context).
-    private bool RestoreLocalProfileLock(ClientSession session, string profileId, string pin)
+    private bool CheckProfilePin(ClientSession session, string profileId, string pin)
     {
         if (!UsesLocalProfiles(session))
             return Task.Run(() => _api.VerifyDirectProfilePin(session, profileId, pin)).GetAwaiter().GetResult();
