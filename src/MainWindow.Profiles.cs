@@ -40,7 +40,7 @@ public sealed partial class MainWindow
         var available = _session is not null && !ProfileControlsBusy;
         ProfileList.IsEnabled = available;
         AddRoundProfileButton.IsEnabled = available;
-        AddRoundProfileButton.Visibility = _profiles.Count < 5 ? Visibility.Visible : Visibility.Collapsed;
+        AddRoundProfileButton.Visibility = _profiles.Count < MaxProfiles ? Visibility.Visible : Visibility.Collapsed;
         ManageProfilesButton.IsEnabled = available;
         ProfileGearButton.IsEnabled = available;
         EditProfileButton.IsEnabled = available && _profiles.Count > 0;
