@@ -276,17 +276,17 @@ public sealed partial class MainWindow
         DispatcherQueue.TryEnqueue(() =>
         {
             if (generation != _detailGeneration || _activeSection != section || IsPersonDetailVisible || IsDeepLinkDrawerOpen || IsDetailsVisible) return;
-            if (origin is { } remembered && remembered.Item1.IsLoaded)
+            if (origin is { } remembered && remembered.Focus.IsLoaded)
             {
-                if (section == "home" && _vodCards.TryGetValue(remembered.Item2, out var homeVisual))
+                if (section == "home" && _vodCards.TryGetValue(remembered.Item, out var homeVisual))
                     homeVisual.Presentation.Focus(FocusState.Programmatic);
-                else if (section == "vod" && _movieCards.TryGetValue(remembered.Item2, out var movieVisual))
+                else if (section == "vod" && _movieCards.TryGetValue(remembered.Item, out var movieVisual))
                     movieVisual.Presentation.Focus(FocusState.Programmatic);
-                else if (section == "series" && _seriesCards.TryGetValue(remembered.Item2, out var seriesVisual))
+                else if (section == "series" && _seriesCards.TryGetValue(remembered.Item, out var seriesVisual))
                     seriesVisual.Presentation.Focus(FocusState.Programmatic);
-                else if (section == "top10" && !string.IsNullOrWhiteSpace(remembered.Item3) && _top10PersonCards.TryGetValue(remembered.Item3, out var personVisual))
+                else if (section == "top10" && !string.IsNullOrWhiteSpace(remembered.Section) && _top10PersonCards.TryGetValue(remembered.Section, out var personVisual))
                     personVisual.Presentation.Focus(FocusState.Programmatic);
-                else if (remembered.Item1.FocusState == FocusState.Unfocused) RestorePrimaryFocus(section);
+                else if (remembered.Focus.FocusState == FocusState.Unfocused) RestorePrimaryFocus(section);
                 return;
             }
             RestorePrimaryFocus(section);

@@ -290,7 +290,7 @@ h1{margin:16px 0 8px;font-size:clamp(29px,5vw,49px);letter-spacing:-1.7px}p{colo
         private string[] _lastVlcSwapChainOptions;
         private const long ResumeMinimumMs = 5000;
         private BrilaVanApi.VodServer _activeChosenVodProvider;
-        private (Control Focus, VodItem Item, string Provider)? _vodDetailFocusOrigin;
+        private (Control Focus, VodItem Item, string Section)? _vodDetailFocusOrigin;
         private Border _detailEpisodePreviewCard;
         private TextBlock _detailEpisodeCounter;
         private TextBlock _detailEpisodeTitle;
