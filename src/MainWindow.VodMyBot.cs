@@ -27,9 +27,9 @@ namespace BrilaVan.Windows;
 
 public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
 {
-    private void OnVodBotNewWindowRequested(CoreWebView2 a, CoreWebView2NewWindowRequestedEventArgs args) { if (_vodMyBotActive) args.Handled = true; }
+    private void OnVodBotNewWindowRequested(CoreWebView2 sender, CoreWebView2NewWindowRequestedEventArgs args) { if (_vodMyBotActive) args.Handled = true; }
 
-    private void OnVodBotNavigationStarting(CoreWebView2 a, CoreWebView2NavigationStartingEventArgs args)
+    private void OnVodBotNavigationStarting(CoreWebView2 sender, CoreWebView2NavigationStartingEventArgs args)
     {
         if (!_vodMyBotActive || string.Equals(args.Uri, "about:blank", StringComparison.OrdinalIgnoreCase)) return;
         if (!Uri.TryCreate(args.Uri, UriKind.Absolute, out var uri) ||
@@ -51,10 +51,10 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         _vodProviderLandingComplete = true;
     }
 
-    private void OnVodBotPermissionRequested(CoreWebView2 a, CoreWebView2PermissionRequestedEventArgs args)
+    private void OnVodBotPermissionRequested(CoreWebView2 sender, CoreWebView2PermissionRequestedEventArgs args)
     { if (_vodMyBotActive && args.PermissionKind == CoreWebView2PermissionKind.Notifications) args.State = CoreWebView2PermissionState.Deny; }
 
-    private void OnVodBotWebMessageReceived(CoreWebView2 a, CoreWebView2WebMessageReceivedEventArgs args)
+    private void OnVodBotWebMessageReceived(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs args)
     {
         if (!_vodMyBotActive) return;
         try
@@ -87,7 +87,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
         }
     }
 
-    private void OnVodBotWebResourceResponseReceived(CoreWebView2 a, CoreWebView2WebResourceResponseReceivedEventArgs args)
+    private void OnVodBotWebResourceResponseReceived(CoreWebView2 sender, CoreWebView2WebResourceResponseReceivedEventArgs args)
     {
         if (!_vodMyBotActive || _session is null) return;
         var uriText = args.Request.Uri;
