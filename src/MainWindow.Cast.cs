@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
                 : await _lanCast.GetPositionMsAsync(timeout.Token);
             if (current is null)
                 return;
-            var target = Math.Max(0, Math.Min(current.Value + delta, await GetLivePlaybackDurationMsAsync()));
+            var target = Math.Max(0, Math.Min(current.Value + delta, await GetPlaybackDurationMsAsync()));
             if (_googleCast.IsCasting) await _googleCast.SeekAsync(target, timeout.Token);
             else await _lanCast.SeekAsync(target, timeout.Token);
             _updatingSeekSlider = true;

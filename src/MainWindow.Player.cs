@@ -342,7 +342,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     }
 
     // The length of the title now playing, for seeks sent to the cast receiver.
-    private Task<long> GetLivePlaybackDurationMsAsync() => Task.FromResult(Math.Max(0L, _player?.Length ?? 0L));
+    private Task<long> GetPlaybackDurationMsAsync() => Task.FromResult(Math.Max(0L, _player?.Length ?? 0L));
 
     private void ResetPlayerTracks()
     {
