@@ -31,7 +31,7 @@ namespace BrilaVan.Windows;
 
 public sealed partial class MainWindow
 {
-    // MainWindow.DetailsCast.cs owns the Details tabs, Story dialog, related-title navigation, and the "Play", "Add To My List" and watch-party actions.
+    // MainWindow.DetailsActions.cs owns the Details tabs, Story dialog, related-title navigation, and the "Play", "Add To My List" and watch-party actions.
     private IEnumerable<Button> DetailNavButtons()
     {
         return DetailsSectionType.Parent is StackPanel nav
