@@ -16,13 +16,13 @@ public static class SegmentedHlsDownload
             throw new InvalidDataException("Not an HLS playlist.");
         for (var depth = 0; depth < 3 && playlist.Contains("#EXT-X-STREAM-INF", StringComparison.OrdinalIgnoreCase); depth++)
         {
-            var child = playlist.Replace("\r", "").Split('\n');
+            var lines = playlist.Replace("\r", "").Split('\n');
             var candidates = new List<(long Bandwidth, Uri Uri)>();
-            for (var i = 0; i < child.Length - 1; i++)
+            for (var i = 0; i < lines.Length - 1; i++)
             {
-                if (!child[i].StartsWith("#EXT-X-STREAM-INF:", StringComparison.OrdinalIgnoreCase)) continue;
-                var bandwidth = Regex.Match(child[i], @"BANDWIDTH=(\d+)");
-                var next = child.Skip(i + 1).FirstOrDefault(s => !string.IsNullOrWhiteSpace(s) && !s.StartsWith('#'));
+                if (!lines[i].StartsWith("#EXT-X-STREAM-INF:", StringComparison.OrdinalIgnoreCase)) continue;
+                var bandwidth = Regex.Match(lines[i], @"BANDWIDTH=(\d+)");
+                var next = lines.Skip(i + 1).FirstOrDefault(s => !string.IsNullOrWhiteSpace(s) && !s.StartsWith('#'));
                 if (next != null && Uri.TryCreate(source, next.Trim(), out var variant))
                     candidates.Add((bandwidth.Success ? long.Parse(bandwidth.Groups[1].Value) : long.MaxValue, variant));
             }
@@ -53,10 +53,10 @@ public static class SegmentedHlsDownload
                 var m = MapUri.Match(row);
                 if (!m.Success || row.Contains("BYTERANGE", StringComparison.OrdinalIgnoreCase))
                     throw new NotSupportedException("Unsupported HLS initialization map.");
-                var u = new Uri(source, m.Groups["uri"].Value);
-                var filename = "init-" + seq.ToString("D5") + Path.GetExtension(u.AbsolutePath);
+                var initUri = new Uri(source, m.Groups["uri"].Value);
+                var filename = "init-" + seq.ToString("D5") + Path.GetExtension(initUri.AbsolutePath);
                 if (Path.GetExtension(filename).Length == 0) filename += ".mp4";
-                await DownloadPiece(client, u, Path.Combine(folder, filename), token);
+                await DownloadPiece(client, initUri, Path.Combine(folder, filename), token);
                 output.Add(MapUri.Replace(row, @"URI=""" + filename + @""""));
                 continue;
             }
