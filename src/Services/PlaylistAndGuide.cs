@@ -71,11 +71,10 @@ public static class PlaylistAndGuide
     {
         if (payload.Length == 0) return [];
         using var input = new MemoryStream(payload);
-        Stream stream = payload.Length > 1 && payload[0] == 31 && payload[1] == 139
+        using Stream stream = payload.Length > 1 && payload[0] == 31 && payload[1] == 139
             ? new GZipStream(input, CompressionMode.Decompress) : input;
-        using var sourceStream = stream;
         var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 800_000_000, IgnoreWhitespace = true };
-        using var reader = XmlReader.Create(sourceStream, settings);
+        using var reader = XmlReader.Create(stream, settings);
         var selectedChannels = (channels ?? []).ToArray();
         var xmlNames = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
         var byName = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
