@@ -1,5 +1,5 @@
 // MainWindow's other generated half: what the XAML compiler writes as MainWindow.g.i.cs beside the
-// Connect() of MainWindow.xaml.cs in this folder. A field for each element that Connect assigns, and
+// Connect() of MainWindow.g.cs in this folder. A field for each element that Connect assigns, and
 // InitializeComponent, which loads the view (MainWindow.xaml, shipped as content).
 #nullable disable
 
