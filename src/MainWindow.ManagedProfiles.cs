@@ -146,8 +146,8 @@ namespace BrilaVan.Windows
   }
   static void OpenWindowsWirelessDisplayPicker()
   {
-   keybd_event(0x5b,0,0,UIntPtr.Zero);keybd_event(0x4b,0,0,UIntPtr.Zero);
-   keybd_event(0x4b,0,2,UIntPtr.Zero);keybd_event(0x5b,0,2,UIntPtr.Zero);
+   keybd_event(VkLeftWindows,0,0,UIntPtr.Zero);keybd_event(VkK,0,0,UIntPtr.Zero);
+   keybd_event(VkK,0,KeyUp,UIntPtr.Zero);keybd_event(VkLeftWindows,0,KeyUp,UIntPtr.Zero);
   }
  }
 }
