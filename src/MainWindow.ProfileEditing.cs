@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
     { if (ProfileList.SelectedItem is Profile profile) await RunProfileActionAsync(session=>EditViewingProfileAsync(session,profile),profile.Id); }
     private async Task EditViewingProfileAsync(ClientSession session, Profile? profile)
     {
-        if (profile is null && _profiles.Count>=5) { ProfileStatus.Text=Ui("BrilaVan allows a maximum of five profiles."); return; }
+        if (profile is null && _profiles.Count>=MaxProfiles) { ProfileStatus.Text=Ui("BrilaVan allows a maximum of five profiles."); return; }
         if(profile is not null && !await VerifyProfilePinAsync(session,profile)) return;
         if (!ReferenceEquals(session,_session)) return;
         var name=new TextBox { Header=Ui("Profile name"),Text=profile?.Name ?? "",MaxLength=64 };
@@ -270,7 +270,7 @@ public sealed partial class MainWindow : Window
         var doc=_local.LoadManagedProfiles(session);
         if(doc.Profiles.Count==0) { var initial=new ManagedProfileRecord(); doc.Profiles.Add(initial);doc.ActiveProfileId=initial.Id;_local.SaveManagedProfiles(session,doc); }
         _managedProfiles=doc; _profiles.Clear();
-        foreach (var item in doc.Profiles.Take(5)) _profiles.Add(new Profile(item.Id,item.Name,item.AvatarIndex,item.KidsMode,item.PinHash.Length>0));
+        foreach (var item in doc.Profiles.Take(MaxProfiles)) _profiles.Add(new Profile(item.Id,item.Name,item.AvatarIndex,item.KidsMode,item.PinHash.Length>0));
         if(ViewingProfileReady() && !_profiles.Any(profile=>profile.Id==_verifiedProfileId)) { _verifiedProfileId=""; LockViewingProfile(); NavigateTo("profiles"); }
         if (!ViewingProfileReady())
         {
