@@ -147,8 +147,7 @@ public sealed partial class MainWindow
 
     private void HomeChannelSelected(object sender, SelectionChangedEventArgs e)
     {
-        var first = HomeChannelList.SelectedItem;
-        if (first is not Channel channel) return;
+        if (HomeChannelList.SelectedItem is not Channel channel) return;
         NavigateTo("live");
         ChannelList.SelectedItem = _liveGuideRows.FirstOrDefault(c => c.Channel.StreamUrl == channel.StreamUrl && c.Channel.Name == channel.Name);
         HomeChannelList.SelectedItem = null;
