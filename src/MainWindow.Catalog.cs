@@ -273,7 +273,7 @@ public sealed partial class MainWindow
 
     private void CatalogItemClick(object sender, ItemClickEventArgs e)
     {
-        if (e.ClickedItem is VodItem seen) ShowVodDetails(seen, focusOrigin: sender as ListViewBase);
+        if (e.ClickedItem is VodItem item) ShowVodDetails(item, focusOrigin: sender as ListViewBase);
     }
 
     private void CatalogShelfItemClick(object sender, ItemClickEventArgs e) => CatalogItemClick(sender, e);

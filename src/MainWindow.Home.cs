@@ -582,13 +582,13 @@ public sealed partial class MainWindow : Window
         {
             return;
         }
-        var bounds = HomeShelfScrollViewer(shelf);
-        if (bounds is null || bounds.ScrollableWidth <= 0)
+        var viewer = HomeShelfScrollViewer(shelf);
+        if (viewer is null || viewer.ScrollableWidth <= 0)
         {
             return;
         }
-        bool atStart = bounds.HorizontalOffset <= 0.5;
-        bool atEnd = bounds.HorizontalOffset >= bounds.ScrollableWidth - 0.5;
+        bool atStart = viewer.HorizontalOffset <= 0.5;
+        bool atEnd = viewer.HorizontalOffset >= viewer.ScrollableWidth - 0.5;
         // At the edges, let the enclosing page take the wheel. Mid-shelf, one notch is
         // one logical poster step rather than an arbitrary pixel movement.
         if ((wheel > 0 && atStart) || (wheel < 0 && atEnd))
