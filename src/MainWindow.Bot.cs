@@ -53,7 +53,7 @@ private async Task BeginBotSearch(VodItem item,bool deep,int season,int episode)
     try{
         if(!await _api.Validate(session))throw new InvalidOperationException("The active license has expired or was revoked.");
         if(!ReferenceEquals(_session,session)||generation!=_botGeneration||!BotAllowed())return;bool searchComplete=false;
-        var missingQualityProgress=new Progress<IReadOnlyList<BotRelease>>(hits=>DispatcherQueue.TryEnqueue(()=>{
+        var searchProgress=new Progress<IReadOnlyList<BotRelease>>(hits=>DispatcherQueue.TryEnqueue(()=>{
             if(searchComplete||generation!=_botGeneration||BotSearchOverlay.Visibility!=Visibility.Visible)return;
             if(_openingBotRelease||_preparingBotPlayback){
                 var shown=_botReleases.Select(r=>r.Hash).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -66,7 +66,7 @@ private async Task BeginBotSearch(VodItem item,bool deep,int season,int episode)
             ScheduleBotAutoStart(generation,token);
         }));
         var imdb=_api.FindImdbIdAsync(item,IsSeries(item),token);
-        var initial=await _streamingBot.SearchAsync(item.Title,item.Year,season,episode,imdb,deep,token,missingQualityProgress);
+        var initial=await _streamingBot.SearchAsync(item.Title,item.Year,season,episode,imdb,deep,token,searchProgress);
         if(generation!=_botGeneration)return;searchComplete=true;
         if(_openingBotRelease||_preparingBotPlayback||_botStreamUrl!=null){
             var shown=_botReleases.Select(r=>r.Hash).ToHashSet(StringComparer.OrdinalIgnoreCase);
