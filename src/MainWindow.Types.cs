@@ -58,22 +58,22 @@ public sealed partial class MainWindow : Window
             Picker.Dialog.Hide();
         }
 
-        internal void OnKeyDown(object sender, KeyRoutedEventArgs key)
+        internal void OnKeyDown(object sender, KeyRoutedEventArgs e)
         {
-            VirtualKey arrow = GuideArrow(key.Key);
+            VirtualKey arrow = GuideArrow(e.Key);
             if (arrow is VirtualKey.Up or VirtualKey.Down)
             {
                 int step = arrow == VirtualKey.Down ? 1 : -1;
                 Button next = Picker.Buttons[(ItemIndex + step + Picker.Buttons.Count) % Picker.Buttons.Count];
                 next.Focus(FocusState.Programmatic);
                 next.StartBringIntoView();
-                key.Handled = true;
+                e.Handled = true;
                 return;
             }
-            if (IsGuideBackKey(key.Key))
+            if (IsGuideBackKey(e.Key))
             {
                 Picker.Dialog.Hide();
-                key.Handled = true;
+                e.Handled = true;
             }
         }
     }
