@@ -273,7 +273,7 @@ public sealed partial class MainWindow
 
     private async void PrivateBrowserClearAll(object sender, RoutedEventArgs args)
     {
-        await ClearPrivateBrowserWithRetryAsync();
+        await ClearPrivateBrowserDataAsync();
     }
 
 

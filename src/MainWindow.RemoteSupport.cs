@@ -361,7 +361,7 @@ public sealed partial class MainWindow : Window
         else PlayUrl(url, _currentVod.Title);
     }
 
-    private async Task ClearPrivateBrowserWithRetryAsync()
+    private async Task ClearPrivateBrowserDataAsync()
     {
         if (!PrivateBrowserAllowed)
             return;
