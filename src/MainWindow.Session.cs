@@ -338,10 +338,10 @@ public sealed partial class MainWindow : Window
                 RenderGuideTimeline(row, width);
                 _liveGuideRows.Add(row);
             }
-            var selected = preferred != null ? FindGuideRow(preferred) : null; var row2 = selected ?? _liveGuideRows.FirstOrDefault(); _guideSelectedChannel = row2?.Channel;
+            var selected = preferred != null ? FindGuideRow(preferred) : null; var activeRow = selected ?? _liveGuideRows.FirstOrDefault(); _guideSelectedChannel = activeRow?.Channel;
             if (selected == null) _guideSelectedProgram = null;
-            ChannelList.SelectedItem = row2;
-            if (row2 != null) UpdateGuideHighlight(row2, true);
+            ChannelList.SelectedItem = activeRow;
+            if (activeRow != null) UpdateGuideHighlight(activeRow, true);
             if (focused.Row != null) QueueGuideFocus(selected != null && focused.Card != null, focused.Card?.Tag as EpgEntry);
             LiveGuideStatusText.Text = _visibleChannels.Count == 0 ? "No channels match the selected source." : !_epgLoadCompleted ? "Loading operator EPG..." : _epg.Count == 0 ? "Auto EPG could not match any programmes for this playlist." : "";
             UpdateGuideNowNext();
