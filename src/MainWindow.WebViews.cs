@@ -176,7 +176,7 @@ public sealed partial class MainWindow
                     var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream, properties);
                     encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96d, 96d, pixels);
                     await encoder.FlushAsync();
-                    if (stream.Size > (ulong)(long)maxBytes || stream.Size == 0ul)
+                    if (stream.Size > (ulong)maxBytes || stream.Size == 0ul)
                     {
                         continue;
                     }
