@@ -352,7 +352,7 @@ public sealed partial class MainWindow
                             candidates.AddRange((await _api.GetVod(
                                 _session,
                                 search,
-                                lookupTimeout.Token)).Item1);
+                                lookupTimeout.Token)).items);
                         }
                         catch (OperationCanceledException)
                         {
