@@ -146,7 +146,7 @@ public sealed partial class MainWindow : Window
             {
                 stats.Children.Add(new TextBlock { Text = $"{game.AwayShort}                         {game.HomeShort}", Foreground = SportsBrush(224, 188, 255), FontSize = 13 });
                 foreach (var line in lines)
-                    stats.Children.Add(new TextBlock { Text = $"{line.Item2}     |     {line.Item1}     |     {line.Item3}", Foreground = SportsBrush(255, 255, 255), FontSize = 13, TextWrapping = TextWrapping.Wrap });
+                    stats.Children.Add(new TextBlock { Text = $"{line.Away}     |     {line.Label}     |     {line.Home}", Foreground = SportsBrush(255, 255, 255), FontSize = 13, TextWrapping = TextWrapping.Wrap });
             }
         }
         catch

@@ -89,7 +89,7 @@ public sealed class SportsHubService
     }
 
     /// <summary>The game's box score: (stat label, away value, home value).</summary>
-    public async Task<IReadOnlyList<(string, string, string)>> GetStatsAsync(SportsHubGame game)
+    public async Task<IReadOnlyList<(string Label, string Away, string Home)>> GetStatsAsync(SportsHubGame game)
     {
         var path = Leagues.FirstOrDefault(x => x.Code == game.League).Path;
         if (path is null) return [];
@@ -162,7 +162,7 @@ public sealed class SportsHubService
             JsonRead.Str(home["team"]!, "logo"), JsonRead.Str(away["team"]!, "logo"));
     }).OfType<SportsHubGame>();
 
-    internal static List<(string, string, string)> ReadBoxScore(JsonNode summary)
+    internal static List<(string Label, string Away, string Home)> ReadBoxScore(JsonNode summary)
     {
         var teams = JsonRead.Items(summary["boxscore"]!, "teams").ToList();
         var home = teams.FirstOrDefault(t => JsonRead.Str(t, "homeAway") == "home");
