@@ -151,27 +151,27 @@ public sealed partial class MainWindow : Window {
                 }
                 catch (HttpRequestException) { /* some servers reject HEAD; use the URL extension fallback. */ }
             }
-            string resultPath; string segmentDir;
+            string resultPath; string workPath;
             if (hls) {
                 var baseName = SanitizeName(item.Title);
-                segmentDir = _downloadLibrary.Allocate(baseName + "-segments");
-                Directory.CreateDirectory(segmentDir);
+                workPath = _downloadLibrary.Allocate(baseName + "-segments");
+                Directory.CreateDirectory(workPath);
                 try {
-                    resultPath = await SegmentedHlsDownload.SaveAsync(client, uri, segmentDir, baseName,
+                    resultPath = await SegmentedHlsDownload.SaveAsync(client, uri, workPath, baseName,
                         (done, total) => DispatcherQueue.TryEnqueue(() => SetDownloadStatus($"Downloading segments: {done}/{total}")), token);
                 }
-                catch { try { Directory.Delete(segmentDir, true); } catch { } throw; }
+                catch { try { Directory.Delete(workPath, true); } catch { } throw; }
             }
             else {
                 var extension = Path.GetExtension(uri.AbsolutePath).ToLowerInvariant();
                 if (extension != ".mp4" && extension != ".mkv" && extension != ".ts" && extension != ".webm" && extension != ".mov") extension = ".mp4";
                 resultPath = _downloadLibrary.Allocate(SanitizeName(item.Title) + extension);
-                segmentDir = resultPath + ".part";
+                workPath = resultPath + ".part";
                 try {
                     using var response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
                     response.EnsureSuccessStatusCode();
                     await using var src = await response.Content.ReadAsStreamAsync(token);
-                    await using var dest = new FileStream(segmentDir, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true);
+                    await using var dest = new FileStream(workPath, FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, true);
                     var buffer = new byte[128 * 1024]; long done = 0; var expected = response.Content.Headers.ContentLength ?? 0;
                     while (true) {
                         token.ThrowIfCancellationRequested();
@@ -187,9 +187,9 @@ public sealed partial class MainWindow : Window {
                     await dest.FlushAsync(token);
                     if (expected > 0 && done != expected) throw new IOException("Incomplete download.");
                     await dest.DisposeAsync();
-                    File.Move(segmentDir, resultPath);
+                    File.Move(workPath, resultPath);
                 }
-                finally { try { if (File.Exists(segmentDir)) File.Delete(segmentDir); } catch { } }
+                finally { try { if (File.Exists(workPath)) File.Delete(workPath); } catch { } }
             }
             if (!ReferenceEquals(_session, session) || account != DownloadAccount() || profile != DownloadProfile())
                 throw new OperationCanceledException("Account changed during download.");
