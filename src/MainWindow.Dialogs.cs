@@ -85,8 +85,8 @@ public sealed partial class MainWindow : Window
 
     private static async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
     {
-        var dialogs = Application.Current.Resources;
-        dialog.Style = (Style)dialogs["GCDialogSurface"];
+        var resources = Application.Current.Resources;
+        dialog.Style = (Style)resources["GCDialogSurface"];
         dialog.RequestedTheme = ElementTheme.Dark;
         var panel = new SolidColorBrush(Color.FromArgb(255, 16, 24, 45));
         var highlight = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
@@ -95,9 +95,9 @@ public sealed partial class MainWindow : Window
         dialog.BorderBrush = new SolidColorBrush(Color.FromArgb(255, 172, 72, 255));
         dialog.BorderThickness = new Thickness(2);
         dialog.CornerRadius = new CornerRadius(18);
-        dialog.PrimaryButtonStyle ??= (Style)dialogs["GCDialogPrimaryButton"];
-        dialog.SecondaryButtonStyle ??= (Style)dialogs["GCDialogSecondaryButton"];
-        dialog.CloseButtonStyle ??= (Style)dialogs["GCDialogSecondaryButton"];
+        dialog.PrimaryButtonStyle ??= (Style)resources["GCDialogPrimaryButton"];
+        dialog.SecondaryButtonStyle ??= (Style)resources["GCDialogSecondaryButton"];
+        dialog.CloseButtonStyle ??= (Style)resources["GCDialogSecondaryButton"];
         dialog.Resources["ContentDialogBackground"] = panel;
         dialog.Resources["ContentDialogForeground"] = highlight;
         dialog.Resources["ContentDialogBorderBrush"] = dialog.BorderBrush;
